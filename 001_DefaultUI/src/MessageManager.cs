@@ -1,0 +1,106 @@
+using System;
+using System.Collections.Generic;
+
+using System.Windows;
+
+using renvevio.shaim;
+
+namespace DefaultUI {
+	/// <summary>
+	/// Internal management class for MessageBoxes opened by protocols via Shaim.
+	/// </summary>
+	public class MessageManager {
+		static List<MessageBox> MessageWindows;
+		static object localLocker;
+		static bool[] ButtonDefaults;
+		static bool[] RequireRespond;
+		static ICore parent;
+
+		/// <summary>
+		/// Constructor.
+		/// </summary>
+		public MessageManager(ICore core) {
+			MessageWindows = new List<MessageBox>();
+			localLocker = new object();
+			parent = core;
+			ButtonLocationsInitialize();
+		}
+
+		void ButtonLocationsInitialize() {
+			int loc;
+			bool[] m_Ok = { true, false, false, false, false, false },
+						 m_OkCancel = { true, false, true, false, false, false },
+						 m_AbortRetryIgnore = { false, false, true, false, true, true },
+						 m_YesNoCancel = { false, true, true, false, false, true },
+						 m_YesNo = { false, true, false, false, true, false },
+						 m_RetryCancel = { false, false, true, false, true, false },
+						 m_CancelTryContinue = { false, false, true, false, true, false },
+						 m_Help = { false, false, false, true, false, false };
+			Array m_LocationsTable = Array.CreateInstance(typeof(bool[]), 8);
+
+			m_LocationsTable.SetValue(m_Ok, 0);
+			m_LocationsTable.SetValue(m_OkCancel, 1);
+			m_LocationsTable.SetValue(m_AbortRetryIgnore, 2);
+			m_LocationsTable.SetValue(m_YesNoCancel, 3);
+			m_LocationsTable.SetValue(m_YesNo, 4);
+			m_LocationsTable.SetValue(m_RetryCancel, 5);
+			m_LocationsTable.SetValue(m_CancelTryContinue, 6);
+			m_LocationsTable.SetValue(m_Help, 7);
+
+			lock(localLocker) {
+        loc = ((int) MessageBoxButton.OK * 4) +
+              ((int) MessageBoxButton.OKCancel * 2) +
+              ((int) MessageBoxButton.YesNoCancel);
+				ButtonDefaults = ((bool[]) m_LocationsTable.GetValue(loc)).Clone() as bool[];
+
+        loc = ((int) MessageBoxButton.AbortRetryIgnore * 2) +
+              ((int) MessageBoxButton.YesNoCancel);
+				RequireRespond = ((bool[]) m_LocationsTable.GetValue(loc)).Clone() as bool[];
+			}
+		}
+
+		public static void RegisterWindow(MessageBox box) {
+			int adjust;
+			bool reqrescloctest = true;
+
+			lock(localLocker) {
+				if(box.Response.buttonLocations == null) {
+					adjust = ((int) box.Response.buttonType * 2) + ((int) box.Response.resultDefaultButton);
+					box.Response.buttonLocations = (bool[]) ((bool[]) MessageManager.ButtonDefaults.GetValue(adjust)).Clone();
+
+					if(box.Response.resultDefaultButton == MessageBoxResult.None) {
+						int i, resolve = 0;
+						for(i = 0; i < box.Response.buttonLocations.Length; i++) {
+							if(box.Response.buttonLocations[i] == true) {
+								if(resolve == 0) {
+									resolve = i;
+									continue;
+								} else {
+									reqrescloctest = false;
+									break;
+								}
+							}
+						}
+						if(reqrescloctest == true) {
+							box.Response.resultDefaultButton =
+								(MessageBoxResult) (resolve + 1);
+						}
+					}
+
+					adjust = (int) box.Response.buttonType;
+					if(box.Response.requireRespond == true) {
+						box.Response.requireRespond =
+							((bool[]) MessageManager.RequireRespond.GetValue(adjust))[0];
+					}
+				}
+				MessageWindows.Add(box);
+			}
+		}
+
+		public static void UnregisterWindow(MessageBox box) {
+			lock(localLocker) {
+				MessageWindows.Remove(box);
+			}
+		}
+	}
+}

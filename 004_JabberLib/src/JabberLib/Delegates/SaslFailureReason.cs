@@ -1,0 +1,13 @@
+namespace renvevio.JabberLib.Delegates
+{
+    public enum SaslFailureReason
+    {
+        Unknown,
+        Aborted,
+        IncorrectEncoding,
+        InvalidMechanism,
+        MechanismTooWeak,
+        BadCredentials,
+        TemporaryAuthenticationFailure
+    }
+}

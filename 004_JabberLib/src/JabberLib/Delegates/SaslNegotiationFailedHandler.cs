@@ -1,0 +1,7 @@
+using System;
+
+namespace renvevio.JabberLib.Delegates
+{
+    public delegate void SaslNegotiationFailedHandler(Object sender,
+        SaslNegotiationFailedEventArgs e);
+}

@@ -1,0 +1,5 @@
+namespace renvevio.JabberLib.Managers
+{
+    public delegate void MessageReceivedEventHandler(object sender,
+        MessageReceivedEventArgs e);
+}

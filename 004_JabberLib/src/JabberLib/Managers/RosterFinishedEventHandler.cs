@@ -1,0 +1,7 @@
+using System;
+
+namespace renvevio.JabberLib.Managers
+{
+    public delegate void RosterFinishedEventHandler(object sender,
+        EventArgs e);
+}

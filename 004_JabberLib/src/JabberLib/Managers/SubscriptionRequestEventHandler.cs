@@ -1,0 +1,5 @@
+namespace renvevio.JabberLib.Managers
+{
+    public delegate void SubscriptionRequestEventHandler(object sender,
+        SubscriptionRequestEventArgs e);
+}

@@ -1,0 +1,33 @@
+namespace renvevio.JabberLib.ProtocolElements
+{
+    /// <summary>
+    /// Represents the different type of message Elements.
+    /// </summary>
+    public enum MessageElementType
+    {
+        /// <summary>
+        /// Unknown message type.
+        /// </summary>
+        None,
+        /// <summary>
+        /// Chat message.
+        /// </summary>
+        Chat,
+        /// <summary>
+        /// Error message.
+        /// </summary>
+        Error,
+        /// <summary>
+        /// Group chat message.
+        /// </summary>
+        GroupChat,
+        /// <summary>
+        /// Head-line message.
+        /// </summary>
+        Headline,
+        /// <summary>
+        /// Normal message.
+        /// </summary>
+        Normal
+    }
+}

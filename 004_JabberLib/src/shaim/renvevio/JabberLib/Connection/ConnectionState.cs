@@ -1,0 +1,13 @@
+namespace renvevio.JabberLib.Connection
+{
+    public enum ConnectionState
+    {
+        Disconnected,
+        Connecting,
+        Negotiating,
+        Securing,
+        Authenticating,
+        Binding,
+        Connected
+    }
+}

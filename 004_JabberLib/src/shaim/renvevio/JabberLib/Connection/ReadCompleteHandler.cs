@@ -1,0 +1,4 @@
+namespace renvevio.JabberLib.Connection
+{
+    public delegate void ReadCompleteHandler(object sender, ReadCompleteEventArgs e);
+}

@@ -1,0 +1,5 @@
+namespace renvevio.JabberLib.Connection
+{
+    public delegate void ReadSubtreeCompleteHandler(object sender,
+        ReadSubtreeCompleteEventArgs e);
+}

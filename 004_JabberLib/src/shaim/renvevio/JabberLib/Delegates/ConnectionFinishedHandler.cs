@@ -1,0 +1,6 @@
+using System;
+
+namespace renvevio.JabberLib.Delegates
+{
+    public delegate void ConnectionFinishedHandler(object sender, EventArgs e);
+}

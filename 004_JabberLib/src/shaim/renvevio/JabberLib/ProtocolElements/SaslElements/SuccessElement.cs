@@ -1,0 +1,10 @@
+namespace renvevio.JabberLib.ProtocolElements.SaslElements
+{
+    internal class SuccessElement
+    {
+        //===========================================================================
+        public SuccessElement(Element element)
+        {
+        }
+    }
+}

@@ -1,0 +1,4 @@
+namespace renvevio.MsnLib
+{
+	public delegate void LoginProgressUpdateHandler(Session sess, LoginStep step);
+}

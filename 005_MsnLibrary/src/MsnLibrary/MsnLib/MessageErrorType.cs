@@ -1,0 +1,11 @@
+namespace renvevio.MsnLib
+{
+	public enum MessageErrorType
+	{
+		None,
+		Timeout,
+		NoAck,
+		SwitchboardError,
+		Unknown,
+	}
+}

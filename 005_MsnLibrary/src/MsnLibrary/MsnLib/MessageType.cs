@@ -1,0 +1,12 @@
+namespace renvevio.MsnLib
+{
+	public enum MessageType
+	{
+		Unknown,
+		Text,
+		Typing,
+		Capabilities,
+		Nudge,
+		SLP,
+	}
+}

@@ -1,0 +1,11 @@
+namespace renvevio.MsnLib
+{
+	public enum MsnErrorCode
+	{
+		ServerUnavailable,
+		AuthenticationFailed,
+		ProtocolVersionNotSupported,
+		ServerShuttingDown,
+		SignedInElsewhere,
+	}
+}

@@ -1,0 +1,4 @@
+namespace renvevio.MsnLib
+{
+	public delegate void NudgeReceivedHandler(Session sess, User user);
+}

@@ -1,0 +1,7 @@
+namespace renvevio.MsnLib
+{
+	public enum P2PMessageType
+	{
+		Invitation,
+	}
+}

@@ -1,0 +1,4 @@
+namespace renvevio.MsnLib
+{
+	public delegate void PersonalMessageReceivedHandler(Session sess, User user, string message);
+}

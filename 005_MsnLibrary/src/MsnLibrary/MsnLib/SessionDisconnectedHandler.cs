@@ -1,0 +1,4 @@
+namespace renvevio.MsnLib
+{
+	public delegate void SessionDisconnectedHandler(Session sess, MsnErrorCode error);
+}

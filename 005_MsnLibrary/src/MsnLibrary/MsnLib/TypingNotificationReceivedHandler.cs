@@ -1,0 +1,4 @@
+namespace renvevio.MsnLib
+{
+	public delegate void TypingNotificationReceivedHandler(Session sess, User user);
+}

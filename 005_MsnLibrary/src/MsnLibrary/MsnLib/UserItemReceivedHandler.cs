@@ -1,0 +1,4 @@
+namespace renvevio.MsnLib
+{
+	public delegate void UserItemReceivedHandler(Session sess, User user);
+}

@@ -1,0 +1,4 @@
+namespace renvevio.MsnLib
+{
+	public delegate void UserListAdditionRequestHandler(Session sess, User user);
+}

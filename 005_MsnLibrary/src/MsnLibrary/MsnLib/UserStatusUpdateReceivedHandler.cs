@@ -1,0 +1,4 @@
+namespace renvevio.MsnLib
+{
+	public delegate void UserStatusUpdateReceivedHandler(Session sess, User user);
+}

@@ -1,0 +1,4 @@
+namespace renvevio.MsnLib.Utility
+{
+	public delegate void CommandHandler(CommandProcessor processor, MsnCommand command);
+}

@@ -1,0 +1,4 @@
+namespace renvevio.MsnLib.Utility
+{
+	public delegate void MessageHandler(CommandProcessor processor, Message message);
+}

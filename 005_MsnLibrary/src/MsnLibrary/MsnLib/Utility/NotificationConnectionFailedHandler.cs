@@ -1,0 +1,4 @@
+namespace renvevio.MsnLib.Utility
+{
+	public delegate void NotificationConnectionFailedHandler(Notification notification, string error);
+}

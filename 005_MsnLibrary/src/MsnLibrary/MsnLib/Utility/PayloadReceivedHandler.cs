@@ -1,0 +1,4 @@
+namespace renvevio.MsnLib.Utility
+{
+	public delegate void PayloadReceivedHandler(MsnCommand command);
+}

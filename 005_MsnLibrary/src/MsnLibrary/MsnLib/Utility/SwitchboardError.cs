@@ -1,0 +1,13 @@
+namespace renvevio.MsnLib.Utility
+{
+	public enum SwitchboardError
+	{
+		None,
+		CantJoinConversation,
+		SelfOffline,
+		OtherOffline,
+		Connection,
+		SendingTooFast,
+		Unknown,
+	}
+}

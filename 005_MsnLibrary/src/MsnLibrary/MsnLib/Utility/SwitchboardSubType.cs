@@ -1,0 +1,8 @@
+namespace renvevio.MsnLib.Utility
+{
+	public enum SwitchboardSubType
+	{
+		InstantMessage,
+		ChatRoom,
+	}
+}
