@@ -10,6 +10,7 @@ using System.Net.Sockets;
 using System.Text;
 
 using renvevio.shaim.Services;
+using renvevio.shaim.Utilities;
 
 // There are three sections to this interface implementation file:
 // 1.) Plugin methods.  Interface methods for common Shaim plugin functions.

@@ -1,0 +1,4 @@
+namespace renvevio.shaim.Utils
+{
+  public delegate void AnonInvoker();
+}
