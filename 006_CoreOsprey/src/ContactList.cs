@@ -123,6 +123,7 @@ namespace renvevio.shaim
         meta.Add(contact);
         contacts.Add(contact);
       }
+      Refresh();
       return contact;
     }
 

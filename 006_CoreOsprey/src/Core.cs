@@ -612,8 +612,8 @@ namespace renvevio.shaim
         } else if (func.Placement == FunctionalityPluginPriority.FirstBeforeEndpoint) {
           // Like FirstAfterSource, except that anything that wants to be Any can be passed here does not belong
           while (index < outgoingEvents[eventHashCode].Count && outgoingEvents[eventHashCode][index].Plugin is IFunctionalityPlugin &&
-              ((outgoingEvents[eventHashCode][otherIndex].Plugin as IFunctionalityPlugin).Placement == FunctionalityPluginPriority.FirstAfterSource ||
-              (outgoingEvents[eventHashCode][otherIndex].Plugin as IFunctionalityPlugin).Placement == FunctionalityPluginPriority.Any)) {
+              ((outgoingEvents[eventHashCode][index].Plugin as IFunctionalityPlugin).Placement == FunctionalityPluginPriority.FirstAfterSource ||
+              (outgoingEvents[eventHashCode][index].Plugin as IFunctionalityPlugin).Placement == FunctionalityPluginPriority.Any)) {
             index++;
             otherIndex = index - 1;
           }
@@ -1064,6 +1064,20 @@ namespace renvevio.shaim
 
     public void ReloadPreferenceFile()
     {
+      List<string> categories = new List<string>();
+      lock (this) {
+        settingsDocument.Load(settingsDocumentLocation);
+        foreach (XmlNode node in settingsDocument.DocumentElement.ChildNodes) {
+          categories.Add(node.Name);
+        }
+      }
+      OnAccountListModified();
+      LoadProxyInfo();
+      if (PreferencesUpdated != null) {
+        foreach (string category in categories) {
+          PreferencesUpdated(this, new PreferencesUpdatedEventArgs(category, ""));
+        }
+      }
     }
 
     private void ParseCommandLine(string commandLine)

@@ -30,6 +30,10 @@ namespace renvevio.shaim
 		private readonly string preferenceKey;
 		private readonly string prompt;
 		private readonly object defaultValue;
+		public ShaimPluginOption(string preferencekey, string prompt, object defaultvalue)
+			: this(preferencekey, prompt, defaultvalue, null, null)
+		{
+		}
 		public ShaimPluginOption(string preferencekey,
 								 string prompt,
 								 object defaultvalue,
