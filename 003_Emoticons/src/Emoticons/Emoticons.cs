@@ -108,7 +108,7 @@ namespace GaimEmoticons
 
             foreach (KeyValuePair<string, string> kvp in this.activeEmoticonSet)
             {
-                tButton.Elements.Add(kvp.Value, kvp.Key);
+                tButton.Elements[kvp.Value] = kvp.Key;
             }
             tButton.Icon = this.toolbarIcon;
             tButton.Tooltip = "Insert Emoticon";
@@ -219,7 +219,7 @@ namespace GaimEmoticons
             foreach (ContactChange cc in evnt.Changes)
             {
                 person = cc.Contact;
-                if ((cc.Type & ContactChangeType.Info_Changed) != 0)
+                if ((cc.Type & ContactChangeTypes.Info_Changed) != 0)
                 {
                     if (!string.IsNullOrEmpty(person.Info.StatusMessage))
                     {

@@ -59,7 +59,7 @@ namespace GaimEmoticons
 
             foreach (string di in dirs)
             {
-                if (File.Exists(di + @"\theme"))
+                if (File.Exists(Path.Combine(di, "theme")))
                 {
                     choices.Add(di.Substring(dir.Length).Trim(Path.DirectorySeparatorChar));
                 }
