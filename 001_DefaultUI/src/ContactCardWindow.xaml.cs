@@ -60,14 +60,14 @@ namespace DefaultUI {
 
 		public override void AddContact(MetaContact metacontact) { }
 
-		public override void AddBuddy(MetaContact metacontact, Buddy buddy) { }
+		public override void AddBuddy(MetaContact metacontact, ShaimContact buddy) { }
 
 		public override void RemoveContact(MetaContact metacontact) { }
 
-		public override void RemoveBuddy(MetaContact metacontact, Buddy buddy) { }
+		public override void RemoveBuddy(MetaContact metacontact, ShaimContact buddy) { }
 
 		public override void UpdateContact(MetaContact metacontact) { }
 
-		public override void UpdateBuddy(MetaContact metacontact, Buddy buddy) { }
+		public override void UpdateBuddy(MetaContact metacontact, ShaimContact buddy) { }
 	}
 }

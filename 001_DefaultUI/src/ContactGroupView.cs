@@ -11,12 +11,12 @@ namespace DefaultUI {
 	/// specifically the entries of the contact list buddy list.
 	/// </summary>
 	public class ContactGroupView : TreeViewItem {
-		MetaGroup buddylist;
+		ContactGroup buddylist;
 
 		/// <summary>
 		/// Constructor.
 		/// </summary>
-		public ContactGroupView(MetaGroup list)
+		public ContactGroupView(ContactGroup list)
 			: base() {
 
 			buddylist = list;
@@ -35,8 +35,8 @@ namespace DefaultUI {
 
 			Items.Clear();
 			watch = Stopwatch.StartNew();
-			localCount = buddylist.MetaBuddies.Count;
-			foreach(MetaContact metabuddy in buddylist.MetaBuddies) {
+			localCount = buddylist.Contacts.Count;
+			foreach(MetaContact metabuddy in buddylist.Contacts) {
 				contactItem = new ContactMetaView(metabuddy);
 				Items.Add(contactItem);
 			}

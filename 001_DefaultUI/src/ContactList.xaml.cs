@@ -24,7 +24,7 @@ namespace DefaultUI {
 		/// </summary>
 		/// <param name="core">Backing Shaim core object.</param>
 		public ContactListView(ICore core)
-			: base((int)ContactList.ButtonLocation.Menu, core) {
+			: base((int)ShaimButtonLocation.ContactList, core) {
 
 			nullcontact = new ContactGroupView(parent.Contacts);
 			nullblocked = new ContactGroupView(parent.Blocked);
@@ -32,14 +32,14 @@ namespace DefaultUI {
 			nullgroups = new ContactGroupView(parent.Groups);
 		}
 
-		public MetaGroup DisplaySpecialGroup {
-			get { return (MetaGroup)this.GetValue(DisplaySpecialGroupProperty); }
+		public ContactGroup DisplaySpecialGroup {
+			get { return (ContactGroup)this.GetValue(DisplaySpecialGroupProperty); }
 			set { this.SetValue(DisplaySpecialGroupProperty, value); }
 		}
 
 		// Using a DependencyProperty as the backing store for DisplaySpecialGroup.  This enables animation, styling, binding, etc...
 		public static readonly DependencyProperty DisplaySpecialGroupProperty =
-			DependencyProperty.Register("DisplaySpecialGroup", typeof(MetaGroup), typeof(ContactListView), new UIPropertyMetadata(null));
+			DependencyProperty.Register("DisplaySpecialGroup", typeof(ContactGroup), typeof(ContactListView), new UIPropertyMetadata(null));
 
 		/// <summary>
 		/// Forces the contact list to repopulate on screen.
@@ -72,7 +72,7 @@ namespace DefaultUI {
 					nullgroups.LoadContacts();
 					ContactListTree.Items.Add(nullgroups);
 				} else {
-					foreach(MetaGroup contactGroup in parent.Groups.SortedItems) {
+					foreach(ContactGroup contactGroup in core.ContactList.Groups) {
 						ContactGroupView tempgroup = new ContactGroupView(contactGroup);
 						ContactListTree.Items.Add(tempgroup);
 					}

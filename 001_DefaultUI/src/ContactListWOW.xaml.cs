@@ -18,7 +18,7 @@ namespace DefaultUI {
 		ContactGroupView nullgroups;
 
 		public ContactListWOW(ICore core)
-			: base((int)ContactList.ButtonLocation.Menu, core) {
+			: base((int)ShaimButtonLocation.ContactList, core) {
 
 			IList<ColumnDefinition> ncd = new List<ColumnDefinition> {
 				new IconColumnDefinition(0, 20, ColumnHeaderAlign.Left),
@@ -54,14 +54,14 @@ namespace DefaultUI {
 			nullgroups = new ContactGroupView(parent.Groups);
 		}
 
-		public MetaGroup DisplaySpecialGroup {
-			get { return (MetaGroup)this.GetValue(DisplaySpecialGroupProperty); }
+		public ContactGroup DisplaySpecialGroup {
+			get { return (ContactGroup)this.GetValue(DisplaySpecialGroupProperty); }
 			set { this.SetValue(DisplaySpecialGroupProperty, value); }
 		}
 
 		// Using a DependencyProperty as the backing store for DisplaySpecialGroup.  This enables animation, styling, binding, etc...
 		public static readonly DependencyProperty DisplaySpecialGroupProperty =
-			DependencyProperty.Register("DisplaySpecialGroup", typeof(MetaGroup), typeof(ContactListWOW), new FrameworkPropertyMetadata(null));
+			DependencyProperty.Register("DisplaySpecialGroup", typeof(ContactGroup), typeof(ContactListWOW), new FrameworkPropertyMetadata(null));
 
 		public void LoadContacts() {
 			if(ContactListTree.Items.Contains(nullcontact)) {
@@ -90,7 +90,7 @@ namespace DefaultUI {
 					nullgroups.LoadContacts();
 					ContactListTree.Items.Add(nullgroups);
 				} else {
-					foreach(MetaGroup contactGroup in parent.Groups.SortedItems) {
+					foreach(ContactGroup contactGroup in core.ContactList.Groups) {
 						ContactGroupView tempgroup = new ContactGroupView(contactGroup);
 						ContactListTree.Items.Add(tempgroup);
 					}

@@ -32,7 +32,7 @@ namespace DefaultUI {
 		}
 
 		MetaContact metacontact;
-		Buddy primarybuddy;
+		ShaimContact primarybuddy;
 
 		/// <summary>
 		/// Constructor.
@@ -41,8 +41,8 @@ namespace DefaultUI {
 		public ContactMetaView(MetaContact contact)
 			: base() {
 			metacontact = contact;
-			primarybuddy = Core.SortBuddies(contact.Buddies)[0];
-			Style myStyle = Core.ManageUI.FindResource("ContactMetaStyle") as Style;
+			primarybuddy = contact.Contacts[0];
+			Style myStyle = Application.Current.FindResource("ContactMetaStyle") as Style;
 
 			ItemContainerStyle = myStyle;
 		}
@@ -51,7 +51,7 @@ namespace DefaultUI {
 		/// MetaContact DisplayName, formatted in Shaim standard.
 		/// </summary>
 		public ContactName DisplayName {
-			get { return new ContactName(metacontact.DisplayName, primarybuddy.BuddyName); }
+			get { return new ContactName(metacontact.DisplayName, primarybuddy.Name); }
 		}
 	}
 }

@@ -9,13 +9,14 @@ using System.Windows.Threading;
 using System.Xml;
 
 using renvevio.shaim;
+using renvevio.shaim.Utils;
 
 namespace DefaultUI {
 	/// <summary>
 	/// Default UI plugin for Shaim. Hosts the WPF application object, the UI windows,
 	/// skins, dynamic menu items and toolbar buttons.
 	/// </summary>
-	public class DefaultUISet : IUIPlugin, IPlugin, IDisposable {
+	public partial class DefaultUISet : IUIPlugin, IPlugin, IDisposable {
 		public const string IMAGEANIMREF = "xmlns:rs=\"clr-namespace:ReissSoftware;assembly=ImageAnim\"";
 
 		private ShaimApplication application;
@@ -98,6 +99,7 @@ namespace DefaultUI {
 
 		private void application_Startup(object sender, StartupEventArgs e) {
 			shaimCore.LogMessage(this, ShaimLogLevel.Debug, "WPF application object startup complete");
+			RegisterHandlers();
 			if(InitializationComplete != null) {
 				InitializationComplete(this, new EventArgs());
 			}
@@ -212,6 +214,9 @@ namespace DefaultUI {
 		}
 
 		public void Dispose() {
+			if(application != null) {
+				application.Dispatcher.Invoke(new AnonInvoker(() => application.Shutdown()));
+			}
 		}
 
 		/// <summary>

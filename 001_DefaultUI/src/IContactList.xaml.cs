@@ -18,7 +18,7 @@ namespace DefaultUI {
 		public IContactList(int instance, ICore coreobj) {
 			buttonInstanceID = instance;
 			core = coreobj;
-			Style = core.ManageUI.FindResource("WindowStyle") as Style;
+			Style = Application.Current.FindResource("WindowStyle") as Style;
 
 			InitializeComponent();
 		}
@@ -31,7 +31,7 @@ namespace DefaultUI {
 			LoadContacts();
 		}
 
-		public virtual void AddBuddy(MetaContact metacontact, Buddy buddy) {
+		public virtual void AddBuddy(MetaContact metacontact, ShaimContact buddy) {
 			if(parent != null) {
 				parent.AddBuddy(metacontact, buddy);
 				return;
@@ -47,7 +47,7 @@ namespace DefaultUI {
 			LoadContacts();
 		}
 
-		public virtual void RemoveBuddy(MetaContact metacontact, Buddy buddy) {
+		public virtual void RemoveBuddy(MetaContact metacontact, ShaimContact buddy) {
 			if(parent != null) {
 				parent.RemoveBuddy(metacontact, buddy);
 				return;
@@ -63,7 +63,7 @@ namespace DefaultUI {
 			LoadContacts();
 		}
 
-		public virtual void UpdateBuddy(MetaContact metacontact, Buddy buddy) {
+		public virtual void UpdateBuddy(MetaContact metacontact, ShaimContact buddy) {
 			if(parent != null) {
 				parent.UpdateBuddy(metacontact, buddy);
 				return;

@@ -51,7 +51,7 @@ namespace DefaultUI {
 		/// <param name="input">3-letter protocol abbreviation, "MSN", "AIM", "YAH", etc</param>
 		public Icon(string input)
 			: this() {
-			DynamicConstructor = DefaultUISet.Core.FindPluginInfoByProtocol(input).Plugin.GetUIElement;
+			DynamicConstructor = null;
 		}
 
 		/// <summary>

@@ -2,6 +2,7 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using renvevio.shaim;
+using renvevio.shaim.Utils;
 using System.Windows.Threading;
 using System.IO;
 using System.Windows.Forms;

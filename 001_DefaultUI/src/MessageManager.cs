@@ -9,7 +9,7 @@ namespace DefaultUI {
 	/// <summary>
 	/// Internal management class for MessageBoxes opened by protocols via Shaim.
 	/// </summary>
-	public class MessageManager {
+	public partial class MessageBoxManager {
 		static List<MessageBox> MessageWindows;
 		static object localLocker;
 		static bool[] ButtonDefaults;
@@ -19,7 +19,7 @@ namespace DefaultUI {
 		/// <summary>
 		/// Constructor.
 		/// </summary>
-		public MessageManager(ICore core) {
+		public MessageBoxManager(ICore core) {
 			MessageWindows = new List<MessageBox>();
 			localLocker = new object();
 			parent = core;
@@ -66,7 +66,7 @@ namespace DefaultUI {
 			lock(localLocker) {
 				if(box.Response.buttonLocations == null) {
 					adjust = ((int) box.Response.buttonType * 2) + ((int) box.Response.resultDefaultButton);
-					box.Response.buttonLocations = (bool[]) ((bool[]) MessageManager.ButtonDefaults.GetValue(adjust)).Clone();
+					box.Response.buttonLocations = (bool[]) ((bool[]) MessageBoxManager.ButtonDefaults.GetValue(adjust)).Clone();
 
 					if(box.Response.resultDefaultButton == MessageBoxResult.None) {
 						int i, resolve = 0;
@@ -90,7 +90,7 @@ namespace DefaultUI {
 					adjust = (int) box.Response.buttonType;
 					if(box.Response.requireRespond == true) {
 						box.Response.requireRespond =
-							((bool[]) MessageManager.RequireRespond.GetValue(adjust))[0];
+							((bool[]) MessageBoxManager.RequireRespond.GetValue(adjust))[0];
 					}
 				}
 				MessageWindows.Add(box);

@@ -21,7 +21,7 @@ namespace DefaultUI {
 		/// </summary>
 		public PreferenceScreen() {
 			InitializeComponent();
-			Style = shaimcore.ManageUI.FindResource("LightWindowStyle") as Style;
+			Style = Application.Current.FindResource("LightWindowStyle") as Style;
 
 			initializing = true;
 			SkinWalker();

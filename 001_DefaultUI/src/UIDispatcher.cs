@@ -14,14 +14,14 @@ namespace DefaultUI {
     }
 
     public void Invoke(DispatcherDelegate method, params object[] args) {
-      WindowsDispatcher.CurrentDispatcher.Invoke(
+      WindowsApplication.Current.Dispatcher.Invoke(
         _priority,
         method,
         args);
     }
 
     public void BeginInvoke(DispatcherDelegate method, params object[] args) {
-      WindowsDispatcher.CurrentDispatcher.BeginInvoke(
+      WindowsApplication.Current.Dispatcher.BeginInvoke(
         _priority,
         method,
         args);

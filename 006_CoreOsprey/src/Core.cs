@@ -342,8 +342,15 @@ namespace renvevio.shaim
 
     public void ChangeAccountPassword(ShaimAccount account, string oldPassword, string newPassword)
     {
-      // Validate the current password.
-      if (!IsAccountPasswordValid(account, oldPassword)) {
+      // Validate the current password, which is still stored in the form of the former autostart setting
+      // where that setting has just changed.
+      bool valid = IsAccountPasswordValid(account, oldPassword);
+      if (!valid) {
+        account.IsAutoStart = !account.IsAutoStart;
+        valid = IsAccountPasswordValid(account, oldPassword);
+        account.IsAutoStart = !account.IsAutoStart;
+      }
+      if (!valid) {
         throw new BadPasswordException();
       }
 
@@ -364,6 +371,7 @@ namespace renvevio.shaim
           account.Password = Encoding.ASCII.GetString(enc.ComputeHash(Encoding.ASCII.GetBytes(newPassword)));
         }
       }
+      SaveAccount(account, newPassword);
     }
 
     public void ChangeProtocolPassword(ShaimProtocolInfo protocol, string accountPassword, string oldProtocolPassword, string newProtocolPassword)

@@ -91,7 +91,11 @@ namespace renvevio.shaim
     public ShaimFunctionalityPluginInfo(Assembly assembly, string path, ShaimPluginConfigObjectAttribute conf, ShaimFunctionalityPluginDataAttribute data)
       : base(assembly, path, conf, data.PluginType, data.Name)
     {
+      HasCustomConfiguration = data.HasCustomConfiguration;
     }
+
+    /// <summary>Whether the plugin's configuration object shows a configuration of its own.</summary>
+    public bool HasCustomConfiguration { get; private set; }
   }
 
   public class ShaimUIPluginInfo : ShaimPluginInfo

@@ -4,9 +4,9 @@ using System.Windows.Markup;
 using System.Windows.Documents;
 using System.Windows.Input;
 using DefaultUI;
-using WelveRex;
+using ReissSoftware;
 
-namespace Controls
+namespace DefaultUI.Controls
 {
     /// <summary>
     /// Interaction logic for RichTextBoxEx.xaml

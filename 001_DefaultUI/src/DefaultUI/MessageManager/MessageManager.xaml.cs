@@ -1,6 +1,7 @@
 namespace DefaultUI
 {
     using renvevio.shaim;
+    using renvevio.shaim.Utils;
     using System;
     using System.ComponentModel;
     using System.Net;

@@ -247,7 +247,7 @@ namespace DefaultUI
         {
             if (this.tabControl == null)
             {
-                foreach (UIElement elem in this.MessageContainer.Children)
+                foreach (System.Windows.UIElement elem in this.MessageContainer.Children)
                 {
                     if (elem is TabControl)
                     {

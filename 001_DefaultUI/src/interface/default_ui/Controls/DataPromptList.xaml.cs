@@ -3,7 +3,7 @@ using System.Windows.Controls;
 using System.Collections.ObjectModel;
 using renvevio.shaim;
 
-namespace Controls
+namespace DefaultUI.Controls
 {
 	public partial class DataPromptList : ListBox
 	{

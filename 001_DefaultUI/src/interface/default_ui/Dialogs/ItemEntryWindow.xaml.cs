@@ -1,4 +1,5 @@
 using renvevio.shaim;
+using renvevio.shaim.Utils;
 using System;
 using System.Collections.Generic;
 using System.Windows;
