@@ -57,7 +57,9 @@ namespace Reconnect
 
         void ProtocolSignedOut(ShaimSignOutEvent evnt)
         {
-            RemoveFromList(evnt.Target);
+            if (_reconmode != ReconModes.Reconnecting) {
+                RemoveFromList(evnt.Target);
+            }
         }
 
         void ConnectionComplete(ShaimConnectionCompleteEvent evnt)
@@ -202,7 +204,7 @@ namespace Reconnect
             if ((_retries <= _maxretries) || (_maxretries == 0)) {
                 foreach (var se in ReconProtos)
                 {
-                    if (se.Error == ShaimProtocolError.None)
+                    if (se.Error != ShaimProtocolError.None)
                     {
                         se.Plugin.ReconnectExistingSession();
                         atleastone = true;
