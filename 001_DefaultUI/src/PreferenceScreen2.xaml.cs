@@ -83,7 +83,7 @@ namespace DefaultUI {
 			ShaimFunctionalityInfo info = PluginList.SelectedItem as ShaimFunctionalityInfo;
 			IShaimConfigObject config = info == null ? null : info.PluginInfo.Config;
 			ConfigureButton.IsEnabled = config != null && config.ConfigurationOptions.Count > 0;
-			CustomButton.IsEnabled = config != null;
+			CustomButton.IsEnabled = config != null && info.PluginInfo.HasCustomConfiguration;
 		}
 
 		/// <summary>
