@@ -7,6 +7,7 @@ using System.Text.RegularExpressions;
 using System.IO;
 using System.ComponentModel;
 using renvevio.MsnLib;
+using Group = renvevio.MsnLib.Group;
 
 namespace MsnLib
 {
@@ -51,8 +52,8 @@ namespace MsnLib
 
             shaimCore.RegisterHandler(this, new ShaimMessageSentEvent.Handler(SendMessage));
             shaimCore.RegisterHandler(this, new ShaimSignOutEvent.Handler(Disconnect));
-            if (!Directory.Exists(shaimCore.PrefDir + @"\msn_icons"))
-                Directory.CreateDirectory(shaimCore.PrefDir + @"\msn_icons");
+            if (!Directory.Exists(Path.Combine(shaimCore.PrefDir, "msn_icons")))
+                Directory.CreateDirectory(Path.Combine(shaimCore.PrefDir, "msn_icons"));
         }
 
         #region Public Members
@@ -379,7 +380,7 @@ namespace MsnLib
             ShaimMessageReceivedEvent evnt = new ShaimMessageReceivedEvent();
             evnt.ChatRoom = null;
             evnt.Contact = GetContacts(user)[0];
-            evnt.Flags = MessageParameters.None;
+            evnt.Flags = MessageFlags.None;
             evnt.Message = htmlmessage;
 
             shaimCore.RaiseShaimEvent(evnt);
@@ -390,7 +391,7 @@ namespace MsnLib
             ShaimMessageReceivedEvent evnt = new ShaimMessageReceivedEvent();
             evnt.ChatRoom = null;
             evnt.Contact = GetContacts(user)[0];
-            evnt.Flags = MessageParameters.Nudge;
+            evnt.Flags = MessageFlags.Nudge;
             evnt.Message = string.Format("{0} has sent you a nudge", evnt.Contact.Parent.DisplayName);
 
             shaimCore.RaiseShaimEvent(evnt);

@@ -217,7 +217,7 @@ namespace renvevio.MsnLib.Utility
                 text = Encoding.UTF8.GetString(binarypayload, 0, cut);
 
                 #region more gross xfr conditional
-                command = text.Substring(0, 3).ToUpper();
+                command = text.Length < 3 ? text : text.Substring(0, 3).ToUpper();
                 if (command == "XFR")
                 {
                     command = text.Substring(0, 3).ToUpper();

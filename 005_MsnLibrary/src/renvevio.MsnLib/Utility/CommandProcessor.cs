@@ -154,7 +154,11 @@ namespace renvevio.MsnLib.Utility
 			{
 				int.TryParse(command.Command, out answerID);
 				if (trans != null)
+				{
 					trans.RaiseError(answerID);
+					foreach (CommandErrorHandler handler in _registry.GetHandlersForError(trans.Command))
+						handler.Invoke(this, trans, answerID);
+				}
 				return;	// Numbered responses probably always mean something has gone wrong
 			}
 
@@ -252,6 +256,14 @@ namespace renvevio.MsnLib.Utility
 				return resultsdict[answer];
 			else
 				return new List<CommandHandler>();
+		}
+
+		public List<CommandErrorHandler> GetHandlersForError(string cmd)
+		{
+			if (this._errorhandlers.ContainsKey(cmd))
+				return this._errorhandlers[cmd];
+			else
+				return new List<CommandErrorHandler>();
 		}
 
 		public void Clear()

@@ -23,6 +23,7 @@ namespace renvevio.MsnLib.Utility
 		private string _args;
 
 		private string _params;
+		private int _rdrread;
 
 		#region Challenge format strings
 		private const string HEAD_FORMAT = "GET {0} HTTP/1.1\r\nAuthorization: Passport1.4 OrgVerb=GET,OrgUrl={1},sign-in={2}";
@@ -94,7 +95,7 @@ namespace renvevio.MsnLib.Utility
 			int count;
 			try
 			{
-				count = this._stream.EndRead(res);
+				count = (_rdrread += this._stream.EndRead(res));
 				buffer = (byte[])res.AsyncState;
 				// This IndexOf() function returns the index of "\r\n\r\n" in buffer
 				if (Marshal.IndexOf(buffer, UTF8Encoding.ASCII.GetBytes("\r\n\r\n"), 0) == -1)

@@ -4,5 +4,6 @@ namespace renvevio.MsnLib.Utility
 	{
 		InstantMessage,
 		ChatRoom,
+		Default = InstantMessage,
 	}
 }

@@ -297,7 +297,7 @@ namespace renvevio.MsnLib.Utility {
 
         private void AdcCmd(CommandProcessor processor, MsnCommand command) {
             string passport = "";
-            UserListType listType = UserList.GetListTypeByName(command.Parameters[0]);
+            UserListType listType = UserList.GetListTypeByName(command.Parameters[1]);
             for (int i = 1; i < command.Parameters.Count; i++) {
                 string rawParam = command.Parameters[i];
                 if (rawParam.StartsWith("N=")) {
@@ -599,7 +599,7 @@ namespace renvevio.MsnLib.Utility {
         }
         #region Message Handlers
         private void ProfileMsg(CommandProcessor processor, Message msg) {
-            if (msg.RemoteUser.Equals("Hotmail", StringComparison.InvariantCultureIgnoreCase)) {
+            if (!msg.RemoteUser.Equals("Hotmail", StringComparison.InvariantCultureIgnoreCase)) {
                 return;
             }
 
@@ -616,7 +616,7 @@ namespace renvevio.MsnLib.Utility {
         }
 
         private void InitialEmailMsg(CommandProcessor processor, Message msg) {
-            if (msg.RemoteUser.Equals("Hotmail", StringComparison.InvariantCultureIgnoreCase)) {
+            if (!msg.RemoteUser.Equals("Hotmail", StringComparison.InvariantCultureIgnoreCase)) {
                 return;
             }
 
@@ -635,7 +635,7 @@ namespace renvevio.MsnLib.Utility {
         }
 
         private void EmailMsg(CommandProcessor processor, Message msg) {
-            if (msg.RemoteUser.Equals("Hotmail", StringComparison.InvariantCultureIgnoreCase)) {
+            if (!msg.RemoteUser.Equals("Hotmail", StringComparison.InvariantCultureIgnoreCase)) {
                 return;
             }
 
@@ -824,7 +824,7 @@ namespace renvevio.MsnLib.Utility {
 
         private void CheckForSyncComplete() {
             lock (this) {
-                if (receivedUsers == totalUsers) {
+                if (receivedUsers == totalUsers && receivedGroups == totalGroups) {
                     parentSession.OnLoginComplete();
                 }
             }
