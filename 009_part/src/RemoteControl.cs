@@ -77,6 +77,7 @@ namespace RemoteControl
         public Plugin(ICore shaimCore)
         {
             this.shaimCore = shaimCore;
+            this.portNum = (int)this.shaimCore.LoadSetting("RemoteControl", "ServerPort", DEFAULT_PORT_NUM);
             this.shaimCore.PreferencesUpdated += this.shaimCore_PreferencesUpdated;
         }
 
@@ -191,7 +192,8 @@ namespace RemoteControl
                 this.serviceHost.Description.Behaviors.Add(smb);
             }
 
-            this.serviceHost.AddServiceEndpoint(typeof(IMetadataExchange), MetadataExchangeBindings.CreateMexTcpBinding(), "net.tcp://localhost:" + this.portNum + "/RemoteControl/mex");
+            smb.HttpGetEnabled = true;
+            smb.HttpGetUrl = new Uri("http://localhost:" + (this.portNum + 1) + "/RemoteControl/mex");
 
             // open the ServiceHost to start listening for messages
             this.serviceHost.Open();

@@ -337,7 +337,7 @@ namespace RemoteControl
         /// <param name="evnt">The message received event.</param>
         private void IncomingMessage(ShaimMessageReceivedEvent evnt)
         {
-            if (evnt.Flags == MessageParameters.Normal || evnt.Flags == MessageParameters.AutoReply)
+            if (evnt.Flags == MessageFlags.Normal || evnt.Flags == MessageFlags.AutoReply)
             {
                 InstantMessage message = new InstantMessage();
                 message.To = evnt.Contact.Protocol.Username;
