@@ -118,12 +118,13 @@ namespace Shaim.Tests
       Assert.Equal(new[] { info.PluginInfo.Config.PreferenceCategory + "/" }, updates);
       Assert.NotEmpty(core.LoadAllSettings(info.PluginInfo.Config.PreferenceCategory));
 
-      // Prefs.xml changed on disk is read again
-      core.Shutdown(null);
+      // Prefs.xml changed on disk is read again on request, and each category announced
       string prefs = Path.Combine(core.PrefDir, "Prefs.xml");
       File.WriteAllText(prefs, File.ReadAllText(prefs).Replace("hello", "edited"));
-      core = CoreFixture.Start(core.PrefDir);
+      updates.Clear();
+      core.ReloadPreferenceFile();
       Assert.Equal("edited", core.LoadSetting("Cat", "Text", ""));
+      Assert.Contains("Cat/", updates);
       core.Shutdown(null);
     }
 
