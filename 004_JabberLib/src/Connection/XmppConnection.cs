@@ -45,8 +45,8 @@ namespace renvevio.JabberLib.Connection
             if (this.baseStream != null || this.State != ConnectionState.Disconnected)
                 Disconnect();
 
-            this.parent.ProxiedSocketFactory(this.server, this.port, new ProxiedSocketFactoryResultHandler(this.ProxiedSocketFactoryResult));
             this.ChangeConnectionState(ConnectionState.Connecting);
+            this.parent.ProxiedSocketFactory(this.server, this.port, new ProxiedSocketFactoryResultHandler(this.ProxiedSocketFactoryResult));
         }
 
         /// <summary>
@@ -85,8 +85,12 @@ namespace renvevio.JabberLib.Connection
                 return;
 
             string serialize = element.ToString();
-            this.xmlWriter.WriteRaw(serialize);
-            this.xmlWriter.Flush();
+            // the reader's thread answers the server while another thread may still be flushing
+            lock (this)
+            {
+                this.xmlWriter.WriteRaw(serialize);
+                this.xmlWriter.Flush();
+            }
         }
 
         /// <summary>
@@ -321,6 +325,16 @@ namespace renvevio.JabberLib.Connection
 
         void xmlReader_ReadComplete(object sender, ReadCompleteEventArgs e)
         {
+            if (!e.Result)
+            {
+                // the stream has ended: stop reading
+                if (State != ConnectionState.Disconnected)
+                {
+                    OnConnectionFailed(ConnectionFailureReason.SocketFailure);
+                    Disconnect();
+                }
+                return;
+            }
             switch (this.connectionState)
             {
                 case ConnectionState.Negotiating:

@@ -1,5 +1,6 @@
 using System;
 using renvevio.JabberLib.Connection;
+using renvevio.JabberLib.Delegates;
 using renvevio.JabberLib.ProtocolElements;
 using renvevio.JabberLib.ProtocolElements.IqElements;
 using renvevio.JabberLib.Utility;
@@ -32,6 +33,8 @@ namespace renvevio.JabberLib.Dispatchers
                 {
                     Logging.LogString("Server does not require sessions");
                     this.parentConnection.RemoveDispatcher(this);
+                    this.parentConnection.AddDispatcher(new MessageDispatcher(this.parentConnection.Parent));
+                    this.parentConnection.AddDispatcher(new RosterDispatcher(this.parentConnection.Parent));
                 }
                 initialized = true;
             }

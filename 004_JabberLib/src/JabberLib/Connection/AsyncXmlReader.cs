@@ -282,7 +282,7 @@ namespace renvevio.JabberLib.Connection
 				// We'll log it and move on
 				Logging.LogString("Caught XmlException in AsyncXmlReader.ReadCore: {0}", x);
 			}
-			catch (IOException x)
+			catch (Exception x) when (x is IOException || isClosing)
 			{
 				// Don't raise an exception when our stream closes because we
 				// were closed by another thread's Close call
@@ -454,7 +454,7 @@ namespace renvevio.JabberLib.Connection
 				{
 					lock(this)
 					{
-						reader = XmlReader.Create(baseStream);
+						reader = XmlReader.Create(baseStream, settings);
 					}
 				}
 			}

@@ -30,4 +30,22 @@ namespace renvevio.JabberLib.ProtocolElements
         /// </summary>
         Normal
     }
+
+    /// <summary>
+    /// Represents a message element.
+    /// </summary>
+    public class MessageElement : Element
+    {
+        //===========================================================================
+        public MessageElement(Element element)
+            : base(element)
+        {
+        }
+
+        //===========================================================================
+        public Jid From
+        {
+            get { return new Jid(Attributes["from"]); }
+        }
+    }
 }

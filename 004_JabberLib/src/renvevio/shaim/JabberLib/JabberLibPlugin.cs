@@ -52,6 +52,7 @@ namespace renvevio.shaim.JabberLib
         private void StartSession(string password)
         {
             this.session = new renvevio.JabberLib.Session(server, domain, port);
+            this.session.ProxiedSocketFactory = shaimCore.ConnectThroughGlobalProxy;
             this.session.LoginProgress +=
                 new renvevio.JabberLib.Delegates.ConnectionUpdatedHandler(
                 session_LoginProgress);
@@ -84,7 +85,8 @@ namespace renvevio.shaim.JabberLib
 
         void shaimCore_SignOut(ShaimSignOutEvent evnt)
         {
-            this.Disconnect();
+            if (evnt.Target == null || evnt.Target == this)
+                this.Disconnect();
         }
         public void Disconnect()
         {
@@ -302,7 +304,7 @@ namespace renvevio.shaim.JabberLib
 
             msgEvent.ChatRoom = null;
             msgEvent.Contact = contactList[0];
-            msgEvent.Flags = MessageParameters.None;
+            msgEvent.Flags = MessageFlags.None;
             msgEvent.Message = e.Message;
             shaimCore.RaiseShaimEvent(msgEvent);
         }

@@ -49,7 +49,6 @@ namespace renvevio.JabberLib
             XmppConnection connection = sender as XmppConnection;
             connection.ConnectionUpdated -= LoginProgress;
             connection.ConnectionFinished -= OnLoginComplete;
-            connection.ConnectionFailed -= OnLoginFailed;
 
             if (this.LoginComplete != null)
             {
@@ -123,7 +122,7 @@ namespace renvevio.JabberLib
             this.jid = new Jid(username, this.domain, resource);
 
             this.serverConnection = new XmppConnection(this, server, port);
-            this.serverConnection.ConnectionUpdated += new ConnectionUpdatedHandler(LoginProgress);
+            this.serverConnection.ConnectionUpdated += new ConnectionUpdatedHandler(OnLoginProgress);
             this.serverConnection.ConnectionFailed += OnLoginFailed;
             this.serverConnection.ConnectionFinished += OnLoginComplete;
 

@@ -1,0 +1,164 @@
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
+
+using renvevio.shaim;
+using Xunit;
+
+namespace Shaim.Tests
+{
+  /// <summary>Starts prosody with 004_JabberLib/prosody/start-prosody.sh on a free port of 127.0.0.1 with the users
+  /// alice (dave's subscription request waiting), bob and carol, all on each other's rosters.</summary>
+  public class ProsodyFixture : IDisposable
+  {
+    public readonly int Port;
+    private readonly string dir = Path.Combine(Path.GetTempPath(), "shaim-prosody-" + Guid.NewGuid().ToString("N"));
+
+    public ProsodyFixture()
+    {
+      TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+      listener.Start();
+      Port = ((IPEndPoint) listener.LocalEndpoint).Port;
+      listener.Stop();
+      string root = AppDomain.CurrentDomain.BaseDirectory;
+      while (!Directory.Exists(Path.Combine(root, "004_JabberLib"))) {
+        root = Path.GetDirectoryName(root);
+      }
+      ProcessStartInfo psi = new ProcessStartInfo("sh", string.Format("\"{0}\" \"{1}\" alice:apw:dave bob:bpw carol:cpw",
+        Path.Combine(root, "004_JabberLib", "prosody", "start-prosody.sh"), dir)) { UseShellExecute = false };
+      psi.EnvironmentVariables["PROSODY_PORT"] = Port.ToString();
+      using (Process p = Process.Start(psi)) {
+        p.WaitForExit();
+        Assert.Equal(0, p.ExitCode);
+      }
+    }
+
+    public void Dispose()
+    {
+      Process.Start("kill", File.ReadAllText(Path.Combine(dir, "prosody.pid")).Trim()).WaitForExit();
+    }
+  }
+
+  public class JabberTests : IClassFixture<ProsodyFixture>
+  {
+    private readonly Core core = CoreFixture.Start();
+    private readonly ConcurrentQueue<ShaimEvent> events = new ConcurrentQueue<ShaimEvent>();
+    private readonly int port;
+
+    public JabberTests(ProsodyFixture prosody)
+    {
+      port = prosody.Port;
+      core.RegisterHandler(core.UISet, new ShaimConnectionCompleteEvent.Handler(e => events.Enqueue(e)));
+      core.RegisterHandler(core.UISet, new ShaimConnectionFailedEvent.Handler(e => events.Enqueue(e)));
+      core.RegisterHandler(core.UISet, new ShaimMessageReceivedEvent.Handler(e => events.Enqueue(e)));
+    }
+
+    /// <summary>Signs in one account holding a JabberLib protocol per "user:password".</summary>
+    private IProtocolPlugin[] SignIn(params string[] users)
+    {
+      ShaimProtocolPluginInfo jabber = core.ListInstalledProtocolPlugins().Single(p => p.PluginName == "JabberLib.dll");
+      ShaimAccount account = new ShaimAccount("test", "pw", false);
+      foreach (string user in users) {
+        ShaimProtocolInfo info = new ShaimProtocolInfo(account, user.Split(':')[0], jabber);
+        core.ChangeProtocolPassword(info, "pw", "", user.Split(':')[1]);
+        var settings = core.LoadDefaultProtocolSettings(jabber);
+        foreach (ShaimConfigPrompt prompt in settings) {
+          if (prompt.PluginOption.PreferenceKey == "Port") {
+            ((ShaimConfigLongPrompt) prompt).Value = port;
+          } else if (prompt.PluginOption.PreferenceKey != "Resource") {
+            ((ShaimConfigStringPrompt) prompt).Value = "localhost";
+          }
+        }
+        info.SaveProtocolSettings(settings);
+        account.Protocols.Add(info);
+      }
+      core.SaveAccount(account, "pw");
+      core.SignIn(account, "pw");
+      return account.Protocols.Select(p => p.Plugin).ToArray();
+    }
+
+    private static void WaitFor(Func<bool> condition)
+    {
+      for (int i = 0; i < 100 && !condition(); i++) {
+        Thread.Sleep(100);
+      }
+      Assert.True(condition());
+    }
+
+    private ContactStatus StatusOf(IProtocolPlugin plugin, string name)
+    {
+      return core.ContactList.GetFullContacts(plugin, name).Select(c => c.Status).FirstOrDefault();
+    }
+
+    [Fact]
+    public void SignInBringsRosterPresenceAndMessages()
+    {
+      IProtocolPlugin[] plugins = SignIn("alice:apw", "bob:bpw");
+      IProtocolPlugin alice = plugins[0], bob = plugins[1];
+      WaitFor(() => events.OfType<ShaimConnectionCompleteEvent>().Count() == 2);
+      // the rosters are in the contact list; bob is online, carol is not
+      WaitFor(() => StatusOf(alice, "bob@localhost") == ContactStatus.Online);
+      WaitFor(() => StatusOf(alice, "carol@localhost") == ContactStatus.Offline);
+
+      core.RaiseShaimEvent(new ShaimMessageSentEvent { Contact = core.ContactList.GetFullContacts(bob, "alice@localhost")[0], Message = "hi <alice> & all" });
+      WaitFor(() => events.OfType<ShaimMessageReceivedEvent>().Any());
+      ShaimMessageReceivedEvent received = events.OfType<ShaimMessageReceivedEvent>().Single();
+      Assert.Same(alice, received.Contact.Protocol);
+      Assert.Equal("bob@localhost", received.Contact.Name);
+      Assert.Equal("hi <alice> & all", received.Message);
+
+      core.SignOutAll();
+      Assert.False(alice.IsConnected || bob.IsConnected);
+      core.Shutdown(null);
+    }
+
+    [Fact]
+    public void SignOutWithATargetSignsOutOnlyThatProtocol()
+    {
+      IProtocolPlugin[] plugins = SignIn("alice:apw", "bob:bpw");
+      WaitFor(() => StatusOf(plugins[0], "bob@localhost") == ContactStatus.Online);
+
+      core.RaiseShaimEvent(new ShaimSignOutEvent { Target = plugins[1] });
+      Assert.False(plugins[1].IsConnected);
+      WaitFor(() => StatusOf(plugins[0], "bob@localhost") == ContactStatus.Offline);
+      Assert.True(plugins[0].IsConnected);
+      core.Shutdown(null);
+    }
+
+    [Fact]
+    public void WrongPasswordRaisesConnectionFailed()
+    {
+      IProtocolPlugin carol = SignIn("carol:wrong")[0];
+      WaitFor(() => events.OfType<ShaimConnectionFailedEvent>().Any());
+      Assert.Equal(ShaimProtocolError.InvalidPassword, events.OfType<ShaimConnectionFailedEvent>().Single().Error);
+      Assert.False(carol.IsConnected);
+      core.Shutdown(null);
+    }
+
+    [Fact]
+    public void SubscriptionRequestReachesThePlugin()
+    {
+      ConcurrentQueue<string> requests = new ConcurrentQueue<string>();
+      IProtocolPlugin alice = SignIn("alice:apw")[0];
+      // the plug-in takes no action on it: watch its JabberLib session's event (dave's request comes after sign-in)
+      object presence = Property(alice.GetType().GetField("session", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(alice), "Presence");
+      EventInfo requested = presence.GetType().GetEvent("SubscriptionRequested");
+      Action<object, EventArgs> handler = (sender, e) => requests.Enqueue(Property(e, "From").ToString());
+      requested.AddEventHandler(presence, Delegate.CreateDelegate(requested.EventHandlerType, handler.Target, handler.Method));
+      WaitFor(() => requests.Any());
+      Assert.Equal("dave@localhost", requests.Single());
+      core.Shutdown(null);
+    }
+
+    private static object Property(object o, string name)
+    {
+      return o.GetType().GetProperty(name).GetValue(o, null);
+    }
+  }
+}
