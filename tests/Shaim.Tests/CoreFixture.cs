@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading;
 
 using renvevio.shaim;
 using Xunit;
@@ -21,6 +22,8 @@ namespace Shaim.Tests
 
     public static Core Start(string prefDir)
     {
+      // The protocol libraries hold pool threads while connected; many cores in one test process would starve the pool
+      ThreadPool.SetMinThreads(64, 64);
       Core core = new Core(false);
       core.Start("shaim.exe -prefs:" + prefDir + " -logs:" + Path.Combine(prefDir, "logs"));
       return core;
