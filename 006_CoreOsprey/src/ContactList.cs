@@ -90,13 +90,14 @@ namespace renvevio.shaim
     public ShaimContact RegisterContact(IProtocolPlugin plugin, string name, int contactIndex, string groupName, int groupIndex)
     {
       ShaimContact contact = new ShaimContact(plugin, name);
+      ContactGroup newGroup = null;
       lock (this) {
         LoadLayout();
         ContactGroup group = notOnList;
         if (!string.IsNullOrEmpty(groupName)) {
           group = allGroups.Find(g => g.DisplayName == groupName);
           if (group == null) {
-            group = new ContactGroup(groupName);
+            group = newGroup = new ContactGroup(groupName);
             allGroups.Insert(Math.Max(0, Math.Min(groupIndex, allGroups.Count)), group);
           }
         }
@@ -123,7 +124,11 @@ namespace renvevio.shaim
         meta.Add(contact);
         contacts.Add(contact);
       }
-      Refresh();
+      // A new group is shown at once, so that Groups.Count, which callers give as the next group's index, counts it;
+      // the contacts are shown when the protocol announces its whole list
+      if (newGroup != null) {
+        Dispatch(delegate(object[] args) { groups.Add(newGroup); });
+      }
       return contact;
     }
 
