@@ -4,6 +4,7 @@ using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 
@@ -16,8 +17,10 @@ namespace Shaim.Tests
   public sealed class MsnServerFixture : IDisposable
   {
     private const string Accounts = "user alice@shaim.test alicepw Alice\ngroup Friends\ngroup Work\ncontact bob@shaim.test FL,AL Friends\n"
+      + "contact dave@shaim.test FL,AL Work\n"
       + "user bob@shaim.test bobpw Bob\ncontact alice@shaim.test FL,AL\n"
-      + "user carol@shaim.test carolpw Carol\ncontact alice@shaim.test FL,AL\n";
+      + "user carol@shaim.test carolpw Carol\ncontact alice@shaim.test FL,AL\n"
+      + "user dave@shaim.test davepw Dave\ncontact alice@shaim.test FL,AL\n";
     public const int Port = 18630;
 
     private readonly string dir = Path.Combine(Path.GetTempPath(), "shaim-msn-" + Guid.NewGuid().ToString("N"));
@@ -62,6 +65,7 @@ namespace Shaim.Tests
     private readonly MsnServerFixture server;
     private readonly List<ShaimEvent> events = new List<ShaimEvent>();
     private Core core;
+    private string userInfo;
 
     public MsnTests(MsnServerFixture server)
     {
@@ -112,9 +116,18 @@ namespace Shaim.Tests
       core.RegisterHandler(core.UISet, new ShaimTypingNotificationReceivedEvent.Handler(Record));
       core.RegisterHandler(core.UISet, new ShaimContactUpdateEvent.Handler(Record));
       core.RegisterHandler(core.UISet, new ShaimRequestDecisionEvent.Handler(Record));
+      core.RegisterHandler(core.UISet, new ShaimFileTransferInvitationEvent.Handler(Record));
+      ShaimAccount account = NewAccount(false, userAndPassword);
+      core.SignIn(account, "accountpw");
+      return account.Protocols.Select(p => p.Plugin).ToArray();
+    }
 
+    /// <summary>Saves an account whose MsnLib protocols are the given users, on the stand-in server.</summary>
+    private ShaimAccount NewAccount(bool autoStart, params string[] userAndPassword)
+    {
       ShaimProtocolPluginInfo msn = core.ListInstalledProtocolPlugins().First(p => p.PluginName == "MsnLib.dll");
-      ShaimAccount account = new ShaimAccount("msn", "accountpw", false);
+      ShaimAccount account = new ShaimAccount("msn", "accountpw", autoStart);
+      account.UserInfo = userInfo;
       for (int i = 0; i < userAndPassword.Length; i += 2) {
         ShaimProtocolInfo protocol = new ShaimProtocolInfo(account, userAndPassword[i], msn);
         ReadOnlyCollection<ShaimConfigPrompt> settings = core.LoadDefaultProtocolSettings(msn);
@@ -125,8 +138,7 @@ namespace Shaim.Tests
         account.Protocols.Add(protocol);
       }
       core.SaveAccount(account, "accountpw");
-      core.SignIn(account, "accountpw");
-      return account.Protocols.Select(p => p.Plugin).ToArray();
+      return account;
     }
 
     private ShaimContact Contact(IProtocolPlugin plugin, string name)
@@ -170,11 +182,14 @@ namespace Shaim.Tests
     [Fact]
     public void MessagesTypingAndPersonalMessagesPassBetweenTwoUsers()
     {
+      // the account's user info, handed to the plug-in before it connects, is sent once it has signed in
+      userInfo = "at <b>home</b>";
       IProtocolPlugin[] plugins = SignIn("alice@shaim.test", "alicepw", "bob@shaim.test", "bobpw");
       IProtocolPlugin alice = plugins[0], bob = plugins[1];
       Event<ShaimConnectionCompleteEvent>(e => e.Plugin == bob);
       ShaimContact bobOfAlice = Contact(alice, "bob@shaim.test");
       Assert.True(WaitFor(() => bobOfAlice.Status == ContactStatus.Available));
+      Assert.True(WaitFor(() => Contact(bob, "alice@shaim.test").Info.Profile == "at home"));
 
       core.RaiseShaimEvent(new ShaimMessageSentEvent { Contact = bobOfAlice, Message = "hello bob" });
       ShaimMessageReceivedEvent atBob = Event<ShaimMessageReceivedEvent>(e => e.Contact.Protocol == bob);
@@ -192,6 +207,87 @@ namespace Shaim.Tests
 
       ((IUserInfoPlugin)alice).SetUserInfo("at <b>work</b>");
       Event<ShaimContactUpdateEvent>(e => e.Changes.Any(c => c.Contact.Protocol == bob && c.Contact.Info.Profile == "at work"));
+    }
+
+    [Fact]
+    public void AMessageToAnOfflineContactDoesNotHoldBackTheNextOne()
+    {
+      IProtocolPlugin[] plugins = SignIn("alice@shaim.test", "alicepw", "dave@shaim.test", "davepw");
+      IProtocolPlugin alice = plugins[0], dave = plugins[1];
+      Event<ShaimConnectionCompleteEvent>(e => e.Plugin == dave);
+      ShaimContact daveOfAlice = Contact(alice, "dave@shaim.test");
+      Assert.True(WaitFor(() => daveOfAlice.Status == ContactStatus.Available));
+      core.RaiseShaimEvent(new ShaimSignOutEvent { Target = dave });
+      Assert.True(WaitFor(() => daveOfAlice.Status == ContactStatus.Offline));
+
+      core.RaiseShaimEvent(new ShaimMessageSentEvent { Contact = daveOfAlice, Message = "are you there?" });
+      Assert.True(WaitFor(() => server.Output.Contains("217 ")));
+      dave.Connect(core.ActiveAccount.Protocols[1], "accountpw");
+      Assert.True(WaitFor(() => daveOfAlice.Status == ContactStatus.Available));
+      core.RaiseShaimEvent(new ShaimMessageSentEvent { Contact = daveOfAlice, Message = "now you are" });
+      Assert.Equal("now you are", Event<ShaimMessageReceivedEvent>(e => e.Contact.Protocol == dave).Message);
+    }
+
+    [Fact]
+    public void AFileOfferInTwoP2PChunksReachesThePluginAsOne()
+    {
+      IProtocolPlugin[] plugins = SignIn("alice@shaim.test", "alicepw", "bob@shaim.test", "bobpw");
+      IProtocolPlugin alice = plugins[0], bob = plugins[1];
+      Event<ShaimConnectionCompleteEvent>(e => e.Plugin == alice);
+      ShaimContact aliceOfBob = Contact(bob, "alice@shaim.test");
+      Assert.True(WaitFor(() => aliceOfBob.Status == ContactStatus.Available));
+      core.RaiseShaimEvent(new ShaimMessageSentEvent { Contact = aliceOfBob, Message = "a file for you" });
+      Event<ShaimMessageReceivedEvent>(e => e.Contact.Protocol == alice);
+
+      // bob's switchboard with alice sends an MSNSLP file INVITE as two P2P chunks of one message
+      string name = "holiday photos from the long summer trip to the mountains and the lakes.zip";
+      byte[] context = new byte[638];
+      BitConverter.GetBytes(638).CopyTo(context, 0);
+      BitConverter.GetBytes(2).CopyTo(context, 4);
+      BitConverter.GetBytes(123456L).CopyTo(context, 8);
+      Encoding.Unicode.GetBytes(name).CopyTo(context, 20);
+      string request = "EUF-GUID: {5D3E02AB-6190-11D3-BBBB-00C04F795683}\r\nSessionID: 4242\r\nAppID: 2\r\nContext: " + Convert.ToBase64String(context) + "\r\n\r\n\0";
+      byte[] slp = Encoding.UTF8.GetBytes("INVITE MSNMSGR:alice@shaim.test MSNSLP/1.0\r\nTo: <msnmsgr:alice@shaim.test>\r\nFrom: <msnmsgr:bob@shaim.test>\r\n"
+        + "Via: MSNSLP/1.0/TLP ;branch={" + Guid.NewGuid() + "}\r\nCSeq: 0\r\nCall-ID: {" + Guid.NewGuid() + "}\r\nMax-Forwards: 0\r\n"
+        + "Content-Type: application/x-msnmsgr-sessionreqbody\r\nContent-Length: " + request.Length + "\r\n\r\n" + request);
+      Assert.True(slp.Length > 1202);
+      dynamic session = bob.GetType().GetField("_session", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(bob);
+      dynamic switchboard = session.Switches[0];
+      Assembly msnlib = bob.GetType().Assembly;
+      for (int offset = 0; offset < slp.Length; offset += 1202) {
+        dynamic chunk = Activator.CreateInstance(msnlib.GetType("renvevio.MsnLib.Utility.Message"), Enum.Parse(msnlib.GetType("renvevio.MsnLib.MessageType"), "SLP"));
+        chunk.SetAttribute("P2P-Dest", "alice@shaim.test");
+        chunk.Header.MsgID = 77u;
+        chunk.Header.Offset = (ulong)offset;
+        chunk.Header.TotalSize = (ulong)slp.Length;
+        chunk.SetBinaryData(slp.Skip(offset).Take(1202).ToArray());
+        switchboard.SendMessage(chunk);
+      }
+
+      ShaimFileTransferInvitationEvent offer = Event<ShaimFileTransferInvitationEvent>(e => true);
+      Assert.Equal(name, offer.FileName);
+      Assert.Equal(123456, offer.FileSize);
+      Assert.Equal("bob@shaim.test", offer.FileTransfer.Other.Name);
+    }
+
+    [Fact]
+    public void ShaimExeSignsInTheAutoStartAccount()
+    {
+      // the account is made by a core, then shaim.exe is started with its preferences, as a user restarts it
+      string dir = CoreFixture.NewPrefDir();
+      core = CoreFixture.Start(dir);
+      NewAccount(true, "carol@shaim.test", "carolpw");
+      core.Shutdown(null);
+      core = null;
+
+      Process shaim = Process.Start(new ProcessStartInfo("mono", string.Format("\"{0}\" -prefs:{1} -logs:{1}/logs",
+        Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "shaim.exe"), dir)) { UseShellExecute = false });
+      try {
+        Assert.True(WaitFor(() => server.Output.Contains("TWN I carol@shaim.test")), server.Output);
+      } finally {
+        shaim.Kill();
+        shaim.WaitForExit();
+      }
     }
 
     [Fact]

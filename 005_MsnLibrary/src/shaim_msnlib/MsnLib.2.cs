@@ -15,6 +15,8 @@ namespace MsnLib
             _allcontacts.Clear();
             _session = new Session(_info.Username, _info.ReadCleartextPassword(_acctpass));
             _session.ProxiedSocketFactory = shaimCore.ConnectThroughGlobalProxy;
+            if (shaimCore.ActiveAccount != null)
+                SetUserInfo(shaimCore.ActiveAccount.UserInfo);
             _session.LoginProgressUpdate += _session_LoginProgressUpdate;
             _session.LoginFailed += _session_LoginFailed;
             _session.LoginComplete += _session_LoginComplete;

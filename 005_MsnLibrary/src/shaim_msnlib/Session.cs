@@ -177,7 +177,8 @@ namespace renvevio.MsnLib
                 return;
             Logging.WriteString("Login failed: " + reason);
             Logout();
-            LoginFailed?.Invoke(this, reason);
+            if (LoginFailed != null)
+                LoginFailed(this, reason);
         }
         #endregion
 
@@ -263,7 +264,8 @@ namespace renvevio.MsnLib
         #region Event raisers
         internal void OnLoginProgressUpdated(LoginStep step)
         {
-            LoginProgressUpdate?.Invoke(this, step);
+            if (LoginProgressUpdate != null)
+                LoginProgressUpdate(this, step);
         }
 
         /// <summary>
@@ -279,7 +281,8 @@ namespace renvevio.MsnLib
             if (!_isloggedin)
                 return;
             Logout();
-            SessionDisconnected?.Invoke(this, error);
+            if (SessionDisconnected != null)
+                SessionDisconnected(this, error);
         }
 
         internal void OnLoginComplete()
@@ -290,90 +293,109 @@ namespace renvevio.MsnLib
             _isloggedin = true;
             Userlist.IsSyncing = false;
             Status = UserStatus.Available;
+            if (_personalmessage != "")
+                PersonalMessage = _personalmessage;
             NotificationBoard.StartKeepaliveTimer();
-            LoginComplete?.Invoke(this);
+            if (LoginComplete != null)
+                LoginComplete(this);
         }
 
         internal void OnUserStatusUpdateReceived(User user)
         {
-            UserStatusUpdateReceived?.Invoke(this, user);
+            if (UserStatusUpdateReceived != null)
+                UserStatusUpdateReceived(this, user);
         }
 
         internal void OnPersonalMessageReceived(User user, string message)
         {
-            PersonalMessageReceived?.Invoke(this, user, message);
+            if (PersonalMessageReceived != null)
+                PersonalMessageReceived(this, user, message);
         }
 
         internal void OnUserListAdditionRequest(User user)
         {
-            UserListAdditionRequest?.Invoke(this, user);
+            if (UserListAdditionRequest != null)
+                UserListAdditionRequest(this, user);
         }
 
         internal void OnUserItemReceived(User user)
         {
             Userlist.Users.Add(user);
-            UserItemReceived?.Invoke(this, user);
+            if (UserItemReceived != null)
+                UserItemReceived(this, user);
         }
 
         internal void OnGroupItemReceived(Group group)
         {
             Userlist.Groups.Add(group);
-            GroupItemReceived?.Invoke(this, group);
+            if (GroupItemReceived != null)
+                GroupItemReceived(this, group);
         }
 
         internal void OnInitialEmailNotificationReceived(int unreadInInbox, int unreadFolders)
         {
-            InitialEmailNotificationReceived?.Invoke(this, unreadInInbox, unreadFolders);
+            if (InitialEmailNotificationReceived != null)
+                InitialEmailNotificationReceived(this, unreadInInbox, unreadFolders);
         }
 
         internal void OnEmailNotificationReceived(string from, string subject)
         {
-            EmailNotificationReceived?.Invoke(this, from, subject);
+            if (EmailNotificationReceived != null)
+                EmailNotificationReceived(this, from, subject);
         }
 
         internal void OnMessageReceived(User user, string htmlmessage)
         {
-            MessageReceived?.Invoke(this, user, htmlmessage);
+            if (MessageReceived != null)
+                MessageReceived(this, user, htmlmessage);
         }
 
         internal void OnTypingNotificationReceived(User user)
         {
-            TypingNotificationReceived?.Invoke(this, user);
+            if (TypingNotificationReceived != null)
+                TypingNotificationReceived(this, user);
         }
 
         internal void OnNudgeReceived(User user)
         {
-            NudgeReceived?.Invoke(this, user);
+            if (NudgeReceived != null)
+                NudgeReceived(this, user);
         }
 
         internal void OnChatRoomMessageReceived(ChatRoom room, User user, string htmlmessage)
         {
-            ChatRoomMessageReceived?.Invoke(this, room, user, htmlmessage);
+            if (ChatRoomMessageReceived != null)
+                ChatRoomMessageReceived(this, room, user, htmlmessage);
         }
 
         internal void OnChatRoomTypingNotificationReceived(ChatRoom room, User user)
         {
-            ChatRoomTypingNotificationReceived?.Invoke(this, room, user);
+            if (ChatRoomTypingNotificationReceived != null)
+                ChatRoomTypingNotificationReceived(this, room, user);
         }
 
         internal void OnChatRoomUserJoined(ChatRoom room, User user)
         {
-            ChatRoomUserJoined?.Invoke(this, room, user);
+            if (ChatRoomUserJoined != null)
+                ChatRoomUserJoined(this, room, user);
         }
 
         internal void OnChatRoomUserLeft(ChatRoom room, User user)
         {
-            ChatRoomUserLeft?.Invoke(this, room, user);
+            if (ChatRoomUserLeft != null)
+                ChatRoomUserLeft(this, room, user);
         }
 
         internal void OnFileTransferInvitationReceived(User user, string filename, int filesize, string cookie)
         {
-            FileTransferInvitationReceived?.Invoke(this, user, filename, filesize, cookie, null);
+            if (FileTransferInvitationReceived != null)
+                FileTransferInvitationReceived(this, user, filename, filesize, cookie, null);
         }
 
         internal void OnFileTransferCancelled(string cookie, string reason)
         {
-            FileTransferCancelled?.Invoke(this, cookie, reason);
+            if (FileTransferCancelled != null)
+                FileTransferCancelled(this, cookie, reason);
         }
         #endregion
     }

@@ -11,6 +11,7 @@ namespace renvevio.MsnLib.Utility
     {
         private const string FILETRANSFEREUFGUID = "{5D3E02AB-6190-11D3-BBBB-00C04F795683}";
         private static readonly Dictionary<string, P2PInfo> _sessions = new Dictionary<string, P2PInfo>();
+        private static readonly Dictionary<string, byte[]> _chunks = new Dictionary<string, byte[]>();
 
         private readonly Switchboard _switchboard;
         private readonly Message _message;
@@ -28,7 +29,25 @@ namespace renvevio.MsnLib.Utility
         {
             if (_message.Header.SessionID != 0 || _message.Header.Flags != 0)
                 return; // data and acknowledgements of a running session are not handled
-            string slp = Encoding.UTF8.GetString(_message.Body);
+            byte[] data = _message.Body;
+            P2PHeader header = _message.Header;
+            if (header.TotalSize > (ulong)data.Length)
+            {
+                // one chunk of a longer message: joined by offset until the last one is here
+                string key = _message.RemoteUser + " " + header.MsgID;
+                lock (_chunks)
+                {
+                    byte[] whole;
+                    if (!_chunks.TryGetValue(key, out whole))
+                        _chunks[key] = whole = new byte[header.TotalSize];
+                    Array.Copy(data, 0, whole, (long)header.Offset, data.Length);
+                    if (header.Offset + (ulong)data.Length < header.TotalSize)
+                        return;
+                    _chunks.Remove(key);
+                    data = whole;
+                }
+            }
+            string slp = Encoding.UTF8.GetString(data);
             Dictionary<string, string> fields = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             foreach (string line in slp.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries))
             {

@@ -390,6 +390,12 @@ namespace renvevio.MsnLib.Utility
         private void CalErr(CommandProcessor processor, Transaction trans, int error)
         {
             Logging.WriteString("Got CAL error " + error + " on switchboard " + _id);
+            if (IsEmpty)
+            {
+                // nobody to talk to: later messages to the user open a new switchboard
+                _parent.Switches.Remove(this);
+                Disconnect();
+            }
         }
 
         #endregion
