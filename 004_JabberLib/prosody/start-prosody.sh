@@ -11,8 +11,8 @@ set -e
 DIR=$(mkdir -p "$1" && cd "$1" && pwd); shift
 PORT=${PROSODY_PORT:-5222}
 mkdir -p "$DIR/data/localhost/roster"
-# a subject of its own: Mono keeps one trusted certificate per subject
-openssl req -x509 -newkey rsa:2048 -nodes -days 30 -subj "/O=shaim $(basename "$DIR")/CN=localhost" -addext subjectAltName=DNS:localhost \
+# a subject of its own for each run: Mono keeps one trusted certificate per subject
+openssl req -x509 -newkey rsa:2048 -nodes -days 30 -subj "/O=shaim $(basename "$DIR")/OU=$(date +%s)-$$/CN=localhost" -addext subjectAltName=DNS:localhost \
   -keyout "$DIR/localhost.key" -out "$DIR/localhost.crt" 2>/dev/null
 cert-sync --quiet --user "$DIR/localhost.crt" >/dev/null
 cat > "$DIR/prosody.cfg.lua" <<CFG

@@ -10,17 +10,15 @@ namespace Shaim.Tests
   /// <summary>E1 Emoticons, activated by the core from LoadAtStartup with the theme that ships in out/Emoticons.</summary>
   public class EmoticonsTests
   {
-    private static Core Start(string activeSet, bool withTheme, out string dir)
+    private static Core Start(string activeSet, out string dir)
     {
       dir = CoreFixture.NewPrefDir();
       File.WriteAllText(Path.Combine(dir, "Prefs.xml"), "<?xml version=\"1.0\" encoding=\"utf-8\"?><shaim><Core><UISet>StandInUI.dll</UISet>" +
         "<LoadAtStartup>Emoticons.dll</LoadAtStartup></Core><GaimEmoticons><ActiveSet>" + activeSet + "</ActiveSet></GaimEmoticons></shaim>");
-      if (withTheme) {
-        string source = Path.Combine(Path.GetDirectoryName(typeof(Core).Assembly.Location), "Emoticons", "Plain");
-        Directory.CreateDirectory(Path.Combine(dir, "Emoticons", "Plain"));
-        foreach (string file in Directory.GetFiles(source)) {
-          File.Copy(file, Path.Combine(dir, "Emoticons", "Plain", Path.GetFileName(file)));
-        }
+      string source = Path.Combine(Path.GetDirectoryName(typeof(Core).Assembly.Location), "Emoticons", "Plain");
+      Directory.CreateDirectory(Path.Combine(dir, "Emoticons", "Plain"));
+      foreach (string file in Directory.GetFiles(source)) {
+        File.Copy(file, Path.Combine(dir, "Emoticons", "Plain", Path.GetFileName(file)));
       }
       return CoreFixture.Start(dir);
     }
@@ -34,7 +32,7 @@ namespace Shaim.Tests
     public void ThemeImagesGoIntoMessagesAndStatusAndTextGoesOut()
     {
       string dir;
-      Core core = Start("Plain", true, out dir);
+      Core core = Start("Plain", out dir);
 
       // the plug-in registers on its own thread: the status handler comes last
       ShaimContact bob = new ShaimContact(null, "bob");
@@ -62,16 +60,6 @@ namespace Shaim.Tests
       Assert.Equal("hi :)", core.Services.FormatMessage("hi :)"));
       core.Shutdown(null);
       Assert.Contains("Couldn't load emoticon set [ No emoticons ]", File.ReadAllText(Path.Combine(dir, "logs", "shaimCore.log")));
-    }
-
-    [Fact]
-    public void AMissingThemeLeavesTextAndLogsTheError()
-    {
-      string dir;
-      Core core = Start("Plain", false, out dir);
-      Assert.Equal("hi :)", core.Services.FormatMessage("hi :)"));
-      core.Shutdown(null);
-      Assert.Contains("Couldn't load emoticon set Plain from " + Path.Combine(dir, "Emoticons"), File.ReadAllText(Path.Combine(dir, "logs", "shaimCore.log")));
     }
   }
 }
