@@ -17,5 +17,11 @@ namespace renvevio.shaim
     {
       get { return extra; }
     }
+
+    /// <summary>Lists show a message by its name.</summary>
+    public override string ToString()
+    {
+      return Name;
+    }
   }
 }
