@@ -36,6 +36,7 @@ for U in "$@"; do
     for O in "$@"; do O=${O%%:*}; [ "$O" != "$NAME" ] && echo "  [\"$O@localhost\"] = { subscription = \"both\"; groups = {} };"; done
     echo "};"; } > "$DIR/data/localhost/roster/$NAME.dat"
 done
+: >"$DIR/prosody.log" # the wait below reads only this run's lines
 prosody -F --config "$DIR/prosody.cfg.lua" >"$DIR/prosody.out" 2>&1 &
 for i in $(seq 50); do
   grep -q "Activated service 'c2s' on \[127.0.0.1\]:$PORT" "$DIR/prosody.log" 2>/dev/null && exit 0
