@@ -149,6 +149,14 @@ namespace Shaim.Tests
       return contact;
     }
 
+    /// <summary>The contact, once the other user is seen online.</summary>
+    private ShaimContact Online(IProtocolPlugin plugin, string name)
+    {
+      ShaimContact contact = Contact(plugin, name);
+      Assert.True(WaitFor(() => contact.Status == ContactStatus.Available));
+      return contact;
+    }
+
     [Fact]
     public void SignInBringsTheContactListAndRequestsAndPresenceAndSignOutEndsIt()
     {
@@ -187,8 +195,7 @@ namespace Shaim.Tests
       IProtocolPlugin[] plugins = SignIn("alice@shaim.test", "alicepw", "bob@shaim.test", "bobpw");
       IProtocolPlugin alice = plugins[0], bob = plugins[1];
       Event<ShaimConnectionCompleteEvent>(e => e.Plugin == bob);
-      ShaimContact bobOfAlice = Contact(alice, "bob@shaim.test");
-      Assert.True(WaitFor(() => bobOfAlice.Status == ContactStatus.Available));
+      ShaimContact bobOfAlice = Online(alice, "bob@shaim.test");
       Assert.True(WaitFor(() => Contact(bob, "alice@shaim.test").Info.Profile == "at home"));
 
       core.RaiseShaimEvent(new ShaimMessageSentEvent { Contact = bobOfAlice, Message = "hello bob" });
@@ -215,8 +222,7 @@ namespace Shaim.Tests
       IProtocolPlugin[] plugins = SignIn("alice@shaim.test", "alicepw", "dave@shaim.test", "davepw");
       IProtocolPlugin alice = plugins[0], dave = plugins[1];
       Event<ShaimConnectionCompleteEvent>(e => e.Plugin == dave);
-      ShaimContact daveOfAlice = Contact(alice, "dave@shaim.test");
-      Assert.True(WaitFor(() => daveOfAlice.Status == ContactStatus.Available));
+      ShaimContact daveOfAlice = Online(alice, "dave@shaim.test");
       core.RaiseShaimEvent(new ShaimSignOutEvent { Target = dave });
       Assert.True(WaitFor(() => daveOfAlice.Status == ContactStatus.Offline));
 
@@ -234,8 +240,7 @@ namespace Shaim.Tests
       IProtocolPlugin[] plugins = SignIn("alice@shaim.test", "alicepw", "bob@shaim.test", "bobpw");
       IProtocolPlugin alice = plugins[0], bob = plugins[1];
       Event<ShaimConnectionCompleteEvent>(e => e.Plugin == alice);
-      ShaimContact aliceOfBob = Contact(bob, "alice@shaim.test");
-      Assert.True(WaitFor(() => aliceOfBob.Status == ContactStatus.Available));
+      ShaimContact aliceOfBob = Online(bob, "alice@shaim.test");
       core.RaiseShaimEvent(new ShaimMessageSentEvent { Contact = aliceOfBob, Message = "a file for you" });
       Event<ShaimMessageReceivedEvent>(e => e.Contact.Protocol == alice);
 
