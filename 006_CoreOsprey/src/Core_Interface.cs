@@ -150,7 +150,7 @@ namespace renvevio.shaim
         try {
           ihe = new IPHostEntry();
           if (scd != null) {
-            ihe.AddressList = Dns.GetHostAddresses(scd.Server);
+            ihe.AddressList = Dns.GetHostAddresses(GlobalProxySetting.ProxyType == ShaimProxyType.None ? scd.Server : GlobalProxySetting.Server);
           }
           if (ihe.AddressList == null || ihe.AddressList.Length == 0) {
             throw new InvalidDataException();
@@ -213,33 +213,40 @@ namespace renvevio.shaim
       }
 
       if (GlobalProxySetting.ProxyType == ShaimProxyType.Socks5) {
-        Socks5AuthType auth = GetSocks5AuthMethod(scd);
-        if (auth == Socks5AuthType.AuthMethodRejected) {
-          if (scd != null) {
-            scd.Socket.Close();
-          }
-          if (scd != null) {
-            scd.Callback.DynamicInvoke(scd.Socket, "SOCKS5 authentication mechanism unsupported");
-          }
-          return;
-        } else if (auth != Socks5AuthType.AuthSuccess) {
-          if (!SendSocks5Authentication(scd)) {
+        try {
+          Socks5AuthType auth = GetSocks5AuthMethod(scd);
+          if (auth == Socks5AuthType.AuthMethodRejected) {
             if (scd != null) {
               scd.Socket.Close();
             }
             if (scd != null) {
-              scd.Callback.DynamicInvoke(scd.Socket, "SOCK5 authentication failed, bad username/password");
+              scd.Callback.DynamicInvoke(scd.Socket, "SOCKS5 authentication mechanism unsupported");
+            }
+            return;
+          } else if (auth != Socks5AuthType.AuthSuccess) {
+            if (!SendSocks5Authentication(scd)) {
+              if (scd != null) {
+                scd.Socket.Close();
+              }
+              if (scd != null) {
+                scd.Callback.DynamicInvoke(scd.Socket, "SOCK5 authentication failed, bad username/password");
+              }
+              return;
+            }
+          }
+          if (!SendSocks5ConnectRequest(scd)) {
+            if (scd != null) {
+              scd.Socket.Close();
+            }
+            if (scd != null) {
+              scd.Callback.DynamicInvoke(scd.Socket, "SOCKS5 connect failed, proxy server failure");
             }
             return;
           }
-        }
-        if (!SendSocks5ConnectRequest(scd)) {
-          if (scd != null) {
-            scd.Socket.Close();
-          }
-          if (scd != null) {
-            scd.Callback.DynamicInvoke(scd.Socket, "SOCKS5 connect failed, proxy server failure");
-          }
+        } catch (SocketException ex) {
+          // The proxy reset or closed the connection during the handshake
+          scd.Socket.Close();
+          scd.Callback.DynamicInvoke(scd.Socket, "SOCKS5 negotiation failed:" + Environment.NewLine + ex.Message);
           return;
         }
       }
@@ -266,7 +273,11 @@ namespace renvevio.shaim
       int recvd = 0;
       byte[] servreply = new byte[recvcount];
       while (recvd < recvcount) {
-        recvd += scd.Socket.Receive(servreply, recvd, recvcount - recvd, SocketFlags.None);
+        int received = scd.Socket.Receive(servreply, recvd, recvcount - recvd, SocketFlags.None);
+        if (received == 0) {
+          throw new SocketException((int) SocketError.ConnectionReset);
+        }
+        recvd += received;
       }
 
       return (Socks5AuthType) servreply[1];
@@ -280,7 +291,7 @@ namespace renvevio.shaim
       int totalcount = 3 + usercount + passcount;
       int sent = 0;
       byte[] auth_details = new byte[totalcount];
-      auth_details[0] = 5;
+      auth_details[0] = 1;
       auth_details[1] = (byte) usercount;
       Array.ConstrainedCopy(Encoding.ASCII.GetBytes(GlobalProxySetting.Username), 0, auth_details, 2, usercount);
       auth_details[2 + usercount] = (byte) passcount;
@@ -294,7 +305,11 @@ namespace renvevio.shaim
       int recvd = 0;
       byte[] servreply = new byte[recvcount];
       while (recvd < recvcount) {
-        recvd += scd.Socket.Receive(servreply, recvd, recvcount - recvd, SocketFlags.None);
+        int received = scd.Socket.Receive(servreply, recvd, recvcount - recvd, SocketFlags.None);
+        if (received == 0) {
+          throw new SocketException((int) SocketError.ConnectionReset);
+        }
+        recvd += received;
       }
 
       return servreply[1] == 0;
@@ -307,13 +322,17 @@ namespace renvevio.shaim
         address = Dns.GetHostEntry(scd.Server).AddressList[0];
       } catch (FormatException) {
         // noop
+      } catch (SocketException) {
+        // Not resolvable here: the proxy is sent the name
+      } catch (IndexOutOfRangeException) {
+        // No address for it here either
       }
 
       int sent = 0;
 
       int hostcount;
       if (address == null) {
-        hostcount = Encoding.ASCII.GetByteCount(scd.Server);
+        hostcount = 1 + Encoding.ASCII.GetByteCount(scd.Server);
       } else {
         if (address.AddressFamily == AddressFamily.InterNetwork) {
           hostcount = 4;
@@ -329,7 +348,8 @@ namespace renvevio.shaim
       ether[2] = 0;
       if (address == null) {
         ether[3] = 3;
-        Array.ConstrainedCopy(Encoding.ASCII.GetBytes(scd.Server), 0, ether, 4, count - 6);
+        ether[4] = (byte) (count - 7);
+        Array.ConstrainedCopy(Encoding.ASCII.GetBytes(scd.Server), 0, ether, 5, count - 7);
       } else {
         if (address.AddressFamily == AddressFamily.InterNetwork) {
           ether[3] = 1;
@@ -347,9 +367,7 @@ namespace renvevio.shaim
       }
 
       byte[] servreply = new byte[256];
-      scd.Socket.Receive(servreply);
-
-      return servreply[1] == 0x00;
+      return scd.Socket.Receive(servreply) > 1 && servreply[1] == 0x00;
     }
 
     private class SocketConnectionData

@@ -144,13 +144,14 @@ namespace Shaim.Tests
       TcpListener proxy = new TcpListener(IPAddress.Loopback, 0);
       proxy.Start();
       core.SetProxyInfo(ShaimProxyType.Socks5, "127.0.0.1", ((IPEndPoint) proxy.LocalEndpoint).Port, "user", "pass");
-      byte[] request = null;
+      byte[] request = null, login = null;
       Thread server = new Thread(() => {
         using (Socket s = proxy.AcceptSocket()) {
           byte[] buffer = new byte[256];
           s.Receive(buffer, 4, SocketFlags.None);
           s.Send(new byte[] { 5, 2 });
           int n = s.Receive(buffer, 11, SocketFlags.None);
+          login = buffer.Take(n).ToArray();
           s.Send(new byte[] { 1, 0 });
           n = s.Receive(buffer);
           request = buffer.Take(n).ToArray();
@@ -164,8 +165,70 @@ namespace Shaim.Tests
       Assert.True(done.WaitOne(5000));
       Assert.Equal("", result);
       Assert.Equal(new byte[] { 5, 1, 0, 1, 127, 0, 0, 1, (byte) (port >> 8), (byte) port }, request);
+      Assert.Equal(new byte[] { 1, 4, (byte) 'u', (byte) 's', (byte) 'e', (byte) 'r', 4, (byte) 'p', (byte) 'a', (byte) 's', (byte) 's' }, login);
+      server.Join();
+
+      // A name this machine cannot resolve is sent to the proxy, after its length
+      server = new Thread(() => {
+        using (Socket s = proxy.AcceptSocket()) {
+          byte[] buffer = new byte[256];
+          s.Receive(buffer, 4, SocketFlags.None);
+          s.Send(new byte[] { 5, 0 });
+          request = buffer.Take(s.Receive(buffer)).ToArray();
+          s.Send(new byte[] { 5, 0, 0, 1, 127, 0, 0, 1, 0, 0 });
+          Thread.Sleep(500);
+        }
+      });
+      server.Start();
+      done.Reset();
+      core.ConnectThroughGlobalProxy("far.invalid", 5222, callback);
+      Assert.True(done.WaitOne(5000));
+      Assert.Equal("", result);
+      Assert.Equal(new byte[] { 5, 1, 0, 3, 11 }.Concat(System.Text.Encoding.ASCII.GetBytes("far.invalid")).Concat(new byte[] { 20, 102 }), request);
       server.Join();
       target.Stop();
+      proxy.Stop();
+      core.Shutdown(null);
+    }
+
+    [Fact]
+    public void ConnectThroughSocks5CallsBackWithAnErrorWhenTheProxyFails()
+    {
+      Core core = CoreFixture.Start();
+      TcpListener proxy = new TcpListener(IPAddress.Loopback, 0);
+      proxy.Start();
+      int port = ((IPEndPoint) proxy.LocalEndpoint).Port;
+      string result = null;
+      ManualResetEvent done = new ManualResetEvent(false);
+      Action<Socket, string> callback = (socket, error) => { result = error; done.Set(); };
+
+      // A proxy name that does not resolve is not replaced by the destination's address
+      core.SetProxyInfo(ShaimProxyType.Socks5, "proxy.invalid", port, "user", "pass");
+      core.ConnectThroughGlobalProxy("127.0.0.1", 5222, callback);
+      Assert.True(done.WaitOne(5000));
+      Assert.StartsWith("Cannot resolve server", result);
+      Assert.False(proxy.Pending());
+
+      // The proxy closes the connection, or resets it, in the middle of the handshake, or closes it instead of its reply
+      core.SetProxyInfo(ShaimProxyType.Socks5, "127.0.0.1", port, "user", "pass");
+      foreach (int stage in new[] { 0, 1, 2 }) {
+        Thread server = new Thread(() => {
+          using (Socket s = proxy.AcceptSocket()) {
+            s.Receive(new byte[4], 4, SocketFlags.None);
+            s.LingerState = new LingerOption(stage == 1, 0);
+            if (stage == 2) {
+              s.Send(new byte[] { 5, 0 });
+              s.Receive(new byte[256]);
+            }
+          }
+        });
+        server.Start();
+        done.Reset();
+        core.ConnectThroughGlobalProxy("127.0.0.1", 5222, callback);
+        Assert.True(done.WaitOne(5000));
+        Assert.StartsWith("SOCKS5", result);
+        server.Join();
+      }
       proxy.Stop();
       core.Shutdown(null);
     }
