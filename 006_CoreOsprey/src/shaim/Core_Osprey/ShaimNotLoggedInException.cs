@@ -12,6 +12,7 @@ namespace renvevio.shaim
 	{
 		private readonly ShaimContact _target;
 		public ShaimNotLoggedInException()
+			: base("shaim is not connected to the network")
 		{
 		}
 		public ShaimNotLoggedInException(ShaimContact target)
@@ -42,7 +43,7 @@ namespace renvevio.shaim
 			get
 			{
 				if (_target == null)
-					return "shaim is not connected to the network";
+					return base.Message;
 				return string.Format(CultureInfo.CurrentCulture,
 				                     "{0} is not connected to the {1} network",
 				                     _target.DisplayName,
