@@ -79,7 +79,7 @@ namespace renvevio.shaim
           foreach (XmlNode accountNode in accountsNode.ChildNodes) {
             try {
               ShaimAccount account = new ShaimAccount(this);
-              account.Name = accountNode.Attributes["Name"].Value;
+              account.Name = accountNode.Attributes["Name"].Value.Replace("&#39;", "'");
               account.Password = Encoding.UTF8.GetString(Convert.FromBase64String(accountNode.Attributes["Password"].Value));
               XmlNode autoStartAttribute = accountNode.Attributes.GetNamedItem("AutoStart");
               if (autoStartAttribute != null) {
@@ -130,7 +130,7 @@ namespace renvevio.shaim
 
     private ShaimProtocolInfo ReadProtocolInfo(ShaimAccount parent, XmlNode protocolnode)
     {
-      ShaimProtocolInfo info = new ShaimProtocolInfo(parent, protocolnode.Attributes["Username"].Value, FindPluginInfoByShortName(protocolnode.Attributes["Plugin"].Value) as ShaimProtocolPluginInfo);
+      ShaimProtocolInfo info = new ShaimProtocolInfo(parent, protocolnode.Attributes["Username"].Value.Replace("&#39;", "'"), FindPluginInfoByShortName(protocolnode.Attributes["Plugin"].Value) as ShaimProtocolPluginInfo);
 
       if (info.PluginInfo == null) {
         return null;
@@ -138,7 +138,7 @@ namespace renvevio.shaim
 
       info.Password = protocolnode.Attributes["Password"].Value;
       info.CheckEmail = protocolnode.Attributes["CheckEmail"].Value.ToLower(CultureInfo.InvariantCulture) == "yes";
-      info.ContactIconPath = protocolnode.Attributes["IconPath"].Value;
+      info.ContactIconPath = protocolnode.Attributes["IconPath"].Value.Replace("&#39;", "'");
 
       if (info.PluginInfo.Config == null) {
         return info;
@@ -147,14 +147,14 @@ namespace renvevio.shaim
       string[] legacyProtocolInfo = null;
 
       // grab the node that stores the prefs
-      if (!protocolnode.HasChildNodes && !string.IsNullOrEmpty(protocolnode.InnerText)) {
+      if (protocolnode.FirstChild is XmlText && !string.IsNullOrEmpty(protocolnode.InnerText)) {
         legacyProtocolInfo = protocolnode.InnerText.Split(new char[] { '\t' });
       }
 
       // Load configuration
       for (int i = 0; i < info.PluginInfo.Config.ConfigurationOptions.Count; i++) {
         ShaimPluginOption conf = info.PluginInfo.Config.ConfigurationOptions[i];
-        if (legacyProtocolInfo != null) {
+        if (legacyProtocolInfo != null && i < legacyProtocolInfo.Length) {
           // Handle legacy data transparently
           info.Options[conf.PreferenceKey] = legacyProtocolInfo[i];
         } else {
@@ -984,11 +984,13 @@ namespace renvevio.shaim
         LogMessage(null, ShaimLogLevel.Warning, "Assembly could not be loaded against the currently executing core version: {0}", ass.FullName);
       } catch (TypeLoadException) {
         LogMessage(null, ShaimLogLevel.Warning, "Assembly could not be loaded against the currently executing core version: {0}", ass.FullName);
+      } catch (BadImageFormatException) {
+        // Not a .NET assembly (a native library, for one); logged below
       } finally {
         if (pluginInfo != null) {
           PluginInfoCache[path] = pluginInfo;
         } else {
-          LogMessage(null, ShaimLogLevel.Warning, "Assembly does not define a protocol, UI, or functionality plugin: {0}", ass.FullName);
+          LogMessage(null, ShaimLogLevel.Warning, "Assembly does not define a protocol, UI, or functionality plugin: {0}", ass != null ? ass.FullName : path);
         }
       }
     }

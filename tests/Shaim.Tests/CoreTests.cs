@@ -29,10 +29,10 @@ namespace Shaim.Tests
       Assert.Contains("<shaim>", File.ReadAllText(Path.Combine(dir, "Prefs.xml")));
     }
 
-    internal static ShaimAccount NewAccount(Core core, string name, string password, bool autoStart, string protocolPassword)
+    internal static ShaimAccount NewAccount(Core core, string name, string password, bool autoStart, string protocolPassword, string username = "someone")
     {
       ShaimAccount account = new ShaimAccount(name, password, autoStart);
-      ShaimProtocolInfo protocol = new ShaimProtocolInfo(account, "someone", core.ListInstalledProtocolPlugins().Single(p => p.PluginName == "MsnLib.dll"));
+      ShaimProtocolInfo protocol = new ShaimProtocolInfo(account, username, core.ListInstalledProtocolPlugins().Single(p => p.PluginName == "MsnLib.dll"));
       core.ChangeProtocolPassword(protocol, password, "", protocolPassword);
       account.Protocols.Add(protocol);
       core.SaveAccount(account, password);
@@ -68,6 +68,39 @@ namespace Shaim.Tests
       core.RemoveAccount(account, "newsecret");
       Assert.Empty(core.GetAccountList());
       core.Shutdown(null);
+    }
+
+    [Fact]
+    public void NamesWithAnApostropheComeBackAsSaved()
+    {
+      Core core = CoreFixture.Start();
+      ShaimAccount account = NewAccount(core, "Bob's", "pw", true, "x", "o'brien");
+      account.Protocols[0].ContactIconPath = "/home/o'brien/icon.png";
+      core.SaveAccount(account, "pw");
+      core.Shutdown(null);
+      core = CoreFixture.Start(core.PrefDir);
+      account = core.GetAccountList().Single();
+      Assert.Equal("Bob's", account.Name);
+      Assert.Equal("o'brien", account.Protocols[0].Username);
+      Assert.Equal("/home/o'brien/icon.png", account.Protocols[0].ContactIconPath);
+      core.SaveAccount(account, "pw");
+      Assert.Single(core.GetAccountList());
+      core.Shutdown(null);
+    }
+
+    [Fact]
+    public void StartPassesOverADllInThePluginsFolderThatIsNoAssembly()
+    {
+      string junk = Path.Combine(Path.GetDirectoryName(typeof(Core).Assembly.Location), "plugins", "native-" + Guid.NewGuid().ToString("N") + ".dll");
+      File.WriteAllText(junk, "not a .NET assembly");
+      try {
+        Core core = CoreFixture.Start();
+        Assert.Equal(Path.GetDirectoryName(junk), Path.Combine(core.ShaimDir, "plugins"));
+        Assert.NotEmpty(core.ListInstalledProtocolPlugins());
+        core.Shutdown(null);
+      } finally {
+        File.Delete(junk);
+      }
     }
 
     [Fact]
