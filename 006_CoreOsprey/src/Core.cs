@@ -332,6 +332,10 @@ namespace renvevio.shaim
       string rightpassword = password;
 
       if (!account.IsAutoStart) {
+        if (CryptographicServices.IsPasswordHash(account.Password, password)) {
+          return true;
+        }
+        // A Prefs.xml saved before salted hashes holds the unsalted MD5 form
         using (MD5 enc = MD5.Create()) {
           rightpassword = Encoding.ASCII.GetString(enc.ComputeHash(Encoding.ASCII.GetBytes(password)));
         }
@@ -367,9 +371,7 @@ namespace renvevio.shaim
       if (account.IsAutoStart) {
         account.Password = newPassword;
       } else {
-        using (MD5 enc = MD5.Create()) {
-          account.Password = Encoding.ASCII.GetString(enc.ComputeHash(Encoding.ASCII.GetBytes(newPassword)));
-        }
+        account.Password = CryptographicServices.HashPassword(newPassword);
       }
       SaveAccount(account, newPassword);
     }

@@ -71,6 +71,29 @@ namespace Shaim.Tests
     }
 
     [Fact]
+    public void PasswordsDifferingOutsideAsciiDifferAndAnOlderPrefsFileStillOpens()
+    {
+      Core core = CoreFixture.Start();
+      ShaimAccount account = NewAccount(core, "bob", "pässwort", false, "protopass");
+      Assert.True(core.IsAccountPasswordValid(account, "pässwort"));
+      Assert.False(core.IsAccountPasswordValid(account, "pösswort"));
+      core.ChangeAccountPassword(account, "pässwort", "ärger");
+      Assert.False(core.IsAccountPasswordValid(account, "örger"));
+      core.Shutdown(null);
+
+      // Saved before: the account password "secret" as unsalted MD5, the protocol password under the former key
+      // derivation, the protocol options as tab-separated text (here fewer fields than MsnLib has options)
+      core = CoreFixture.Start(CoreFixture.NewPrefDir("<UISet>StandInUI.dll</UISet><Accounts><Account Name=\"old\" Password=\"Xj8iPz8/Pz8/P3Y/Pz8/aQ==\" AutoStart=\"No\">"
+        + "<Protocol Username=\"someone\" Plugin=\"MsnLib.dll\" Password=\"AY/wsUn43kDZKSjZTSc/XgV8l7gqcbbvDt1VJwxs7us=\" IconPath=\"\" CheckEmail=\"No\">127.0.0.1</Protocol></Account></Accounts>"));
+      account = core.GetAccountList().Single();
+      Assert.True(core.IsAccountPasswordValid(account, "secret"));
+      Assert.Equal("protopass", CryptographicServices.DecryptPassword(account.Protocols[0].Password, "secret"));
+      Assert.Equal("127.0.0.1", account.Protocols[0].Options["Server"]);
+      Assert.Equal("1863", account.Protocols[0].Options["Port"]);
+      core.Shutdown(null);
+    }
+
+    [Fact]
     public void NamesWithAnApostropheComeBackAsSaved()
     {
       Core core = CoreFixture.Start();

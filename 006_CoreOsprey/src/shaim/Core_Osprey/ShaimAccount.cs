@@ -1,7 +1,6 @@
 using System;
 using System.Collections.ObjectModel;
-using System.Security.Cryptography;
-using System.Text;
+using renvevio.shaim.Services;
 namespace renvevio.shaim
 {
 	/// <summary>
@@ -31,8 +30,7 @@ namespace renvevio.shaim
 			if (isAutoStart)
 				Password = accountPassword;
 			else
-				using (var md5 = MD5.Create())
-					Password = Encoding.ASCII.GetString(md5.ComputeHash(Encoding.ASCII.GetBytes(accountPassword)));
+				Password = CryptographicServices.HashPassword(accountPassword);
 		}
 		/// <summary>
 		/// Internal constructor used by the Core
