@@ -1,6 +1,6 @@
 #!/bin/sh
 # Starts Debian's prosody for JabberLib's runs and tests: VirtualHost "localhost", c2s on 127.0.0.1:$PROSODY_PORT
-# (default 5222), TLS 1.0 allowed (JabberLib pins it), a certificate for localhost made here.
+# (default 5222), TLS 1.0 and up allowed (JabberLib offers 1.0 to 1.2), a certificate for localhost made here.
 # Usage: start-prosody.sh DIR USER:PASSWORD[:ASKER] ...
 #   DIR (e.g. under /tmp) gets the config, certificate, data and prosody.log; prosody's pid goes to DIR/prosody.pid.
 #   The users are registered and are on each other's rosters (subscription both); ASKER@localhost's

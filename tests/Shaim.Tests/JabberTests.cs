@@ -4,8 +4,10 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Security.Authentication;
 using System.Threading;
 
 using renvevio.shaim;
@@ -62,6 +64,11 @@ namespace Shaim.Tests
     /// <summary>Signs in one account holding a JabberLib protocol per "user:password".</summary>
     private IProtocolPlugin[] SignIn(params string[] users)
     {
+      return SignInAt(port, users);
+    }
+
+    private IProtocolPlugin[] SignInAt(int serverPort, params string[] users)
+    {
       ShaimProtocolPluginInfo jabber = core.ListInstalledProtocolPlugins().Single(p => p.PluginName == "JabberLib.dll");
       ShaimAccount account = new ShaimAccount("test", "pw", false);
       foreach (string user in users) {
@@ -70,7 +77,7 @@ namespace Shaim.Tests
         var settings = core.LoadDefaultProtocolSettings(jabber);
         foreach (ShaimConfigPrompt prompt in settings) {
           if (prompt.PluginOption.PreferenceKey == "Port") {
-            ((ShaimConfigLongPrompt) prompt).Value = port;
+            ((ShaimConfigLongPrompt) prompt).Value = serverPort;
           } else if (prompt.PluginOption.PreferenceKey != "Resource") {
             ((ShaimConfigStringPrompt) prompt).Value = "localhost";
           }
@@ -147,18 +154,62 @@ namespace Shaim.Tests
       ConcurrentQueue<string> requests = new ConcurrentQueue<string>();
       IProtocolPlugin alice = SignIn("alice:apw")[0];
       // the plug-in takes no action on it: watch its JabberLib session's event (dave's request comes after sign-in)
-      object presence = Property(alice.GetType().GetField("session", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(alice), "Presence");
-      EventInfo requested = presence.GetType().GetEvent("SubscriptionRequested");
-      Action<object, EventArgs> handler = (sender, e) => requests.Enqueue(Property(e, "From").ToString());
-      requested.AddEventHandler(presence, Delegate.CreateDelegate(requested.EventHandlerType, handler.Target, handler.Method));
+      Watch(Property(Field(alice, "session"), "Presence"), "SubscriptionRequested", e => requests.Enqueue(Property(e, "From").ToString()));
       WaitFor(() => requests.Any());
       Assert.Equal("dave@localhost", requests.Single());
+      core.Shutdown(null);
+    }
+
+    [Fact]
+    public void TlsIsTheNewestVersionBothAllowAndSigningOutClosesTheSocket()
+    {
+      IProtocolPlugin carol = SignIn("carol:cpw")[0];
+      WaitFor(() => carol.IsConnected);
+      SslStream tls = (SslStream) Field(Connection(Field(carol, "session")), "baseStream");
+      Assert.Equal(SslProtocols.Tls12, tls.SslProtocol);
+      Stream socket = (Stream) typeof(SslStream).BaseType.GetProperty("InnerStream", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(tls, null);
+      core.RaiseShaimEvent(new ShaimSignOutEvent { Target = carol });
+      Assert.False(socket.CanRead);
+      core.Shutdown(null);
+    }
+
+    [Fact]
+    public void ServerResettingTheConnectionRaisesConnectionFailed()
+    {
+      TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+      listener.Start();
+      SignInAt(((IPEndPoint) listener.LocalEndpoint).Port, "bob:bpw");
+      using (Socket socket = listener.AcceptSocket()) {
+        socket.Receive(new byte[4096]);
+        socket.LingerState = new LingerOption(true, 0); // closing resets the connection
+      }
+      listener.Stop();
+      WaitFor(() => events.OfType<ShaimConnectionFailedEvent>().Any());
+      Assert.Equal(ShaimProtocolError.ConnectionError, events.OfType<ShaimConnectionFailedEvent>().Single().Error);
       core.Shutdown(null);
     }
 
     private static object Property(object o, string name)
     {
       return o.GetType().GetProperty(name).GetValue(o, null);
+    }
+
+    private static object Field(object o, string name)
+    {
+      return o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
+    }
+
+    private static object Connection(object session)
+    {
+      return session.GetType().GetProperty("ServerConnection", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(session, null);
+    }
+
+    /// <summary>Handles an event of a JabberLib object (its handlers take an object and EventArgs).</summary>
+    private static void Watch(object source, string name, Action<EventArgs> handle)
+    {
+      EventInfo info = source.GetType().GetEvent(name);
+      Action<object, EventArgs> handler = (sender, e) => handle(e);
+      info.AddEventHandler(source, Delegate.CreateDelegate(info.EventHandlerType, handler.Target, handler.Method));
     }
   }
 }

@@ -246,14 +246,15 @@ namespace renvevio.JabberLib.Connection
                 return;
             }
 
-            IPAddress address = hostEntry.AddressList[0];
+            // the socket is IPv4: take the name's first address of that family, where it has one
+            IPAddress address = Array.Find(hostEntry.AddressList, a => a.AddressFamily == data.Socket.AddressFamily) ?? hostEntry.AddressList[0];
             IPEndPoint endpoint = new IPEndPoint(address, data.Port);
 
             try
             {
                 data.Socket.BeginConnect(endpoint, new AsyncCallback(CreateDCSEndInitialConnection), data);
             }
-            catch (SocketException sockex)
+            catch (Exception sockex)
             {
                 string message = "Cannot connect to server: " + sockex.Message;
                 data.Callback.DynamicInvoke(data.Socket, message);
@@ -559,10 +560,10 @@ namespace renvevio.JabberLib.Connection
 
             public void InitializeTls()
             {
-                this.newStream = new SslStream(this.clientStream, true, ValidateServerCertificate);
+                this.newStream = new SslStream(this.clientStream, false, ValidateServerCertificate);
                 try
                 {
-                    this.newStream.BeginAuthenticateAsClient(this.server, null, SslProtocols.Tls, true, new AsyncCallback(EndAuthenticate), null);
+                    this.newStream.BeginAuthenticateAsClient(this.server, null, SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12, true, new AsyncCallback(EndAuthenticate), null);
                 }
                 catch (AuthenticationException authex)
                 {

@@ -289,6 +289,7 @@ namespace renvevio.JabberLib.Connection
 				if (!isClosing)
 				{
 					Logging.LogString("Caught IOException in AsyncXmlReader.ReadCore: {0}", x);
+					isBusy = false;
 					throw;
 				}
 			}
@@ -336,6 +337,7 @@ namespace renvevio.JabberLib.Connection
 				if (!isClosing)
 				{
 					Logging.LogString("Caught IOException in AsyncXmlReader.ReadCore: {0}", x);
+					isBusy = false;
 					throw;
 				}
 			}
@@ -380,6 +382,7 @@ namespace renvevio.JabberLib.Connection
 				if (!isClosing)
 				{
 					Logging.LogString("Caught IOException in AsyncXmlReader.ReadCore: {0}", x);
+					isBusy = false;
 					throw;
 				}
 			}
@@ -396,7 +399,14 @@ namespace renvevio.JabberLib.Connection
 			ReadHandler invoker = res.AsyncState as ReadHandler;
 			if (invoker != null)
 			{
-				result = invoker.EndInvoke(res);
+				try
+				{
+					result = invoker.EndInvoke(res);
+				}
+				catch (IOException)
+				{
+					// a network error, logged by the read: the subscribers learn of it by the result
+				}
 			}
 			if (ReadComplete != null)
 			{
@@ -410,7 +420,14 @@ namespace renvevio.JabberLib.Connection
 			ReadToFollowingHandler invoker = res.AsyncState as ReadToFollowingHandler;
 			if (invoker != null)
 			{
-				result = invoker.EndInvoke(res);
+				try
+				{
+					result = invoker.EndInvoke(res);
+				}
+				catch (IOException)
+				{
+					// a network error, logged by the read: the subscribers learn of it by the result
+				}
 			}
 			if (ReadToFollowingComplete != null)
 			{
@@ -424,7 +441,14 @@ namespace renvevio.JabberLib.Connection
 			ReadSubtreeHandler invoker = res.AsyncState as ReadSubtreeHandler;
 			if (invoker != null)
 			{
-				result = invoker.EndInvoke(res);
+				try
+				{
+					result = invoker.EndInvoke(res);
+				}
+				catch (IOException)
+				{
+					// a network error, logged by the read: the subscribers learn of it by the result
+				}
 			}
 			if (ReadSubtreeComplete != null)
 			{
