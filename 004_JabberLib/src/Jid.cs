@@ -99,11 +99,13 @@ namespace renvevio.JabberLib
         /// <returns>A string representation of this Jid.</returns>
         public string ToString(bool includeResource)
         {
+            // a Jid without a node (e.g. a server) is its domain alone
+            string bare = String.IsNullOrEmpty(node) ? domain : String.Format("{0}@{1}", node, domain);
             if (!includeResource || String.IsNullOrEmpty(resource))
             {
-                return String.Format("{0}@{1}", node, domain);
+                return bare;
             }
-            return String.Format("{0}@{1}/{2}", node, domain, resource);
+            return String.Format("{0}/{1}", bare, resource);
         }
 
 		#region IComparable Members

@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
@@ -9,6 +10,7 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Security.Authentication;
 using System.Threading;
+using System.Xml;
 
 using renvevio.shaim;
 using Xunit;
@@ -189,6 +191,55 @@ namespace Shaim.Tests
       core.Shutdown(null);
     }
 
+    [Fact]
+    public void AnotherClientsRosterChangesAndMessageReachThePlugin()
+    {
+      IProtocolPlugin alice = SignIn("alice:apw")[0];
+      WaitFor(() => core.ContactList.GetFullContacts(alice, "bob@localhost").Any());
+      // alice's second client: a JabberLib session of its own, with another resource
+      object other = Activator.CreateInstance(alice.GetType().Assembly.GetType("renvevio.JabberLib.Session"), "localhost", "localhost", port);
+      other.GetType().GetMethod("Connect", new[] { typeof(string), typeof(string), typeof(string) }).Invoke(other, new object[] { "alice", "apw", "Other" });
+      WaitFor(() => (bool) Property(other, "IsConnected"));
+
+      Send(other, "<iq type='set' id='add1'><query xmlns='jabber:iq:roster'><item jid='erin@localhost' name='Erin'/></query></iq>");
+      WaitFor(() => core.ContactList.GetFullContacts(alice, "erin@localhost").Any(c => c.Alias == "Erin"));
+      Assert.Single(core.ContactList.GetFullContacts(alice, "bob@localhost"));
+      Send(other, "<iq type='set' id='rm1'><query xmlns='jabber:iq:roster'><item jid='erin@localhost' subscription='remove'/></query></iq>");
+      WaitFor(() => !((IEnumerable) Property(Property(Field(alice, "session"), "Roster"), "UngroupedItems")).Cast<object>().Any(i => Property(i, "JID").ToString() == "erin@localhost"));
+
+      // a message from a Jid not on the roster, and the answer to it
+      ConcurrentQueue<string> received = new ConcurrentQueue<string>();
+      Watch(Property(other, "Messages"), "MessageReceived", e => received.Enqueue((string) Property(e, "Message")));
+      Send(other, "<message to='alice@localhost/Home' type='chat'><body>from the other client</body></message>");
+      WaitFor(() => events.OfType<ShaimMessageReceivedEvent>().Any());
+      core.RaiseShaimEvent(new ShaimMessageSentEvent { Contact = events.OfType<ShaimMessageReceivedEvent>().First().Contact, Message = "answer" });
+      WaitFor(() => received.Contains("answer"));
+      other.GetType().GetMethod("Disconnect").Invoke(other, null);
+      core.Shutdown(null);
+    }
+
+    [Fact]
+    public void AfterReconnectingMessagesComeFromTheListedContact()
+    {
+      IProtocolPlugin[] plugins = SignIn("alice:apw", "bob:bpw");
+      WaitFor(() => StatusOf(plugins[0], "bob@localhost") == ContactStatus.Online);
+      plugins[0].ReconnectExistingSession();
+      WaitFor(() => events.OfType<ShaimConnectionCompleteEvent>().Count() == 3);
+      WaitFor(() => StatusOf(plugins[0], "bob@localhost") == ContactStatus.Online);
+      core.RaiseShaimEvent(new ShaimMessageSentEvent { Contact = core.ContactList.GetFullContacts(plugins[1], "alice@localhost")[0], Message = "again" });
+      WaitFor(() => events.OfType<ShaimMessageReceivedEvent>().Any());
+      Assert.Same(core.ContactList.GetFullContacts(plugins[0], "bob@localhost").Single(), events.OfType<ShaimMessageReceivedEvent>().Single().Contact);
+      core.Shutdown(null);
+    }
+
+    [Fact]
+    public void JidWithoutANodeIsItsDomain()
+    {
+      Assembly jabberLib = Assembly.LoadFrom(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "plugins", "protocols", "JabberLib.dll"));
+      Assert.Equal("localhost", Activator.CreateInstance(jabberLib.GetType("renvevio.JabberLib.Jid"), "localhost").ToString());
+      core.Shutdown(null);
+    }
+
     private static object Property(object o, string name)
     {
       return o.GetType().GetProperty(name).GetValue(o, null);
@@ -210,6 +261,14 @@ namespace Shaim.Tests
       EventInfo info = source.GetType().GetEvent(name);
       Action<object, EventArgs> handler = (sender, e) => handle(e);
       info.AddEventHandler(source, Delegate.CreateDelegate(info.EventHandlerType, handler.Target, handler.Method));
+    }
+
+    /// <summary>Sends an element, given as XML, on a JabberLib session's connection.</summary>
+    private static void Send(object session, string xml)
+    {
+      object connection = Connection(session);
+      Type element = connection.GetType().Assembly.GetType("renvevio.JabberLib.ProtocolElements.Element");
+      connection.GetType().GetMethod("SendXmppElement").Invoke(connection, new[] { Activator.CreateInstance(element, XmlReader.Create(new StringReader(xml))) });
     }
   }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using renvevio.JabberLib.Enumerations;
 using renvevio.JabberLib.Managers;
 using renvevio.JabberLib.ProtocolElements;
@@ -66,7 +67,35 @@ namespace renvevio.JabberLib.Dispatchers
                         }
                 }
             }
+            else if (iqElement.Type == IqType.Set && IsFromOwnAccount(iqElement))
+            {
+                // a roster push (RFC 6121 2.1.6): an item added, changed or removed, e.g. by another client
+                foreach (Element item in queryElement.Children)
+                {
+                    if (item.Name == "item")
+                    {
+                        string subscription;
+                        if (item.Attributes.TryGetValue("subscription", out subscription) && subscription == "remove")
+                            this.session.Roster.RemoveItem(new Jid(item.Attributes["jid"]));
+                        else
+                            ProcessRosterItem(item);
+                    }
+                }
+                Dictionary<string, string> attrs = new Dictionary<string, string>(2);
+                attrs["type"] = "result";
+                attrs["id"] = iqElement.Attributes["id"];
+                this.session.ServerConnection.SendXmppElement(Element.CreateElement("iq", attrs));
+                this.session.Roster.OnRosterFinished();
+                return true;
+            }
             return false;
+        }
+
+        // a push comes from the server (no from) or from the user's own bare Jid, never from a contact
+        private bool IsFromOwnAccount(IqElement iqElement)
+        {
+            string from;
+            return !iqElement.Attributes.TryGetValue("from", out from) || new Jid(from).ToString(false) == this.session.JID.ToString(false);
         }
 
         private void ProcessRosterItem(Element item)

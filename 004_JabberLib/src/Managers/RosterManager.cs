@@ -9,6 +9,9 @@ namespace renvevio.JabberLib.Managers
     /// </summary>
     public class RosterManager
     {
+        /// <summary>
+        /// Occurs when the roster has come in, and again after each roster push has changed it.
+        /// </summary>
         public event RosterFinishedEventHandler RosterFinished;
 
         public RosterManager(Session session)
@@ -49,6 +52,27 @@ namespace renvevio.JabberLib.Managers
                     this.items.Add(item);
                 }
                 return item;
+            }
+        }
+
+        //=======================================================================
+        /// <summary>
+        /// Takes the item of a Jid out of the roster and out of its groups.
+        /// </summary>
+        internal void RemoveItem(Jid jid)
+        {
+            lock (this.items)
+            {
+                RosterItem item = this.items.Find(i => i.JID.Equals(jid));
+                if (item != null)
+                {
+                    this.items.Remove(item);
+                    foreach (RosterGroup group in item.Groups)
+                    {
+                        group.RemoveItem(item);
+                    }
+                    this.nullGroup.RemoveItem(item);
+                }
             }
         }
 

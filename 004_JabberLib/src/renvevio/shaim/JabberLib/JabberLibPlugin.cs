@@ -95,6 +95,13 @@ namespace renvevio.shaim.JabberLib
                 shaimCore.ContactList.Unmerge(this);
                 this.session.Disconnect();
             }
+            else if (allContacts.Count > 0)
+            {
+                // the connection was lost: its contacts leave the list all the same
+                shaimCore.ContactList.Unmerge(this);
+            }
+            // the contacts go with the session: the next one registers its roster anew
+            allContacts.Clear();
 
             if (this.session != null)
             {
@@ -234,6 +241,13 @@ namespace renvevio.shaim.JabberLib
             for (int i = 0; i < list.Count; i++)
             {
                 renvevio.JabberLib.RosterItem item = list[i];
+                // after a roster push the items registered before are there already
+                ShaimContact known = allContacts.Find(c => c.RawContact == item);
+                if (known != null)
+                {
+                    known.Alias = item.Name;
+                    continue;
+                }
                 ShaimContact contact = shaimCore.ContactList.RegisterContact(this,
                     item.JID.ToString(false), i,
                     "Buddies",
@@ -358,8 +372,13 @@ namespace renvevio.shaim.JabberLib
 
             if (create && contacts.Count == 0)
             {
-                contacts.Add(shaimCore.ContactList.RegisterContact(this,
-                    jid.ToString(false), 0, "", 0));
+                ShaimContact contact = shaimCore.ContactList.RegisterContact(this,
+                    jid.ToString(false), 0, "", 0);
+                // not on the roster: the reply goes to the sender's bare Jid
+                contact.RawContact = new renvevio.JabberLib.RosterItem(
+                    new renvevio.JabberLib.Jid(jid.Node, jid.Domain));
+                allContacts.Add(contact);
+                contacts.Add(contact);
             }
 
             return contacts;

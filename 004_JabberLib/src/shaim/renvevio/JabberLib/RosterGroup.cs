@@ -50,6 +50,15 @@ namespace renvevio.JabberLib
             }
         }
 
+        //=======================================================================
+        /// <summary>
+        /// Removes an item from this roster group.
+        /// </summary>
+        internal void RemoveItem(RosterItem item)
+        {
+            this.items.Remove(item);
+        }
+
         #region IComparable Members
 
         //=======================================================================
