@@ -43,6 +43,10 @@ namespace renvevio.JabberLib.Connection
 				activeMechanism = "PLAIN";
 				SendPlainAuth();
 			}
+			else
+			{
+				OnNegotiationFailed(SaslFailureReason.InvalidMechanism);
+			}
 		}
 
 		public void DataReceived(Element element)
@@ -187,10 +191,15 @@ namespace renvevio.JabberLib.Connection
 				string cnonceStr = ToHexString(cnonceBuf);
 				string nc = "00000001";
 				string digesturi = "xmpp/" + connection.Server;
+				// realm and charset are optional (RFC 2831): no realm is the empty one, no charset is ISO 8859-1
+				string realm;
+				if (!dict.TryGetValue("realm", out realm))
+					realm = "";
+				bool utf8 = dict.ContainsKey("charset");
 
 				MD5 md5 = MD5.Create();
 
-				byte[] a1b1 = md5.ComputeHash(Encoding.UTF8.GetBytes(string.Format("{0}:{1}:{2}", connection.Parent.JID.Node, dict["realm"], connection.Parent.Password)));
+				byte[] a1b1 = md5.ComputeHash((utf8 ? Encoding.UTF8 : Encoding.GetEncoding("ISO-8859-1")).GetBytes(string.Format("{0}:{1}:{2}", connection.Parent.JID.Node, realm, connection.Parent.Password)));
 				byte[] a1b2 = Encoding.ASCII.GetBytes(string.Format(":{0}:{1}", dict["nonce"], cnonceStr));
 
 				byte[] a1m = new byte[a1b1.Length + a1b2.Length];
@@ -205,15 +214,15 @@ namespace renvevio.JabberLib.Connection
 				byte[] responseHash = md5.ComputeHash(Encoding.UTF8.GetBytes(response));
 				string responseStr = ToHexString(responseHash);
 
-				resp = string.Format("username=\"{0}\", realm=\"{1}\", nonce=\"{2}\", cnonce=\"{3}\", nc={4}, qop={5}, digest-uri={6}, charset={7}, response={8}",
+				resp = string.Format("username=\"{0}\", realm=\"{1}\", nonce=\"{2}\", cnonce=\"{3}\", nc={4}, qop={5}, digest-uri=\"{6}\", {7}response={8}",
 					connection.Parent.JID.Node,
-					dict["realm"],
+					realm,
 					dict["nonce"],
 					cnonceStr,
 					nc,
 					"auth",
 					digesturi,
-					dict["charset"],
+					utf8 ? "charset=" + dict["charset"] + ", " : "",
 					responseStr);
 			}
 			connection.SendXmppElement(ResponseElement.Create(resp));

@@ -47,7 +47,7 @@ namespace renvevio.JabberLib
         protected internal void OnLoginComplete(object sender, EventArgs e)
         {
             XmppConnection connection = sender as XmppConnection;
-            connection.ConnectionUpdated -= LoginProgress;
+            connection.ConnectionUpdated -= OnLoginProgress;
             connection.ConnectionFinished -= OnLoginComplete;
 
             if (this.LoginComplete != null)
@@ -62,7 +62,7 @@ namespace renvevio.JabberLib
             ConnectionFailedEventArgs e)
         {
             XmppConnection connection = sender as XmppConnection;
-            connection.ConnectionUpdated -= LoginProgress;
+            connection.ConnectionUpdated -= OnLoginProgress;
             connection.ConnectionFinished -= OnLoginComplete;
             connection.ConnectionFailed -= OnLoginFailed;
 
