@@ -32,6 +32,8 @@ namespace Shaim.Tests
       Assert.StartsWith("<InlineUIContainer BaselineAlignment=\"Center\"><Image Stretch=\"Uniform\" Width=\"19\" Tag=\"&lt;img src=&quot;" + image, xaml);
       Assert.EndsWith("</Image></InlineUIContainer><Run Text=\":)\"/>", xaml);
       Assert.Contains("<rs:ImageAnim ", Inlines("<img src=\"" + image + "\" />", true));
+      // one on a network share is not loaded (Mono reads \\server\tmp\x as the local /tmp/x)
+      Assert.Equal("<Run Text=\"share\"/>", Inlines("<img src=\"\\\\server" + image.Replace('/', '\\') + "\" alt=\"share\" />", false));
       File.Delete(image);
     }
 

@@ -293,7 +293,7 @@ namespace DefaultUI
             }
         }
 
-        // An image of a local file or a web address; anything else shows as its alt text
+        // An image of a local file or a web address; anything else (a file on a network share too) shows as its alt text
         private static void AppendImage(StringBuilder xaml, string tag, Dictionary<string, string> attributes, bool animate)
         {
             string src, alt;
@@ -304,7 +304,7 @@ namespace DefaultUI
                 Uri.TryCreate(src, UriKind.Absolute, out uri);
             }
 
-            bool usable = uri != null && (uri.IsFile ? File.Exists(uri.LocalPath) : (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps));
+            bool usable = uri != null && (uri.IsFile ? !uri.IsUnc && File.Exists(uri.LocalPath) : (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps));
             if (!usable)
             {
                 AppendText(xaml, alt ?? "");
