@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Globalization;
 using System.IO;
 using System.Threading;
 using System.Windows;
@@ -237,8 +238,8 @@ namespace DefaultUI {
 		/// Stores the position and size of a window in the given settings category.
 		/// </summary>
 		public static void SaveWindowPosition(string category, Window window) {
-			shaimCore.SaveSetting(category, "WindowXY", window.Left.ToString() + "," + window.Top.ToString());
-			shaimCore.SaveSetting(category, "WindowWH", window.Width.ToString() + "," + window.Height.ToString());
+			shaimCore.SaveSetting(category, "WindowXY", window.Left.ToString(CultureInfo.InvariantCulture) + "," + window.Top.ToString(CultureInfo.InvariantCulture));
+			shaimCore.SaveSetting(category, "WindowWH", window.Width.ToString(CultureInfo.InvariantCulture) + "," + window.Height.ToString(CultureInfo.InvariantCulture));
 		}
 
 		/// <summary>
@@ -255,20 +256,20 @@ namespace DefaultUI {
 			string setting = "";
 			string[] parts = null;
 
-			setting = shaimCore.LoadSetting(category, "WindowWH", window.Width.ToString() + "," + window.Height.ToString());
+			setting = shaimCore.LoadSetting(category, "WindowWH", window.Width.ToString(CultureInfo.InvariantCulture) + "," + window.Height.ToString(CultureInfo.InvariantCulture));
 			parts = setting.Split(new char[] { ',' });
-			double.TryParse(parts[0], out width);
+			double.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out width);
 			if(!double.IsNaN(width)) {
 				window.Width = width;
 			}
-			double.TryParse(parts[1], out height);
+			double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out height);
 			if(!double.IsNaN(height)) {
 				window.Height = height;
 			}
 
-			setting = shaimCore.LoadSetting(category, "WindowXY", window.Left.ToString() + "," + window.Top.ToString());
+			setting = shaimCore.LoadSetting(category, "WindowXY", window.Left.ToString(CultureInfo.InvariantCulture) + "," + window.Top.ToString(CultureInfo.InvariantCulture));
 			parts = setting.Split(new char[] { ',' });
-			double.TryParse(parts[0], out left);
+			double.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out left);
 			if(!double.IsNaN(left)) {
 				if(!double.IsNaN(width) && left + width > screenWidth) {
 					left = screenWidth - width;
@@ -278,7 +279,7 @@ namespace DefaultUI {
 				}
 				window.Left = left;
 			}
-			double.TryParse(parts[1], out top);
+			double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out top);
 			if(!double.IsNaN(top)) {
 				if(!double.IsNaN(height) && top + height > screenHeight) {
 					top = screenHeight - height;

@@ -4,6 +4,7 @@ namespace DefaultUI
     using renvevio.shaim.Utils;
     using System;
     using System.ComponentModel;
+    using System.Globalization;
     using System.Net;
     using System.Windows;
     using System.Windows.Controls;
@@ -141,15 +142,15 @@ namespace DefaultUI
                 this.ReadSpellCheck();
                 this.ReadFormattingToolbar();
 
-                string xy = this.shaimCore.LoadSetting(MMSETTINGS, "WindowXY", WindowLeft.ToString() + "," + WindowTop.ToString());
+                string xy = this.shaimCore.LoadSetting(MMSETTINGS, "WindowXY", WindowLeft.ToString(CultureInfo.InvariantCulture) + "," + WindowTop.ToString(CultureInfo.InvariantCulture));
                 string[] xys = xy.Split(new char[] { ',' });
-                double.TryParse(xys[0], out WindowLeft);
-                double.TryParse(xys[1], out WindowTop);
+                double.TryParse(xys[0], NumberStyles.Float, CultureInfo.InvariantCulture, out WindowLeft);
+                double.TryParse(xys[1], NumberStyles.Float, CultureInfo.InvariantCulture, out WindowTop);
 
-                string wh = this.shaimCore.LoadSetting(MMSETTINGS, "WindowWH", WindowWidth.ToString() + "," + WindowHeight.ToString());
+                string wh = this.shaimCore.LoadSetting(MMSETTINGS, "WindowWH", WindowWidth.ToString(CultureInfo.InvariantCulture) + "," + WindowHeight.ToString(CultureInfo.InvariantCulture));
                 string[] whs = wh.Split(new char[] { ',' });
-                double.TryParse(whs[0], out WindowWidth);
-                double.TryParse(whs[1], out WindowHeight);
+                double.TryParse(whs[0], NumberStyles.Float, CultureInfo.InvariantCulture, out WindowWidth);
+                double.TryParse(whs[1], NumberStyles.Float, CultureInfo.InvariantCulture, out WindowHeight);
 
                 TimeStampFormat = this.shaimCore.LoadSetting(MMSETTINGS, "TimeStampFormat", "No timestamps");
                 UseTimestamps = TimeStampFormat != "No timestamps";
@@ -190,8 +191,8 @@ namespace DefaultUI
         private void SavePreferences()
         {
             this.savingOwnSettings = true;
-            this.shaimCore.SaveSetting(MMSETTINGS, "WindowXY", WindowLeft.ToString() + "," + WindowTop.ToString());
-            this.shaimCore.SaveSetting(MMSETTINGS, "WindowWH", WindowWidth.ToString() + "," + WindowHeight.ToString());
+            this.shaimCore.SaveSetting(MMSETTINGS, "WindowXY", WindowLeft.ToString(CultureInfo.InvariantCulture) + "," + WindowTop.ToString(CultureInfo.InvariantCulture));
+            this.shaimCore.SaveSetting(MMSETTINGS, "WindowWH", WindowWidth.ToString(CultureInfo.InvariantCulture) + "," + WindowHeight.ToString(CultureInfo.InvariantCulture));
             this.savingOwnSettings = false;
         }
 
