@@ -190,7 +190,7 @@ namespace DefaultUI {
 			} else {
 				System.Windows.Forms.SaveFileDialog saveDialog = new System.Windows.Forms.SaveFileDialog();
 				saveDialog.AddExtension = true;
-				saveDialog.CheckFileExists = true;
+				saveDialog.CheckFileExists = false;
 				saveDialog.DefaultExt = defaultExtension;
 				saveDialog.FileName = fileName;
 				saveDialog.Filter = filter;
@@ -333,7 +333,7 @@ namespace DefaultUI {
 		/// </summary>
 		public ReadOnlyCollection<ShaimDynamicMenuItem> GetMenuList(ShaimMenuLocation location, Type currentContext) {
 			List<ShaimDynamicMenuItem> result = new List<ShaimDynamicMenuItem>();
-			lock(_menus) {
+			lock(this) {
 				if(_menus.ContainsKey(location)) {
 					foreach(ShaimDynamicMenuItem item in _menus[location]) {
 						ShaimMenuItem menuItem = item as ShaimMenuItem;
@@ -424,7 +424,7 @@ namespace DefaultUI {
 		public List<ShaimToolbarButton> GetButtonList(ShaimButtonLocation location) {
 			lock(this) {
 				if(_buttons.ContainsKey(location)) {
-					return _buttons[location];
+					return new List<ShaimToolbarButton>(_buttons[location]);
 				}
 				return new List<ShaimToolbarButton>();
 			}
@@ -468,6 +468,9 @@ namespace DefaultUI {
 		/// Merges a resource dictionary into the application resources.
 		/// </summary>
 		public bool LoadSkin(ResourceDictionary rd) {
+			if(rd == null) {
+				return false;
+			}
 			AnonInvoker merge = new AnonInvoker(() => {
 				application.Resources.MergedDictionaries.Add(rd);
 			});
