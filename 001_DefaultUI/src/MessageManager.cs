@@ -12,8 +12,8 @@ namespace DefaultUI {
 	public partial class MessageBoxManager {
 		static List<MessageBox> MessageWindows;
 		static object localLocker;
-		static bool[] ButtonDefaults;
-		static bool[] RequireRespond;
+		static bool[][] ButtonDefaults;
+		static bool[][] RequireRespond;
 		static ICore parent;
 
 		/// <summary>
@@ -27,7 +27,6 @@ namespace DefaultUI {
 		}
 
 		void ButtonLocationsInitialize() {
-			int loc;
 			bool[] m_Ok = { true, false, false, false, false, false },
 						 m_OkCancel = { true, false, true, false, false, false },
 						 m_AbortRetryIgnore = { false, false, true, false, true, true },
@@ -48,14 +47,8 @@ namespace DefaultUI {
 			m_LocationsTable.SetValue(m_Help, 7);
 
 			lock(localLocker) {
-        loc = ((int) MessageBoxButton.OK * 4) +
-              ((int) MessageBoxButton.OKCancel * 2) +
-              ((int) MessageBoxButton.YesNoCancel);
-				ButtonDefaults = ((bool[]) m_LocationsTable.GetValue(loc)).Clone() as bool[];
-
-        loc = ((int) MessageBoxButton.AbortRetryIgnore * 2) +
-              ((int) MessageBoxButton.YesNoCancel);
-				RequireRespond = ((bool[]) m_LocationsTable.GetValue(loc)).Clone() as bool[];
+				ButtonDefaults = (bool[][]) m_LocationsTable.Clone();
+				RequireRespond = (bool[][]) m_LocationsTable.Clone();
 			}
 		}
 
@@ -65,7 +58,7 @@ namespace DefaultUI {
 
 			lock(localLocker) {
 				if(box.Response.buttonLocations == null) {
-					adjust = ((int) box.Response.buttonType * 2) + ((int) box.Response.resultDefaultButton);
+					adjust = (int) box.Response.buttonType;
 					box.Response.buttonLocations = (bool[]) ((bool[]) MessageBoxManager.ButtonDefaults.GetValue(adjust)).Clone();
 
 					if(box.Response.resultDefaultButton == MessageBoxResult.None) {
