@@ -123,7 +123,7 @@ namespace DefaultUI
 
                 string filename = InviteName.Text;
 
-                if (!Directory.Exists(Path.GetDirectoryName(filename)))
+                if (String.IsNullOrWhiteSpace(filename) || !Directory.Exists(Path.GetDirectoryName(filename)))
                 {
                     System.Windows.MessageBox.Show("Couldn't find the path " + filename, "File not found", MessageBoxButton.OK, MessageBoxImage.Hand);
                     return;

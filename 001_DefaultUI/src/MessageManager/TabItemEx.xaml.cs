@@ -47,7 +47,15 @@ namespace DefaultUI
             if (filename == null)
                 return;
 
-            ShaimFileTransfer transfer = ((metaContact.Contacts[0].Protocol) as IFileTransferPlugin).SendFile(metaContact.Contacts[0], filename, filename);
+            ShaimContact destination = GetDestinationContact(typeof(IFileTransferPlugin));
+            if (destination == null)
+            {
+                ConversationDisplay.AppendHTML(String.Format("<b><font color=\"{0}\">{1}</font></b>",
+                    MessageManager.SystemMessageColor, "Couldn't find an appropriate contact to send this file to"), "");
+                return;
+            }
+
+            ShaimFileTransfer transfer = ((destination.Protocol) as IFileTransferPlugin).SendFile(destination, filename, filename);
             new FileTransferStatus(transfer, false, shaimCore).Show();
         }
 

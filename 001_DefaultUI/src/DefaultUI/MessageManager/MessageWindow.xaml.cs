@@ -651,7 +651,7 @@ namespace DefaultUI
                             break;
                         case ShaimMenuSpecialType.None:
                         default:
-                            return;
+                            break;
                     }
 
                     if (smi.Trigger != null)
