@@ -59,6 +59,8 @@ namespace DefaultUI {
 			}
 
 			try {
+				// the views of the groups loaded before go too
+				ContactListTree.Items.Clear();
 				if(DisplaySpecialGroup == parent.Contacts) {
 					nullcontact.LoadContacts();
 					ContactListTree.Items.Add(nullcontact);

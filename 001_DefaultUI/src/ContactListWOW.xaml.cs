@@ -77,6 +77,8 @@ namespace DefaultUI {
 				ContactListTree.Items.Remove(nullgroups);
 			}
 			try {
+				// the views of the groups loaded before go too
+				ContactListTree.Items.Clear();
 				if(DisplaySpecialGroup == parent.Contacts) {
 					nullcontact.LoadContacts();
 					ContactListTree.Items.Add(nullcontact);

@@ -20,14 +20,14 @@ namespace DefaultUI {
     public StringBuilder Label { get { return (rawHeaderText); } }
 
     public TextColumnDefinition(String line, int minimumWidth, ColumnHeaderAlign headalign) : base(minimumWidth, 0x20, headalign) {
-      String[] delim = { "*", " ", ",", "" };
+      String[] delim = { " ", ",", "" };
       String[] param;
 
       param = line.Split(delim, 8, StringSplitOptions.RemoveEmptyEntries);
       columnReference = new ArrayList(2);
       if(param[0] == "*") {
         isFlipped = true;
-        param = param[1].Split(delim, 8, StringSplitOptions.RemoveEmptyEntries);
+        param = line.Substring(line.IndexOf('*') + 1).Split(delim, 8, StringSplitOptions.RemoveEmptyEntries);
       } else { isFlipped = false; }
       dataDisplay = null;
       for(int i = 0; i < param.Length; i++) {

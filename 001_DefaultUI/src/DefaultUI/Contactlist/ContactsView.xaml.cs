@@ -79,7 +79,8 @@ namespace DefaultUI
          this.ItemContainerGenerator.StatusChanged += this.ItemContainerGenerator_StatusChanged;
       }
 
-      public static DependencyProperty ShowEmptyGroupsProperty = DependencyProperty.Register("ShowEmptyGroups", typeof(bool), typeof(ContactsView));
+      public static DependencyProperty ShowEmptyGroupsProperty = DependencyProperty.Register("ShowEmptyGroups", typeof(bool), typeof(ContactsView),
+         new PropertyMetadata((d, e) => { if (((ContactsView)d).contactList != null) ((ContactsView)d).contactList.ShowEmptyGroups = (bool)e.NewValue; }));
       public bool ShowEmptyGroups
       {
          get { return (bool)GetValue(ShowEmptyGroupsProperty); }
@@ -89,17 +90,14 @@ namespace DefaultUI
             {
                bool oldValue = this.ShowEmptyGroups;
                SetValue(ShowEmptyGroupsProperty, value);
-               if (this.contactList != null)
-               {
-                  this.contactList.ShowEmptyGroups = this.ShowEmptyGroups;
-               }
 
                OnPropertyChanged(new DependencyPropertyChangedEventArgs(ShowEmptyGroupsProperty, oldValue, value));
             }
          }
       }
 
-      public static DependencyProperty UseOfflineGroupProperty = DependencyProperty.Register("UseOfflineGroup", typeof(bool), typeof(ContactsView));
+      public static DependencyProperty UseOfflineGroupProperty = DependencyProperty.Register("UseOfflineGroup", typeof(bool), typeof(ContactsView),
+         new PropertyMetadata((d, e) => { if (((ContactsView)d).contactList != null) ((ContactsView)d).contactList.UseOfflineGroup = (bool)e.NewValue; }));
       public bool UseOfflineGroup
       {
          get { return (bool)GetValue(UseOfflineGroupProperty); }
@@ -109,17 +107,14 @@ namespace DefaultUI
             {
                bool oldValue = this.UseOfflineGroup;
                SetValue(UseOfflineGroupProperty, value);
-               if (this.contactList != null)
-               {
-                  this.contactList.UseOfflineGroup = this.UseOfflineGroup;
-               }
 
                OnPropertyChanged(new DependencyPropertyChangedEventArgs(UseOfflineGroupProperty, oldValue, value));
             }
          }
       }
 
-      public static DependencyProperty ShowOfflineContactsProperty = DependencyProperty.Register("ShowOfflineContacts", typeof(bool), typeof(ContactsView));
+      public static DependencyProperty ShowOfflineContactsProperty = DependencyProperty.Register("ShowOfflineContacts", typeof(bool), typeof(ContactsView),
+         new PropertyMetadata((d, e) => { if (((ContactsView)d).contactList != null) ((ContactsView)d).contactList.ShowOfflineContacts = (bool)e.NewValue; }));
       public bool ShowOfflineContacts
       {
          get { return (bool)GetValue(ShowOfflineContactsProperty); }
@@ -129,17 +124,14 @@ namespace DefaultUI
             {
                bool oldValue = this.ShowOfflineContacts;
                SetValue(ShowOfflineContactsProperty, value);
-               if (this.contactList != null)
-               {
-                  this.contactList.ShowOfflineContacts = this.ShowOfflineContacts;
-               }
 
                OnPropertyChanged(new DependencyPropertyChangedEventArgs(ShowOfflineContactsProperty, oldValue, value));
             }
          }
       }
 
-      public static DependencyProperty GroupSortingProperty = DependencyProperty.Register("GroupSorting", typeof(ContactGroupSorting), typeof(ContactsView));
+      public static DependencyProperty GroupSortingProperty = DependencyProperty.Register("GroupSorting", typeof(ContactGroupSorting), typeof(ContactsView),
+         new PropertyMetadata((d, e) => { if (((ContactsView)d).contactList != null) ((ContactsView)d).contactList.GroupSorting = (ContactGroupSorting)e.NewValue; }));
       public ContactGroupSorting GroupSorting
       {
          get { return (ContactGroupSorting)GetValue(GroupSortingProperty); }
@@ -149,17 +141,14 @@ namespace DefaultUI
             {
                ContactGroupSorting oldValue = this.GroupSorting;
                SetValue(GroupSortingProperty, value);
-               if (this.contactList != null)
-               {
-                  this.contactList.GroupSorting = this.GroupSorting;
-               }
 
                OnPropertyChanged(new DependencyPropertyChangedEventArgs(GroupSortingProperty, oldValue, value));
             }
          }
       }
 
-      public static DependencyProperty MetacontactSortingProperty = DependencyProperty.Register("MetacontactSorting", typeof(MetaContactSorting), typeof(ContactsView));
+      public static DependencyProperty MetacontactSortingProperty = DependencyProperty.Register("MetacontactSorting", typeof(MetaContactSorting), typeof(ContactsView),
+         new PropertyMetadata((d, e) => { if (((ContactsView)d).contactList != null) ((ContactsView)d).contactList.MetacontactSorting = (MetaContactSorting)e.NewValue; }));
       public MetaContactSorting MetacontactSorting
       {
          get { return (MetaContactSorting)GetValue(MetacontactSortingProperty); }
@@ -169,10 +158,6 @@ namespace DefaultUI
             {
                MetaContactSorting oldValue = this.MetacontactSorting;
                SetValue(MetacontactSortingProperty, value);
-               if (this.contactList != null)
-               {
-                  this.contactList.MetacontactSorting = this.MetacontactSorting;
-               }
 
                OnPropertyChanged(new DependencyPropertyChangedEventArgs(MetacontactSortingProperty, oldValue, value));
             }
