@@ -33,7 +33,9 @@ namespace DefaultUI.Controls
         {
             if (e.Key == Key.Back)
             {
-                for (TextPointer tp = this.Selection.End; tp != null && tp != tp.DocumentStart;
+                // back to the character before the caret only: an image right there turns undo off
+                for (TextPointer tp = this.Selection.End; tp != null && tp != tp.DocumentStart
+                    && tp.GetPointerContext(LogicalDirection.Backward) != TextPointerContext.Text;
                     tp = tp.GetNextContextPosition(LogicalDirection.Backward))
                 {
                     if (tp.GetAdjacentElement(LogicalDirection.Backward) is ImageAnim)

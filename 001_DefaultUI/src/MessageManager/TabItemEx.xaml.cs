@@ -207,7 +207,7 @@ namespace DefaultUI
                     ShaimContact destination;
                     if ((destination = GetDestinationContact(typeof(ITypingNotificationPlugin) )) != null)
                     {        
-                        try { (destination.Protocol as ITypingNotificationPlugin).SendTypingNotification(destination, notification); }
+                        try { (destination.Protocol as ITypingNotificationPlugin).SendTypingNotification(destination, message); }
                         catch {}
                     }
                 }
@@ -494,7 +494,7 @@ namespace DefaultUI
                     UpdateConversation(metaContact);
                 }
             };
-            Dispatcher.CurrentDispatcher.BeginInvoke(DispatcherPriority.Normal, anon);
+            this.Dispatcher.BeginInvoke(DispatcherPriority.Normal, anon);
         }
 
         private void CloseConversation()

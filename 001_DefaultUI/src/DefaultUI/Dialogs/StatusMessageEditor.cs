@@ -154,7 +154,7 @@ namespace DefaultUI
                   // hack - only AIM implements User Info, otherwise this may be unsafe
                   try
                   {
-                     (protocol.Plugin as IUserInfoPlugin).SetUserInfo(this.StatusMessage);
+                     (protocol.Plugin as IUserInfoPlugin).SetUserInfo(newUserInfo);
                   }
                   catch (ShaimNotLoggedInException)
                   {
@@ -168,10 +168,10 @@ namespace DefaultUI
       private void DoSaveAwayMessage()
       {
          ShaimAccount account = this.shaimCore.ActiveAccount;
-         ShaimStatusMessage billy = null;
+         ShaimStatusMessage billy = this.currentStatusMessage;
          foreach (ShaimStatusMessage message in account.StatusMessages)
          {
-            if (message.Name == this.MessageTitle.Text)
+            if (billy == null && message.Name == this.MessageTitle.Text)
             {
                billy = message;
                break;
@@ -185,7 +185,8 @@ namespace DefaultUI
             account.StatusMessages.Add(billy);
          }
 
-         // always set the message text, whether it's new or existing
+         // always set the title and the message text, whether it's new or existing
+         billy.Name = this.MessageTitle.Text;
          billy.Message = this.StatusMessage;
          this.shaimCore.SaveAccountInformation(this.shaimCore.ActiveAccount);
       }

@@ -286,7 +286,8 @@ namespace DefaultUI
             tix.MessageReceived(fromName, this.shaimCore.Services.FormatMessage(evnt.Message));
             tix.IsMessageUnread = true;
 
-            renvevio.shaim.DefaultUI.NativeMethods.StartFlash(tix.ParentWindow.Handle);
+            if (flashMessageWindow)
+                renvevio.shaim.DefaultUI.NativeMethods.StartFlash(tix.ParentWindow.Handle);
         }
 
         /// <summary>

@@ -16,6 +16,7 @@ namespace DefaultUI
         {
             InitializeComponent();
             Loaded += new System.Windows.RoutedEventHandler(AccountPage_Loaded);
+            Unloaded += delegate { _core.AccountListModified -= _core_AccountListModified; };
         }
         
         void AccountPage_Loaded(object sender, System.Windows.RoutedEventArgs e)

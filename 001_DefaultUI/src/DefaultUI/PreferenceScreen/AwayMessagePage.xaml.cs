@@ -12,6 +12,8 @@ namespace DefaultUI
     /// </summary>
     internal partial class AwayMessagePage : System.Windows.Controls.Page
     {
+        private TextBlock notice;
+
         public AwayMessagePage()
         {
             InitializeComponent();
@@ -20,6 +22,9 @@ namespace DefaultUI
 
         private void AwayMessagePage_Loaded(object sender, System.Windows.RoutedEventArgs e)
         {
+            // the notice of an earlier load goes
+            if (notice != null)
+                ContentPanel.Children.Remove(notice);
             if (!DefaultUISet.Core.IsSignedIn || string.IsNullOrEmpty(DefaultUISet.Core.ActiveAccount.Name))
             {
                 // Hide the body and show a notice instead
@@ -31,6 +36,7 @@ namespace DefaultUI
                 text.Margin = new System.Windows.Thickness(5);
                 DockPanel.SetDock(text, Dock.Top);
                 ContentPanel.Children.Add(text);
+                notice = text;
             }
             else
             {

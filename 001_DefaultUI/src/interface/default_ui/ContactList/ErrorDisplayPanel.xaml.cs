@@ -29,7 +29,7 @@ namespace DefaultUI
 				{
 					ShowMe();
 				}
-				else if (expanded == true)
+				else if (value == false && expanded == true)
 				{
 					HideMe();
 				}

@@ -66,7 +66,7 @@ namespace DefaultUI
 				return;
 			}
 
-			List<ShaimContact> contacts = _core.ContactList.GetFullContacts(plugin, ScreenName.Text);
+			List<ShaimContact> contacts = _core.ContactList.GetFullContacts(plugin, plugin.UsernameFormatter(ScreenName.Text));
 			if (contacts.Count > 0)
 			{
 				String listString = "";
