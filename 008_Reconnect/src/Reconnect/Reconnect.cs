@@ -65,14 +65,15 @@ namespace Reconnect
         void ConnectionComplete(ShaimConnectionCompleteEvent evnt)
         {
             RemoveFromList(evnt.Plugin);
+            var protos = CopyOfReconList();
 
             var invoker = new AnonInvoker(delegate {
                 if (_window != null) {
-                    if (ReconProtos.Count == 0) {
+                    if (protos.Count == 0) {
                         _window.Close();
                     }
                     else {
-                        _window.FillErrorList(ReconProtos);
+                        _window.FillErrorList(protos);
                     }
                 }
             });
@@ -85,12 +86,15 @@ namespace Reconnect
             _recontimer.Stop();
             _window = null;
             _reconmode = ReconModes.Disabled;
-            ReconProtos.Clear();
+            lock (ReconProtos)
+            {
+                ReconProtos.Clear();
+            }
         }
 
         void ConnectionFailed(ShaimConnectionFailedEvent evnt)
         {
-            if (evnt.Error == ShaimProtocolError.None) {
+            if (evnt.Error != ShaimProtocolError.None) {
                 UpdateReconList(evnt.Plugin, evnt.Error);
             }
         }
@@ -126,39 +130,55 @@ namespace Reconnect
 
         void RemoveFromList(IProtocolPlugin plugin)
         {
-            var se = PluginInList(plugin);
-            if (se >= 0)
+            lock (ReconProtos)
             {
-                ReconProtos.RemoveAt(se);
+                var se = PluginInList(plugin);
+                if (se >= 0)
+                {
+                    ReconProtos.RemoveAt(se);
+                }
+            }
+        }
+
+        // The list is changed on the protocols' threads and read on the timer's and the UI's: those read a copy
+        List<SigninError> CopyOfReconList()
+        {
+            lock (ReconProtos)
+            {
+                return new List<SigninError>(ReconProtos);
             }
         }
 
         void UpdateReconList(IProtocolPlugin plugin, ShaimProtocolError error)
         {
-            var se = PluginInList(plugin);
-            if (se == -1)
+            lock (ReconProtos)
             {
-                var s = new SigninError(plugin, error);
-                ReconProtos.Add(s);
+                var se = PluginInList(plugin);
+                if (se == -1)
+                {
+                    var s = new SigninError(plugin, error);
+                    ReconProtos.Add(s);
+                }
+                else
+                {
+                    ReconProtos[se].Error = error;
+                }
             }
-            else
-            {
-                ReconProtos[se].Error = error;
-            }
+            var protos = CopyOfReconList();
 
             var invoker = new AnonInvoker(delegate {
                 if (_window == null) {
                     _interval = 3;
                     _retries = 0;
                     _reconmode = ReconModes.Sleeping;
-                    _window = new ProtocolErrorWindow(_core, ReconProtos);
+                    _window = new ProtocolErrorWindow(_core, protos);
                     _window.Closed += _window_Closed;
                     _window.Show();
                     _window.SetCustomText(string.Format(System.Globalization.CultureInfo.CurrentUICulture, stringTable.GetString("ReconnectingIn"), _interval));
                     _recontimer.Start();
                 }
                 else {
-                    _window.FillErrorList(ReconProtos);
+                    _window.FillErrorList(protos);
                 }
             });
 
@@ -202,7 +222,7 @@ namespace Reconnect
             _interval = 10;
             var atleastone = false;
             if ((_retries <= _maxretries) || (_maxretries == 0)) {
-                foreach (var se in ReconProtos)
+                foreach (var se in CopyOfReconList())
                 {
                     if (se.Error != ShaimProtocolError.None)
                     {
@@ -225,7 +245,7 @@ namespace Reconnect
 
         void DisconAllProtos()
         {
-            foreach (var se in ReconProtos)
+            foreach (var se in CopyOfReconList())
             {
                 if (!se.Plugin.IsConnected) {
                     var g = new ShaimSignOutEvent();
