@@ -322,7 +322,10 @@ namespace RemoteControl
             string destinationScreenname = plugin.UsernameFormatter(message.To);
 
             ShaimMessageSentEvent msgSentEvent = new ShaimMessageSentEvent();
-            this.sentMessageCache[msgSentEvent.UniqueId] = message;
+            lock (this.sentMessageCache)
+            {
+                this.sentMessageCache[msgSentEvent.UniqueId] = message;
+            }
 
             msgSentEvent.Contact = this.shaimCore.ContactList.GetFullContacts(plugin, destinationScreenname)[0];
             msgSentEvent.Message = message.Message;
@@ -413,6 +416,10 @@ namespace RemoteControl
                             {
                                 clearList.Add(callback);
                             }
+                            catch (TimeoutException)
+                            {
+                                clearList.Add(callback);
+                            }
                         });
 
                 foreach (IRemoteControlServiceCallback callback in clearList)
@@ -441,6 +448,10 @@ namespace RemoteControl
                             callback.SignedInChanged(isSignedIn);
                         }
                         catch (CommunicationException)
+                        {
+                            clearList.Add(callback);
+                        }
+                        catch (TimeoutException)
                         {
                             clearList.Add(callback);
                         }
@@ -473,6 +484,10 @@ namespace RemoteControl
                                 callback.MessageUndeliverable(message, reason);
                             }
                             catch (CommunicationException)
+                            {
+                                clearList.Add(callback);
+                            }
+                            catch (TimeoutException)
                             {
                                 clearList.Add(callback);
                             }

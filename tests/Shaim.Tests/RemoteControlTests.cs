@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.Xml;
@@ -128,6 +129,27 @@ namespace Shaim.Tests
       service.DisconnectAccount("remote", "secret");
       Assert.True(MsnTests.WaitFor(() => Count("SignedInChanged False") == 2));
       Assert.False(service.GetFrameworkProperty(FrameworkProperty.IsSignedIn));
+    }
+
+    /// <summary>A client that no longer reads: the service's callbacks to it time out.</summary>
+    private sealed class TimedOutClient : IRemoteControlServiceCallback
+    {
+      public void MessageReceived(InstantMessage message) { throw new TimeoutException(); }
+      public void SignedInChanged(bool isSignedIn) { throw new TimeoutException(); }
+      public void MessageUndeliverable(InstantMessage message, RemoteControl.MessageUndeliverableReason reason) { throw new TimeoutException(); }
+    }
+
+    [Fact]
+    public void AClientWhoseCallbackTimesOutIsDroppedAndTheOthersAreStillCalledBack()
+    {
+      object plugin = core.ListInstalledFunctionalityPlugins().Single(f => f.PluginInfo.PluginName == "RemoteControl.dll").Plugin;
+      object instance = ((ServiceHost) typeof(Plugin).GetField("serviceHost", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(plugin)).SingletonInstance;
+      var clients = (List<IRemoteControlServiceCallback>) instance.GetType().GetField("clientCallbacks", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(instance);
+      lock (clients) { clients.Insert(0, new TimedOutClient()); }
+
+      core.RaiseShaimEvent(new ShaimConnectionCompleteEvent());
+      Assert.True(MsnTests.WaitFor(() => Count("SignedInChanged False") == 1));
+      lock (clients) { Assert.Single(clients); }
     }
   }
 }
