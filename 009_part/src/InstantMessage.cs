@@ -87,5 +87,15 @@ namespace RemoteControl
             get { return this.timestamp; }
         }
         private DateTime timestamp = DateTime.Now;
+
+        /// <summary>
+        /// Sets the timestamp of a message that arrives over the service: the serializer runs no initializer.
+        /// </summary>
+        /// <param name="context">Unused.</param>
+        [OnDeserializing]
+        private void OnDeserializing(StreamingContext context)
+        {
+            this.timestamp = DateTime.Now;
+        }
     }
 }

@@ -206,7 +206,11 @@ namespace RemoteControl
         /// </summary>
         private void StopServer()
         {
-            if (this.serviceHost != null && this.serviceHost.State != CommunicationState.Closed)
+            if (this.serviceHost != null && this.serviceHost.State == CommunicationState.Faulted)
+            {
+                this.serviceHost.Abort();
+            }
+            else if (this.serviceHost != null && this.serviceHost.State != CommunicationState.Closed)
             {
                 this.serviceHost.Close();
             }
