@@ -58,19 +58,24 @@ namespace RemoteControl.Example
             service.ReloadPreferences();
 
             service.ConnectToAccount(Account, Password);
-            if (!callbacks.signedIn.WaitOne(30000))
+            try
             {
-                Console.WriteLine("Not signed in.");
-                return;
+                if (!callbacks.signedIn.WaitOne(30000))
+                {
+                    Console.WriteLine("Not signed in.");
+                    return;
+                }
+
+                service.SendMessage(new InstantMessage { Network = Network.Msn, From = args[2], To = args[4], Message = args[5] });
+                Console.WriteLine("Sent; printing callbacks for 10 seconds...");
+                Thread.Sleep(10000);
             }
-
-            service.SendMessage(new InstantMessage { Network = Network.Msn, From = args[2], To = args[4], Message = args[5] });
-            Console.WriteLine("Sent; printing callbacks for 10 seconds...");
-            Thread.Sleep(10000);
-
-            service.DisconnectAccount(Account, Password);
-            service.UnregisterServiceClient();
-            factory.Close();
+            finally
+            {
+                service.DisconnectAccount(Account, Password);
+                service.UnregisterServiceClient();
+                factory.Close();
+            }
         }
     }
 }
