@@ -256,8 +256,8 @@ namespace GaimEmoticons
                 if (this.activeReverseSet.ContainsKey(imgFile))
                 {
                     message = Regex.Replace(message, string.Format(CultureInfo.InvariantCulture, IMGREGEX,
-                        imgFile.Replace(@"\", @"\\")),
-                        activeReverseSet[imgFile]);
+                        Regex.Escape(imgFile)),
+                        activeReverseSet[imgFile].Replace("$", "$$"));
                 }
             }
         }
