@@ -64,6 +64,8 @@ namespace GaimEmoticons
             try
             {
                 this.activeEmoticonSet.Clear();
+                // the icon of a set loaded before stays open with the toolbar button it was given to
+                this.toolbarIcon = null;
                 string aLine;
 
                 string emoticonSet = Path.Combine(emoticonPackDirectory, loadedSet);
@@ -137,6 +139,10 @@ namespace GaimEmoticons
                             }
                             if (sk == ":)" || sk == ":-)")
                             {
+                                if (this.toolbarIcon != null)
+                                {
+                                    this.toolbarIcon.Dispose();
+                                }
                                 this.toolbarIcon = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                             }
                         }
