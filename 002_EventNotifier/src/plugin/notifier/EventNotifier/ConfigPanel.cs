@@ -208,20 +208,22 @@ using System.Globalization;
 
         private string BrowseForSoundFile(string originalFile)
         {
-            OpenFileDialog openSound = new OpenFileDialog();
-            openSound.AutoUpgradeEnabled = true;
-            openSound.CheckFileExists = true;
-            openSound.DefaultExt = ".wav";
-            openSound.FileName = Path.GetFileName(originalFile);
-            openSound.Filter = "WAV files (*.wav)|*.wav";
-            openSound.FilterIndex = 0;
-            openSound.InitialDirectory = Path.GetDirectoryName(originalFile);
-            openSound.Multiselect = false;
-            openSound.Title = "Browse for sound";
-            if (openSound.ShowDialog(this) != DialogResult.OK)
-                return originalFile;
+            using (OpenFileDialog openSound = new OpenFileDialog())
+            {
+                openSound.AutoUpgradeEnabled = true;
+                openSound.CheckFileExists = true;
+                openSound.DefaultExt = ".wav";
+                openSound.FileName = Path.GetFileName(originalFile);
+                openSound.Filter = "WAV files (*.wav)|*.wav";
+                openSound.FilterIndex = 0;
+                openSound.InitialDirectory = Path.GetDirectoryName(originalFile);
+                openSound.Multiselect = false;
+                openSound.Title = "Browse for sound";
+                if (openSound.ShowDialog(this) != DialogResult.OK)
+                    return originalFile;
 
-            return openSound.FileName;
+                return openSound.FileName;
+            }
         }
 
         #endregion Browse for sound buttons
