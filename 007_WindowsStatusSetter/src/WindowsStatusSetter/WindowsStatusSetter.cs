@@ -220,14 +220,20 @@ namespace WindowsStatusSetter
 
     public void Dispose()
     {
+      _core.PreferencesUpdated -= ReadPreferences;
       if (_attached)
       {
         SystemEvents.SessionSwitch -= SystemEvents_SessionSwitch;
-        if (_timer != null)
-        {
-          _timer.Stop();
-          _timer.Dispose();
-        }
+        _core.InternalEvent -= CoreEvents;
+        _core.UnregisterHandler(new ShaimConnectionCompleteEvent.Handler(ConnectionComplete));
+        _core.SignedInChanged -= core_SignedInChanged;
+        _core.UnregisterHandler(new ShaimProtocolErrorEvent.Handler(ProtocolDisconnected));
+        _core.AvailableStatusChanged -= core_AvailableStatusChanged;
+      }
+      if (_timer != null)
+      {
+        _timer.Stop();
+        _timer.Dispose();
       }
     }
 
