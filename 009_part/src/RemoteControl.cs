@@ -206,6 +206,12 @@ namespace RemoteControl
         /// </summary>
         private void StopServer()
         {
+            // the service of a stopped host calls back no more clients and handles no more events
+            if (this.serviceHost != null)
+            {
+                ((IDisposable)this.serviceHost.SingletonInstance).Dispose();
+            }
+
             if (this.serviceHost != null && this.serviceHost.State == CommunicationState.Faulted)
             {
                 this.serviceHost.Abort();

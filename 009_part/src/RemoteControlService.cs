@@ -624,6 +624,10 @@ namespace RemoteControl
         {
             this.shaimCore.UnregisterHandler(
                 new ShaimMessageReceivedEvent.Handler(this.IncomingMessage));
+            this.shaimCore.UnregisterHandler(
+                new ShaimMessageUndeliverableEvent.Handler(this.MessageUndeliverable));
+            this.shaimCore.SignedInChanged -= this.shaimCore_SignedInChanged;
+            this.clearCacheTimer.Dispose();
         }
 
         #endregion

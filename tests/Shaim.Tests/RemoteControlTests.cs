@@ -131,6 +131,19 @@ namespace Shaim.Tests
       Assert.False(service.GetFrameworkProperty(FrameworkProperty.IsSignedIn));
     }
 
+    [Fact]
+    public void AfterTheServerPortChangesTheNewServiceCallsBackAndTheOldOneNoMore()
+    {
+      int port = nextPort += 2;
+      core.SaveSetting("RemoteControl", "ServerPort", port);
+      var moved = new DuplexChannelFactory<IRemoteControlService>(new InstanceContext(this), new NetTcpBinding(), "net.tcp://localhost:" + port + "/RemoteControl/RemoteControlService");
+      moved.CreateChannel().RegisterServiceClient();
+
+      core.RaiseShaimEvent(new ShaimConnectionCompleteEvent());
+      Assert.True(MsnTests.WaitFor(() => Count("SignedInChanged False") == 1));
+      moved.Abort();
+    }
+
     /// <summary>A client that no longer reads: the service's callbacks to it time out.</summary>
     private sealed class TimedOutClient : IRemoteControlServiceCallback
     {
