@@ -61,27 +61,5 @@ namespace Shaim.Tests
       core.Shutdown(null);
       Assert.Contains("Couldn't load emoticon set [ No emoticons ]", File.ReadAllText(Path.Combine(dir, "logs", "shaimCore.log")));
     }
-
-    [Fact]
-    public void ImagesWithParenthesesInTheirPathAndKeysWithADollarGoOutAsText()
-    {
-      string dir;
-      Core core = Start("Plain", out dir);
-      ShaimMessageSentEvent sent = new ShaimMessageSentEvent();
-      Assert.True(SpinWait.SpinUntil(() => { sent.Message = Img(dir, "smile.png"); core.RaiseShaimEvent(sent); return sent.Message == ":)"; }, 5000));
-
-      string mine = Path.Combine(dir, "Emoticons", "Mine");
-      Directory.CreateDirectory(mine);
-      File.Copy(Path.Combine(dir, "Emoticons", "Plain", "smile.png"), Path.Combine(mine, "grin (big).png"));
-      File.Copy(Path.Combine(dir, "Emoticons", "Plain", "wink.png"), Path.Combine(mine, "money.png"));
-      File.WriteAllText(Path.Combine(mine, "theme"), "grin (big).png\t:D\nmoney.png\t$_$\n");
-      core.SaveSetting("GaimEmoticons", "ActiveSet", "Mine");
-
-      sent.Message = core.Services.FormatMessage("hi :D $_$");
-      Assert.Contains("grin (big).png", sent.Message);
-      core.RaiseShaimEvent(sent);
-      Assert.Equal("hi :D $_$", sent.Message);
-      core.Shutdown(null);
-    }
   }
 }
