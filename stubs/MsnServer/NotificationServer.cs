@@ -1,15 +1,19 @@
 // Stand-in for the retired MSN service: the notification server. Sign-in with the ticket the login server
 // issued, the contact list and groups, presence and personal messages passed to the users who list each other,
-// list changes (kept in memory), switchboard requests and the invitations to them.
+// list changes (kept in memory), switchboard requests and the invitations to them, and the challenge (CHL/QRY).
 using System;
 using System.Collections.Generic;
 using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
 
 namespace MsnServer
 {
     class NotificationServer
     {
         static readonly Dictionary<string, NotificationServer> Online = new Dictionary<string, NotificationServer>();
+        // the product ids the server knows and their keys: MsnLib's
+        static readonly Dictionary<string, string> ProductKeys = new Dictionary<string, string> { { "<product-id>", "<product-key>" } };
 
         private Conn _conn;
         private Account _acc;
@@ -18,6 +22,7 @@ namespace MsnServer
         private string _caps;
         private string _obj;
         private byte[] _psm;
+        private string _chl;
 
         public static void Run(TcpClient client)
         {
@@ -71,7 +76,16 @@ namespace MsnServer
                             _conn.Send("XFR " + t + " SB " + Program.Host + ":" + Program.SbPort + " CKI " + key);
                             break;
                         case "PNG": _conn.Send("QNG 50"); break;
-                        case "QRY": _conn.Send("QRY " + t); break; // the client's product key is a placeholder: the answer is not checked
+                        case "QRY":
+                            string productKey;
+                            if (p.Length < 3 || !ProductKeys.TryGetValue(p[2], out productKey)
+                                || Encoding.ASCII.GetString(payload) != QryHash(_chl, p[2], productKey))
+                            {
+                                _conn.Send("540 " + t);
+                                return;
+                            }
+                            _conn.Send("QRY " + t);
+                            break;
                         case "OUT": return;
                         default: _conn.Send("200 " + t); break;
                     }
@@ -120,7 +134,36 @@ namespace MsnServer
                 _conn.Send(pair.Value.Groups.Count > 0 ? lst + " " + string.Join(",", pair.Value.Groups) : lst);
             }
             lock (Program.Rnd)
-                _conn.Send("CHL 0 " + Program.Rnd.Next(100000000, 999999999) + Program.Rnd.Next(100000000, 999999999));
+                _chl = Program.Rnd.Next(100000000, 999999999).ToString() + Program.Rnd.Next(100000000, 999999999);
+            _conn.Send("CHL 0 " + _chl);
+        }
+
+        /// <summary>The MSNP11 answer to a challenge: the MD5 of challenge and product key, its four 32-bit parts each
+        /// masked with 0x7FFFFFFF, keys a hash of challenge and product id (padded with '0' to a multiple of 8 bytes)
+        /// whose two halves, reduced modulo 0x7FFFFFFF, are XORed into the MD5; as hex, little-endian parts.</summary>
+        static string QryHash(string chl, string productId, string productKey)
+        {
+            byte[] md5 = MD5.Create().ComputeHash(Encoding.ASCII.GetBytes(chl + productKey));
+            ulong[] h = new ulong[4];
+            for (int i = 0; i < 4; i++)
+                h[i] = BitConverter.ToUInt32(md5, i * 4) & 0x7FFFFFFFu;
+            string s = chl + productId;
+            byte[] b = Encoding.ASCII.GetBytes(s.PadRight((s.Length + 7) / 8 * 8, '0'));
+            ulong high = 0, low = 0;
+            for (int i = 0; i < b.Length; i += 8)
+            {
+                ulong temp = (0x0E79A9C1UL * BitConverter.ToUInt32(b, i)) % 0x7FFFFFFF;
+                temp = (h[0] * (temp + high) + h[1]) % 0x7FFFFFFF;
+                high = (h[2] * ((BitConverter.ToUInt32(b, i + 4) + temp) % 0x7FFFFFFF) + h[3]) % 0x7FFFFFFF;
+                low += high + temp;
+            }
+            high = (high + h[1]) % 0x7FFFFFFF;
+            low = (low + h[3]) % 0x7FFFFFFF;
+            var answer = new StringBuilder();
+            for (int i = 0; i < 4; i++)
+                foreach (byte x in BitConverter.GetBytes(BitConverter.ToUInt32(md5, i * 4) ^ (uint)(i % 2 == 0 ? high : low)))
+                    answer.Append(x.ToString("x2"));
+            return answer.ToString();
         }
 
         private void Chg(string[] p, string line)
@@ -169,6 +212,19 @@ namespace MsnServer
         private void Adc(string[] p)
         {
             int list = Program.ListBit(p[2]);
+            if (list == 1 && p[3].StartsWith("C=") && p.Length > 4)
+            {
+                // a contact of the forward list put into one of the user's groups
+                foreach (Contact entry in _acc.Contacts.Values)
+                    if ("C=" + entry.Guid == p[3] && _acc.Groups.Exists(g => g.Value.ToString() == p[4]))
+                    {
+                        entry.Groups.Add(new Guid(p[4]));
+                        _conn.Send(string.Join(" ", p));
+                        return;
+                    }
+                _conn.Send("224 " + p[1]);
+                return;
+            }
             string who = p[3].Substring(2);
             Account other;
             if (!Program.Accounts.TryGetValue(who, out other))

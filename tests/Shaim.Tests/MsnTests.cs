@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 
 using renvevio.shaim;
@@ -19,7 +20,7 @@ namespace Shaim.Tests
     private const string Accounts = "user alice@shaim.test alicepw Alice\ngroup Friends\ngroup Work\ncontact bob@shaim.test FL,AL Friends\n"
       + "contact dave@shaim.test FL,AL Work\n"
       + "user bob@shaim.test bobpw Bob\ncontact alice@shaim.test FL,AL\n"
-      + "user carol@shaim.test carolpw Carol\ncontact alice@shaim.test FL,AL\n"
+      + "user carol@shaim.test carolpw Carol\ngroup Family\ncontact alice@shaim.test FL,AL\n"
       + "user dave@shaim.test davepw Dave\ncontact alice@shaim.test FL,AL\n";
     public const int Port = 18630;
 
@@ -149,6 +150,18 @@ namespace Shaim.Tests
       return contact;
     }
 
+    /// <summary>The MsnLib plug-in assembly, as the core loads it.</summary>
+    private static Assembly MsnLib()
+    {
+      return Assembly.LoadFrom(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "plugins", "protocols", "MsnLib.dll"));
+    }
+
+    /// <summary>The plug-in's renvevio.MsnLib.Session.</summary>
+    private static dynamic Session(IProtocolPlugin plugin)
+    {
+      return plugin.GetType().GetField("_session", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(plugin);
+    }
+
     /// <summary>The contact, once the other user is seen online.</summary>
     private ShaimContact Online(IProtocolPlugin plugin, string name)
     {
@@ -214,6 +227,31 @@ namespace Shaim.Tests
 
       ((IUserInfoPlugin)alice).SetUserInfo("at <b>work</b>");
       Event<ShaimContactUpdateEvent>(e => e.Changes.Any(c => c.Contact.Protocol == bob && c.Contact.Info.Profile == "at work"));
+
+      // its length is counted in UTF-8 bytes
+      string note = "в отпуске до понедельника, пишите на рабочую почту";
+      ((IUserInfoPlugin)alice).SetUserInfo(note);
+      Event<ShaimContactUpdateEvent>(e => e.Changes.Any(c => c.Contact.Protocol == bob && c.Contact.Info.Profile == note));
+    }
+
+    [Fact]
+    public void AContactAddedIntoAGroupIsPutIntoIt()
+    {
+      IProtocolPlugin carol = SignIn("carol@shaim.test", "carolpw")[0];
+      Event<ShaimConnectionCompleteEvent>(e => e.Plugin == carol);
+      dynamic session = Session(carol);
+      string family = session.Userlist.FindGroupByName("Family").ID;
+      session.NotificationBoard.AddContact("dave@shaim.test", "Dave", family, (dynamic)Enum.Parse(MsnLib().GetType("renvevio.MsnLib.UserListType"), "Forward"));
+      Assert.True(WaitFor(() => Regex.IsMatch(server.Output, "> ADC \\d+ FL C=[-0-9a-f]+ " + family)), server.Output);
+    }
+
+    [Fact]
+    public void TheChallengeIsAnsweredWithTheMsnp11Hash()
+    {
+      // answers of the MSNP11 algorithm for MsnLib's product id and key, to challenges of 18 and 20 digits
+      MethodInfo hash = MsnLib().GetType("renvevio.MsnLib.Utility.Notification").GetMethod("Create11QryHash", BindingFlags.NonPublic | BindingFlags.Static);
+      Assert.Equal("7f1e6b9ae166738d02459cc3d8dd00e3", hash.Invoke(null, new object[] { "462642859319444228" }));
+      Assert.Equal("de7a2eff98688332ad5569c52832d8bd", hash.Invoke(null, new object[] { "12345678901234567890" }));
     }
 
     [Fact]

@@ -136,7 +136,7 @@ namespace renvevio.MsnLib.Utility {
                 alias = passport;
             }
 
-            if (groupid != "") {
+            if (!string.IsNullOrEmpty(groupid)) {
                 adcCache[passport] = groupid;
             }
 
@@ -167,7 +167,7 @@ namespace renvevio.MsnLib.Utility {
             string psm = HttpUtility.HtmlEncode(message);
             string mediastring = string.Format(MEDIAFORMAT, CurrentMedia.Office, "", "");
             string payload = string.Format(UUXFORMAT, psm, "");
-            _proc.SendCommandNoNewline("UUX", "{0}\r\n{1}", payload.Length, payload);
+            _proc.SendCommandNoNewline("UUX", "{0}\r\n{1}", Encoding.UTF8.GetByteCount(payload), payload);
         }
 
         public void StartKeepaliveTimer() {
@@ -220,6 +220,7 @@ namespace renvevio.MsnLib.Utility {
             reg.RegisterHandlerForServerCommand("SBS", SbsCmd);
 
             reg.RegisterHandlerForError("ADD", AddError);
+            reg.RegisterHandlerForError("ADC", AddError);
             reg.RegisterHandlerForError("REG", RegError);
             reg.RegisterHandlerForError("RMG", RmgError);
             reg.RegisterHandlerForError("USR", UsrError);
@@ -297,6 +298,7 @@ namespace renvevio.MsnLib.Utility {
 
         private void AdcCmd(CommandProcessor processor, MsnCommand command) {
             string passport = "";
+            string contactid = "";
             UserListType listType = UserList.GetListTypeByName(command.Parameters[1]);
             for (int i = 1; i < command.Parameters.Count; i++) {
                 string rawParam = command.Parameters[i];
@@ -305,13 +307,14 @@ namespace renvevio.MsnLib.Utility {
                 } else if (rawParam.StartsWith("F=")) {
                     rawParam.Substring(2);
                 } else if (rawParam.StartsWith("C=")) {
-                    rawParam.Substring(2);
+                    contactid = rawParam.Substring(2);
                 }
             }
                 if (listType == UserListType.Forward) {
                     if (adcCache.ContainsKey(passport)) {
                         string groupid = adcCache[passport];
                         adcCache.Remove(passport);
+                        _proc.SendCommand("ADC", "FL C={0} {1}", contactid, groupid);
                     }
                 }
         }
@@ -679,7 +682,7 @@ namespace renvevio.MsnLib.Utility {
             string[] prms = null;
             prms = trans.Parameters.Split(' ');
             lType = UserList.GetListTypeByName(prms[0]);
-            passport = prms[1];
+            passport = prms[1].StartsWith("N=") ? prms[1].Substring(2) : prms[1];
             switch (lType) {
                 case UserListType.Forward: {
                         if (error == 210) {
@@ -706,6 +709,8 @@ namespace renvevio.MsnLib.Utility {
                         }
                 }
             }
+
+            Logging.WriteString(string.Format("Could not add {0} to the {1} list{2}", passport, prms[0], reason));
         }
 
         private void RegError(CommandProcessor processor, Transaction trans, int error) {
@@ -720,7 +725,7 @@ namespace renvevio.MsnLib.Utility {
         private static string Create11QryHash(string arg) {
             byte[] chl = MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(arg + MSNP11CHALLENGE));
             string chlProd = arg + MSNP11PRODUCTID;
-            string filler = new string('0', 8 - (chlProd.Length % 8));
+            string filler = new string('0', (8 - (chlProd.Length % 8)) % 8);
             byte[] prodString = Encoding.ASCII.GetBytes(chlProd + filler);
             uint[] md5Ints = new uint[chl.Length / 4];
             for (int i = 0; i < md5Ints.Length; i++) {
@@ -748,7 +753,7 @@ namespace renvevio.MsnLib.Utility {
                 ulong temp = prodInts[i];
                 temp = (0x0E79A9C1 * temp) % 0x7FFFFFFF;
                 temp += high;
-                temp = (md5Ints[0] * temp + md5Ints[1]);
+                temp = (md5Ints[0] * temp + md5Ints[1]) % 0x7FFFFFFF;
                 // Step 4.2
                 high = prodInts[i + 1];
                 high = (high + temp) % 0x7FFFFFFF;
