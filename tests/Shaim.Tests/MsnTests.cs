@@ -4,7 +4,11 @@ using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -45,6 +49,12 @@ namespace Shaim.Tests
       server.OutputDataReceived += (s, e) => { lock (output) { output.AppendLine(e.Data); } };
       server.BeginOutputReadLine();
       Assert.True(MsnTests.WaitFor(() => Output.Contains("MsnServer ready")), "the stand-in MSN server did not start: " + Output);
+    }
+
+    /// <summary>The server's TLS certificate (for nexus.passport.com and localhost, trusted by Mono here).</summary>
+    public string Certificate
+    {
+      get { return Path.Combine(dir, "cert", "msn-server.pfx"); }
     }
 
     /// <summary>What the server has printed: every line it received and sent.</summary>
@@ -252,6 +262,47 @@ namespace Shaim.Tests
       MethodInfo hash = MsnLib().GetType("renvevio.MsnLib.Utility.Notification").GetMethod("Create11QryHash", BindingFlags.NonPublic | BindingFlags.Static);
       Assert.Equal("7f1e6b9ae166738d02459cc3d8dd00e3", hash.Invoke(null, new object[] { "462642859319444228" }));
       Assert.Equal("de7a2eff98688332ad5569c52832d8bd", hash.Invoke(null, new object[] { "12345678901234567890" }));
+    }
+
+    [Fact]
+    public void AServerNameThatDoesNotResolveIsReportedToTheCaller()
+    {
+      string error = null;
+      Action<Socket, string> connected = (socket, message) => error = message;
+      MethodInfo connect = MsnLib().GetType("renvevio.MsnLib.Utility.ServerConnection").GetMethod("CreateDirectConnectSocket");
+      connect.Invoke(null, new object[] { "no-such-host.invalid", MsnServerFixture.Port, connected });
+      Assert.True(WaitFor(() => error != null));
+      Assert.StartsWith("Cannot resolve server", error);
+    }
+
+    [Fact]
+    public void ANexusThatHangsUpBeforeTheBlankLineFailsTheLogin()
+    {
+      // a nexus that closes the connection after its status line, reached through the session's socket factory
+      TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+      listener.Start();
+      ThreadPool.QueueUserWorkItem(state => {
+        using (TcpClient client = listener.AcceptTcpClient()) {
+          SslStream ssl = new SslStream(client.GetStream());
+          ssl.AuthenticateAsServer(new X509Certificate2(server.Certificate, ""));
+          ssl.Read(new byte[1024], 0, 1024);
+          ssl.Write(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\n"));
+        }
+      });
+      Assembly msnlib = MsnLib();
+      object session = Activator.CreateInstance(msnlib.GetType("renvevio.MsnLib.Session"), "alice@shaim.test", "alicepw");
+      Action<string, int, Delegate> factory = (host, port, callback) =>
+        callback.DynamicInvoke(new TcpClient("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port).Client, "");
+      session.GetType().GetProperty("ProxiedSocketFactory").SetValue(session,
+        Delegate.CreateDelegate(msnlib.GetType("renvevio.MsnLib.ProxiedSocketFactoryDelegate"), factory.Target, factory.Method));
+      object nexus = Activator.CreateInstance(msnlib.GetType("renvevio.MsnLib.Utility.Nexus"), session);
+      string failure = null;
+      Action<object, string> failed = (sender, message) => failure = message;
+      EventInfo connectionFailed = nexus.GetType().GetEvent("ConnectionFailed");
+      connectionFailed.AddEventHandler(nexus, Delegate.CreateDelegate(connectionFailed.EventHandlerType, failed.Target, failed.Method));
+      nexus.GetType().GetMethod("Connect").Invoke(nexus, new object[] { "" });
+      Assert.True(WaitFor(() => failure != null));
+      listener.Stop();
     }
 
     [Fact]

@@ -389,7 +389,20 @@ namespace renvevio.MsnLib.Utility
             {
                 string error = "Cannot resolve server:" + Environment.NewLine + err.Message;
                 entry = new IPHostEntry();
-                entry.AddressList = Dns.GetHostAddresses(data.Server); // try for a quicker resolution
+                try
+                {
+                    entry.AddressList = Dns.GetHostAddresses(data.Server); // try for a quicker resolution
+                }
+                catch (Exception)
+                {
+                    entry.AddressList = new IPAddress[0];
+                }
+                if (entry.AddressList.Length == 0)
+                {
+                    data.Socket.Close();
+                    data.Callback.DynamicInvoke(new object[] { data.Socket, error });
+                    return;
+                }
             }
             IPAddress addr = entry.AddressList[0];
             IPEndPoint remotePoint = new IPEndPoint(addr,data.Port);

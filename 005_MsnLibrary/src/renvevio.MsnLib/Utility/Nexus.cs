@@ -93,13 +93,16 @@ namespace renvevio.MsnLib.Utility
 			string errmsg;
 
 			int count;
+			int read;
 			try
 			{
-				count = (_rdrread += this._stream.EndRead(res));
+				count = (_rdrread += (read = this._stream.EndRead(res)));
 				buffer = (byte[])res.AsyncState;
 				// This IndexOf() function returns the index of "\r\n\r\n" in buffer
 				if (Marshal.IndexOf(buffer, UTF8Encoding.ASCII.GetBytes("\r\n\r\n"), 0) == -1)
 				{
+					if (read == 0 || count == buffer.Length)
+						throw new Exception("The reply ended before its headers did");
 					this._stream.BeginRead(buffer, count, buffer.Length - count, new AsyncCallback(this.GotLoginServer), buffer);
 					return;
 				}
@@ -117,6 +120,8 @@ namespace renvevio.MsnLib.Utility
 			header = rdr.IndexOf("PassportURLs");
 			if (header == -1)
 			{
+				if (ConnectionFailed != null)
+					ConnectionFailed(this, "Nexus named no login server");
 				this.Disconnect();
 				return;
 			}
@@ -135,6 +140,8 @@ namespace renvevio.MsnLib.Utility
 			}
 			else
 			{
+				if (ConnectionFailed != null)
+					ConnectionFailed(this, "Nexus named no login server");
 				this.Disconnect();
 				return;
 			}
@@ -209,9 +216,12 @@ namespace renvevio.MsnLib.Utility
 
 			try
 			{
-				prog.BytesRead += this._stream.EndRead(res);
+				int read = this._stream.EndRead(res);
+				prog.BytesRead += read;
 				if (Marshal.IndexOf(prog.Buffer, UTF8Encoding.ASCII.GetBytes("\r\n\r\n"), 0) == -1)
 				{
+					if (read == 0 || prog.BytesRead == prog.Buffer.Length)
+						throw new Exception("The reply ended before its headers did");
 					this._stream.BeginRead(prog.Buffer, prog.BytesRead, prog.Buffer.Length - prog.BytesRead, new AsyncCallback(this.GotCookie), prog);
 					return;
 				}
@@ -250,19 +260,27 @@ namespace renvevio.MsnLib.Utility
 			if ((index = rdr.IndexOf("HTTP/1.1 200 OK")) != -1)
 			{
 				index = rdr.IndexOf("Authentication-Info: ", index);
-				if (index == -1 && AuthenticationFailed != null)
+				if (index != -1 && (index = rdr.IndexOf("from-PP='", index)) != -1)
+					endindex = rdr.IndexOf("'", index + ("from-PP='").Length);
+				if (index == -1 || endindex == -1)
 				{
-					AuthenticationFailed(this, "Authenticated okay, but received no authentication information");
+					if (AuthenticationFailed != null)
+						AuthenticationFailed(this, "Authenticated okay, but received no authentication information");
 					this.Disconnect();
 					return;
 				}
-				index = rdr.IndexOf("from-PP='", index) + ("from-PP='").Length;
-				endindex = rdr.IndexOf("'", index);
+				index += ("from-PP='").Length;
 				this._params = rdr.Substring(index, endindex - index);
 				this._authcomplete = true;
 
 				if (this.Authenticated != null)
 					this.Authenticated(this, this._params);
+			}
+			else
+			{
+				if (ConnectionFailed != null)
+					ConnectionFailed(this, "The login server answered: " + rdr.Substring(0, rdr.IndexOf("\r\n")));
+				this.Disconnect();
 			}
 		}
 
