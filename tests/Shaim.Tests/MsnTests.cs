@@ -172,6 +172,28 @@ namespace Shaim.Tests
       return plugin.GetType().GetField("_session", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(plugin);
     }
 
+    /// <summary>Sends an MSNSLP file INVITE with this context through a switchboard, in P2P chunks of 1202 bytes of one
+    /// message; returns their number.</summary>
+    private static int SendFileInvite(dynamic switchboard, string from, string to, byte[] context)
+    {
+      string request = "EUF-GUID: {5D3E02AB-6190-11D3-BBBB-00C04F795683}\r\nSessionID: 4242\r\nAppID: 2\r\nContext: " + Convert.ToBase64String(context) + "\r\n\r\n\0";
+      byte[] slp = Encoding.UTF8.GetBytes("INVITE MSNMSGR:" + to + " MSNSLP/1.0\r\nTo: <msnmsgr:" + to + ">\r\nFrom: <msnmsgr:" + from + ">\r\n"
+        + "Via: MSNSLP/1.0/TLP ;branch={" + Guid.NewGuid() + "}\r\nCSeq: 0\r\nCall-ID: {" + Guid.NewGuid() + "}\r\nMax-Forwards: 0\r\n"
+        + "Content-Type: application/x-msnmsgr-sessionreqbody\r\nContent-Length: " + request.Length + "\r\n\r\n" + request);
+      Assembly msnlib = ((object)switchboard).GetType().Assembly;
+      int chunks = 0;
+      for (int offset = 0; offset < slp.Length; offset += 1202, chunks++) {
+        dynamic chunk = Activator.CreateInstance(msnlib.GetType("renvevio.MsnLib.Utility.Message"), Enum.Parse(msnlib.GetType("renvevio.MsnLib.MessageType"), "SLP"));
+        chunk.SetAttribute("P2P-Dest", to);
+        chunk.Header.MsgID = 77u;
+        chunk.Header.Offset = (ulong)offset;
+        chunk.Header.TotalSize = (ulong)slp.Length;
+        chunk.SetBinaryData(slp.Skip(offset).Take(1202).ToArray());
+        switchboard.SendMessage(chunk);
+      }
+      return chunks;
+    }
+
     /// <summary>The contact, once the other user is seen online.</summary>
     private ShaimContact Online(IProtocolPlugin plugin, string name)
     {
@@ -242,6 +264,49 @@ namespace Shaim.Tests
       string note = "в отпуске до понедельника, пишите на рабочую почту";
       ((IUserInfoPlugin)alice).SetUserInfo(note);
       Event<ShaimContactUpdateEvent>(e => e.Changes.Any(c => c.Contact.Protocol == bob && c.Contact.Info.Profile == note));
+    }
+
+    [Fact]
+    public void AUserNotOnTheListWritesTypesOffersAFileAndCancelsAnInvitation()
+    {
+      // carol has alice on her list; alice has not added carol
+      IProtocolPlugin[] plugins = SignIn("alice@shaim.test", "alicepw", "carol@shaim.test", "carolpw");
+      IProtocolPlugin alice = plugins[0], carol = plugins[1];
+      Event<ShaimConnectionCompleteEvent>(e => e.Plugin == alice);
+      ShaimContact aliceOfCarol = Online(carol, "alice@shaim.test");
+      core.RaiseShaimEvent(new ShaimMessageSentEvent { Contact = aliceOfCarol, Message = "it is carol" });
+      ShaimMessageReceivedEvent atAlice = Event<ShaimMessageReceivedEvent>(e => e.Contact.Protocol == alice);
+      Assert.Equal("carol@shaim.test", atAlice.Contact.Name);
+      Assert.Equal("it is carol", atAlice.Message);
+
+      // on a second switchboard, which carol opens as a conversation does: typing, a file of 3 GB
+      Assembly msnlib = carol.GetType().Assembly;
+      dynamic switchboard = Activator.CreateInstance(msnlib.GetType("renvevio.MsnLib.Utility.Switchboard"), Session(carol),
+        Enum.Parse(msnlib.GetType("renvevio.MsnLib.Utility.SwitchboardType"), "Conversation"));
+      switchboard.UsersToInvite.Add("alice@shaim.test");
+      switchboard.Connect();
+      Assert.True(WaitFor(() => switchboard.Participants.Count == 1));
+      switchboard.SendTypingNotification();
+      Assert.Same(atAlice.Contact, Event<ShaimTypingNotificationReceivedEvent>(e => e.Contact.Protocol == alice).Contact);
+      byte[] context = new byte[40];
+      BitConverter.GetBytes(3000000000L).CopyTo(context, 8);
+      Encoding.Unicode.GetBytes("disk.iso").CopyTo(context, 20);
+      SendFileInvite(switchboard, "carol@shaim.test", "alice@shaim.test", context);
+      ShaimFileTransferInvitationEvent offer = Event<ShaimFileTransferInvitationEvent>(e => true);
+      Assert.Equal("disk.iso", offer.FileName);
+      Assert.Equal(3000000000L, offer.FileSize);
+      Assert.Same(atAlice.Contact, offer.FileTransfer.Other);
+
+      // an invitation's cancel carries no application id
+      string cancelled = null;
+      Action<object, string, string> onCancel = (session, cookie, reason) => cancelled = cookie + " " + reason;
+      EventInfo cancel = ((object)Session(alice)).GetType().GetEvent("FileTransferCancelled");
+      cancel.AddEventHandler(Session(alice), Delegate.CreateDelegate(cancel.EventHandlerType, onCancel.Target, onCancel.Method));
+      dynamic invite = Activator.CreateInstance(msnlib.GetType("renvevio.MsnLib.Utility.Message"), Enum.Parse(msnlib.GetType("renvevio.MsnLib.MessageType"), "Text"));
+      invite.ContentType = "text/x-msmmsginvite";
+      invite.SetBinaryData(Encoding.UTF8.GetBytes("Invitation-Command: CANCEL\r\nInvitation-Cookie: 1234\r\nCancel-Code: REJECT\r\n\r\n"));
+      switchboard.SendMessage(invite);
+      Assert.True(WaitFor(() => cancelled == "1234 REJECT"));
     }
 
     [Fact]
@@ -340,23 +405,7 @@ namespace Shaim.Tests
       BitConverter.GetBytes(2).CopyTo(context, 4);
       BitConverter.GetBytes(123456L).CopyTo(context, 8);
       Encoding.Unicode.GetBytes(name).CopyTo(context, 20);
-      string request = "EUF-GUID: {5D3E02AB-6190-11D3-BBBB-00C04F795683}\r\nSessionID: 4242\r\nAppID: 2\r\nContext: " + Convert.ToBase64String(context) + "\r\n\r\n\0";
-      byte[] slp = Encoding.UTF8.GetBytes("INVITE MSNMSGR:alice@shaim.test MSNSLP/1.0\r\nTo: <msnmsgr:alice@shaim.test>\r\nFrom: <msnmsgr:bob@shaim.test>\r\n"
-        + "Via: MSNSLP/1.0/TLP ;branch={" + Guid.NewGuid() + "}\r\nCSeq: 0\r\nCall-ID: {" + Guid.NewGuid() + "}\r\nMax-Forwards: 0\r\n"
-        + "Content-Type: application/x-msnmsgr-sessionreqbody\r\nContent-Length: " + request.Length + "\r\n\r\n" + request);
-      Assert.True(slp.Length > 1202);
-      dynamic session = bob.GetType().GetField("_session", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(bob);
-      dynamic switchboard = session.Switches[0];
-      Assembly msnlib = bob.GetType().Assembly;
-      for (int offset = 0; offset < slp.Length; offset += 1202) {
-        dynamic chunk = Activator.CreateInstance(msnlib.GetType("renvevio.MsnLib.Utility.Message"), Enum.Parse(msnlib.GetType("renvevio.MsnLib.MessageType"), "SLP"));
-        chunk.SetAttribute("P2P-Dest", "alice@shaim.test");
-        chunk.Header.MsgID = 77u;
-        chunk.Header.Offset = (ulong)offset;
-        chunk.Header.TotalSize = (ulong)slp.Length;
-        chunk.SetBinaryData(slp.Skip(offset).Take(1202).ToArray());
-        switchboard.SendMessage(chunk);
-      }
+      Assert.Equal(2, SendFileInvite(Session(bob).Switches[0], "bob@shaim.test", "alice@shaim.test", context));
 
       ShaimFileTransferInvitationEvent offer = Event<ShaimFileTransferInvitationEvent>(e => true);
       Assert.Equal(name, offer.FileName);

@@ -369,7 +369,7 @@ namespace MsnLib
         private void _session_TypingNotificationReceived(Session sess, User user)
         {
             ShaimTypingNotificationReceivedEvent evnt = new ShaimTypingNotificationReceivedEvent();
-            evnt.Contact = GetContacts(user)[0];
+            evnt.Contact = GetContacts(user, true)[0];
             evnt.Notification = ShaimTypingNotification.Typing;
 
             shaimCore.RaiseShaimEvent(evnt);
@@ -379,7 +379,7 @@ namespace MsnLib
         {
             ShaimMessageReceivedEvent evnt = new ShaimMessageReceivedEvent();
             evnt.ChatRoom = null;
-            evnt.Contact = GetContacts(user)[0];
+            evnt.Contact = GetContacts(user, true)[0];
             evnt.Flags = MessageFlags.None;
             evnt.Message = htmlmessage;
 
@@ -390,16 +390,16 @@ namespace MsnLib
         {
             ShaimMessageReceivedEvent evnt = new ShaimMessageReceivedEvent();
             evnt.ChatRoom = null;
-            evnt.Contact = GetContacts(user)[0];
+            evnt.Contact = GetContacts(user, true)[0];
             evnt.Flags = MessageFlags.Nudge;
             evnt.Message = string.Format("{0} has sent you a nudge", evnt.Contact.Parent.DisplayName);
 
             shaimCore.RaiseShaimEvent(evnt);
         }
 
-        private void _session_FileTransferInvitationReceived(Session sess, User inviter, string filename, int filesize, string cookie, MemoryStream preview)
+        private void _session_FileTransferInvitationReceived(Session sess, User inviter, string filename, long filesize, string cookie, MemoryStream preview)
         {
-            ShaimContact contact = GetContacts(inviter)[0];
+            ShaimContact contact = GetContacts(inviter, true)[0];
 
             ShaimFileTransfer filetransfer = new ShaimFileTransfer(this, contact, true);
             filetransfer.InternalKey = cookie;
@@ -478,7 +478,7 @@ namespace MsnLib
             }
         }
 
-        private List<ShaimContact> GetContacts(User u)
+        private List<ShaimContact> GetContacts(User u, bool create = false)
         {
             List<ShaimContact> contacts = new List<ShaimContact>();
             foreach (ShaimContact c in _allcontacts)
@@ -487,6 +487,19 @@ namespace MsnLib
                 {
                     contacts.Add(c);
                 }
+            }
+            if (create && contacts.Count == 0)
+            {
+                // a user who is not on the contact list: shown as not on the list, once
+                ShaimContact c = _allcontacts.Find(other => other.Name == u.Passport);
+                if (c == null)
+                {
+                    c = shaimCore.ContactList.RegisterContact(this, u.Passport);
+                    c.RawContact = u;
+                    c.Alias = u.DisplayName;
+                    _allcontacts.Add(c);
+                }
+                contacts.Add(c);
             }
             return contacts;
         }

@@ -12,7 +12,7 @@ namespace renvevio.MsnLib
     public delegate void ChatRoomUserLeftHandler(Session sess, ChatRoom chatroom, User user);
 
     public delegate void FileTransferCancelledHandler(Session sess, string cookie, string reason);
-    public delegate void FileTransferInvitationReceivedHandler(Session sess, User inviter, string filename, int filesize, string cookie, MemoryStream preview);
+    public delegate void FileTransferInvitationReceivedHandler(Session sess, User inviter, string filename, long filesize, string cookie, MemoryStream preview);
 
     public delegate void InitialEmailNotificationReceivedHandler(Session sess, int unreadInInbox, int unreadFolders);
     public delegate void EmailNotificationReceivedHandler(Session sess, string from, string subject);
@@ -386,7 +386,7 @@ namespace renvevio.MsnLib
                 ChatRoomUserLeft(this, room, user);
         }
 
-        internal void OnFileTransferInvitationReceived(User user, string filename, int filesize, string cookie)
+        internal void OnFileTransferInvitationReceived(User user, string filename, long filesize, string cookie)
         {
             if (FileTransferInvitationReceived != null)
                 FileTransferInvitationReceived(this, user, filename, filesize, cookie, null);

@@ -10,6 +10,7 @@ namespace renvevio.MsnLib.Utility
     public class P2PMessage
     {
         private const string FILETRANSFEREUFGUID = "{5D3E02AB-6190-11D3-BBBB-00C04F795683}";
+        private const ulong MAXMESSAGESIZE = 1048576; // far above any MSNSLP request; larger ones are not joined
         private static readonly Dictionary<string, P2PInfo> _sessions = new Dictionary<string, P2PInfo>();
         private static readonly Dictionary<string, byte[]> _chunks = new Dictionary<string, byte[]>();
 
@@ -39,7 +40,20 @@ namespace renvevio.MsnLib.Utility
                 {
                     byte[] whole;
                     if (!_chunks.TryGetValue(key, out whole))
+                    {
+                        if (header.TotalSize > MAXMESSAGESIZE)
+                            return;
+                        // a peer sends one message at a time: an unfinished one of its own is given up
+                        foreach (string other in new List<string>(_chunks.Keys))
+                            if (other.StartsWith(_message.RemoteUser + " "))
+                                _chunks.Remove(other);
                         _chunks[key] = whole = new byte[header.TotalSize];
+                    }
+                    if (header.Offset + (ulong)data.Length > (ulong)whole.Length)
+                    {
+                        _chunks.Remove(key);
+                        return;
+                    }
                     Array.Copy(data, 0, whole, (long)header.Offset, data.Length);
                     if (header.Offset + (ulong)data.Length < header.TotalSize)
                         return;
@@ -79,11 +93,21 @@ namespace renvevio.MsnLib.Utility
             if (user == null || !fields.ContainsKey("EUF-GUID") || !fields["EUF-GUID"].Equals(FILETRANSFEREUFGUID, StringComparison.OrdinalIgnoreCase))
                 return;
             // Context: 4 bytes length, 4 bytes version, 8 bytes file size, 4 bytes type, then the file name in UTF-16
-            byte[] context = Convert.FromBase64String(fields["Context"]);
+            byte[] context;
+            try
+            {
+                context = Convert.FromBase64String(fields["Context"]);
+            }
+            catch (FormatException)
+            {
+                return;
+            }
+            if (context.Length < 20)
+                return;
             int index = 8;
             ulong size = Marshal.ByteArrayToUint64(context, ref index);
             string filename = Encoding.Unicode.GetString(context, 20, Math.Min(520, context.Length - 20)).Split('\0')[0];
-            _switchboard.ParentSession.OnFileTransferInvitationReceived(user, filename, (int)size, sid);
+            _switchboard.ParentSession.OnFileTransferInvitationReceived(user, filename, (long)size, sid);
         }
 
         public static P2PInfo GetInfoBySID(string sid)

@@ -99,6 +99,8 @@ namespace renvevio.MsnLib.Utility
         public void AddUser(string passport)
         {
             User user = _parent.Userlist.FindUserByPassport(passport);
+            if (user == null) // not on the contact list
+                user = new User(_parent.Userlist, passport, passport);
             _users.Add(user);
             _currentusers++;
             _isempty = false;
@@ -357,13 +359,14 @@ namespace renvevio.MsnLib.Utility
                 return;
             }
             Dictionary<string, string> fields = msg.GetFieldsFromBody();
-            string guid = fields["Application-GUID"];
+            string guid;
+            fields.TryGetValue("Application-GUID", out guid); // replies carry none
             switch (fields["Invitation-Command"].ToUpper())
             {
                 case "INVITE":
                     if (guid == FILETRANSFERGUID)
                         _parent.OnFileTransferInvitationReceived(user, fields["Application-File"],
-                                                                 int.Parse(fields["Application-FileSize"]),
+                                                                 long.Parse(fields["Application-FileSize"]),
                                                                  fields["Invitation-Cookie"]);
                     else if (guid == AVTRANSFERGUID)
                     {
