@@ -159,8 +159,8 @@ namespace renvevio.MsnLib
 
 		public void Dispose()
 		{
-			if (_list != null)
-				_list.Dispose();
+			// the list is shared with the other users: it is not this user's to dispose
+			_list = null;
 
 		}
 	}

@@ -72,7 +72,8 @@ namespace renvevio.MsnLib.Utility
 		public void SendTransaction(Transaction trans)
 		{
 			trans.ID = NextTransactionID;
-			this._history.Add(trans);
+			lock (this._history)
+				this._history.Add(trans);
 
 			string transstring;
 			int transbytecount;

@@ -176,7 +176,7 @@ namespace renvevio.MsnLib.Utility
 				if ("BIUS".IndexOf(effect) != -1)
 					html = string.Format("<{0}>{1}</{0}>", char.ToLower(effect), html);
 			color = color.Substring(4, 2) + color.Substring(2, 2) + color.Substring(0, 2);
-			return string.Format("<font face=\"{0}\" color=\"#{1}\">{2}</font>", HttpUtility.HtmlEncode(face), color, html);
+			return string.Format("<font face=\"{0}\" color=\"#{1}\">{2}</font>", HttpUtility.HtmlEncode(face), HttpUtility.HtmlEncode(color), html);
 		}
 
 		#region Public Properties
