@@ -17,10 +17,7 @@ namespace renvevio.shaim.Services
     /// <returns>CurrentForm and the base64 of salt and cipher text, safe in an XML attribute.</returns>
     public static string EncryptPassword(string password, string key)
     {
-      byte[] salt = new byte[SaltLength];
-      using (RandomNumberGenerator rng = RandomNumberGenerator.Create()) {
-        rng.GetBytes(salt);
-      }
+      byte[] salt = NewSalt();
       using (Aes aes = CreateAes(key, salt, true))
       using (MemoryStream output = new MemoryStream()) {
         output.Write(salt, 0, salt.Length);
@@ -59,11 +56,7 @@ namespace renvevio.shaim.Services
     /// <returns>CurrentForm, the salt and the hash of an account password, for Prefs.xml.</returns>
     public static string HashPassword(string password)
     {
-      byte[] salt = new byte[SaltLength];
-      using (RandomNumberGenerator rng = RandomNumberGenerator.Create()) {
-        rng.GetBytes(salt);
-      }
-      return HashPassword(password, salt);
+      return HashPassword(password, NewSalt());
     }
 
     /// <returns>Whether the hash is HashPassword's of this password (false for any other form).</returns>
@@ -80,14 +73,28 @@ namespace renvevio.shaim.Services
 
     private static string HashPassword(string password, byte[] salt)
     {
-      using (Rfc2898DeriveBytes derive = new Rfc2898DeriveBytes(password ?? "", salt, Rounds, HashAlgorithmName.SHA256)) {
+      using (Rfc2898DeriveBytes derive = Derive(password, salt)) {
         return CurrentForm + Convert.ToBase64String(salt) + Convert.ToBase64String(derive.GetBytes(32));
       }
     }
 
+    private static byte[] NewSalt()
+    {
+      byte[] salt = new byte[SaltLength];
+      using (RandomNumberGenerator rng = RandomNumberGenerator.Create()) {
+        rng.GetBytes(salt);
+      }
+      return salt;
+    }
+
+    private static Rfc2898DeriveBytes Derive(string secret, byte[] salt)
+    {
+      return new Rfc2898DeriveBytes(secret ?? "", salt, Rounds, HashAlgorithmName.SHA256);
+    }
+
     private static Aes CreateAes(string key, byte[] salt, bool current)
     {
-      using (Rfc2898DeriveBytes derive = current ? new Rfc2898DeriveBytes(key ?? "", salt, Rounds, HashAlgorithmName.SHA256) : new Rfc2898DeriveBytes(key ?? "", salt, 1000)) {
+      using (Rfc2898DeriveBytes derive = current ? Derive(key, salt) : new Rfc2898DeriveBytes(key ?? "", salt, 1000)) {
         Aes aes = Aes.Create();
         aes.Key = derive.GetBytes(32);
         aes.IV = derive.GetBytes(16);
