@@ -182,6 +182,11 @@ namespace renvevio.shaim
       IPEndPoint endpoint = new IPEndPoint(address, port);
       try {
         if (scd != null) {
+          // The socket is made before the server's address is known: make it again for an address of another family
+          if (scd.Socket.AddressFamily != address.AddressFamily) {
+            scd.Socket.Close();
+            scd.Socket = new Socket(address.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
+          }
           scd.Socket.BeginConnect(endpoint, CreateGPSEndInitialConnection, scd);
         }
       } catch (SocketException ex) {

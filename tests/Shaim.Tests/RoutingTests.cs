@@ -140,6 +140,15 @@ namespace Shaim.Tests
       Assert.Equal("", result);
       Assert.Throws<ArgumentException>(() => core.ConnectThroughGlobalProxy("127.0.0.1", port, new Action<string>(s => { })));
 
+      // An IPv6 address is reached too
+      TcpListener target6 = new TcpListener(IPAddress.IPv6Loopback, 0);
+      target6.Start();
+      done.Reset();
+      core.ConnectThroughGlobalProxy("::1", ((IPEndPoint) target6.LocalEndpoint).Port, callback);
+      Assert.True(done.WaitOne(5000));
+      Assert.Equal("", result);
+      target6.Stop();
+
       // A SOCKS5 proxy on loopback: greeting, username/password, connect request
       TcpListener proxy = new TcpListener(IPAddress.Loopback, 0);
       proxy.Start();
