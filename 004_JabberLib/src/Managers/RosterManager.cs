@@ -21,11 +21,17 @@ namespace renvevio.JabberLib.Managers
 
         //=======================================================================
         /// <summary>
-        /// Every roster item, without its groups.
+        /// Every roster item, without its groups: a copy, taken under the roster's lock.
         /// </summary>
         public ReadOnlyCollection<RosterItem> UngroupedItems
         {
-            get { return new ReadOnlyCollection<RosterItem>(this.items); }
+            get
+            {
+                lock (this.items)
+                {
+                    return new ReadOnlyCollection<RosterItem>(new List<RosterItem>(this.items));
+                }
+            }
         }
 
         //=======================================================================
