@@ -6,8 +6,10 @@ using System.Windows.Forms;
 using renvevio.shaim;
 using System.Globalization;
 
-    namespace EventNotifier    {
-    public class ConfigPanel : Form    {
+namespace EventNotifier
+{
+    public class ConfigPanel : Form
+    {
         private readonly ICore shaimCore;
 
         private String signInSoundFile;
@@ -16,7 +18,8 @@ using System.Globalization;
         private String msgReceivedSoundFile;
         private String msgSentSoundFile;
 
-        public ConfigPanel()        {
+        public ConfigPanel()
+        {
             InitializeComponent();
             btnBrowseSignIn.Tag = chkSignInSound;
             chkSignInSound.Tag = btnBrowseSignIn;
@@ -34,11 +37,13 @@ using System.Globalization;
             chkMsgSentSound.Tag = btnBrowseMessageSent;
         }   // ctor()
 
-        public ConfigPanel(ICore shaimCore) : this()        {
+        public ConfigPanel(ICore shaimCore) : this()
+        {
             this.shaimCore = shaimCore;
         }   // ctor()
 
-        public void LoadSettings()        {
+        public void LoadSettings()
+        {
             LoadSignInSettings();
             LoadSignOutSettings();
             LoadStatusChangeSettings();
@@ -46,7 +51,8 @@ using System.Globalization;
             LoadMessageSentSettings();
         }   // LoadSettings()
 
-        private void btnOK_Click(object sender, EventArgs e)        {
+        private void btnOK_Click(object sender, EventArgs e)
+        {
             SaveSignInSetting();
             SaveSignOutSetting();
             SaveStatusSetting();
@@ -78,21 +84,23 @@ using System.Globalization;
                 chkSignInSound.Text = string.Format(
                     CultureInfo.CurrentUICulture,
                     "Play a sound ({0})",
-                    System.IO.Path.GetFileName(signInSoundSetting));
+                    Path.GetFileName(signInSoundSetting));
             }
         }   // LoadSignInSettings()
 
-        private void LoadSignOutSettings()        {
+        private void LoadSignOutSettings()
+        {
             chkSignOutText.Checked = shaimCore.LoadSetting("EventNotifier", "SignOutText", true);
             String signOutSoundDefault = CreateDefaultSetting(shaimCore, "signout");
             String signOutSoundSetting = shaimCore.LoadSetting("EventNotifier", "SignOutSound", signOutSoundDefault);
-            chkSignOutSound.Checked = System.IO.File.Exists(signOutSoundSetting);
-            if (chkSignOutSound.Checked)        {
+            chkSignOutSound.Checked = File.Exists(signOutSoundSetting);
+            if (chkSignOutSound.Checked)
+            {
                 signOutSoundFile = signOutSoundSetting;
                 chkSignOutSound.Text = string.Format(
                     CultureInfo.CurrentUICulture,
                     "Play a sound ({0})",
-                    System.IO.Path.GetFileName(signOutSoundSetting));
+                    Path.GetFileName(signOutSoundSetting));
             }
         }   // LoadSignOutSettings()
 
@@ -154,8 +162,7 @@ using System.Globalization;
             CheckBox chk = sender as CheckBox;
             if (null != chk)
             {
-                Button tag = (chk.Tag as Button);
-                tag.Enabled = chk.Checked;
+                (chk.Tag as Button).Enabled = chk.Checked;
             }
         }   // chkPlaySound_CheckedChanged()
 
@@ -232,17 +239,20 @@ using System.Globalization;
 
         #region SaveSettings() methods
 
-        private void SaveSignInSetting()        {
+        private void SaveSignInSetting()
+        {
             this.shaimCore.SaveSetting("EventNotifier", "SignInText", this.chkSignInText.Checked);
             this.shaimCore.SaveSetting("EventNotifier", "SignInSound", this.chkSignInSound.Checked ? signInSoundFile : "");
         }   // SaveSignInSetting()
 
-        private void SaveSignOutSetting()        {
+        private void SaveSignOutSetting()
+        {
             this.shaimCore.SaveSetting("EventNotifier", "SignOutText", this.chkSignOutText.Checked);
             this.shaimCore.SaveSetting("EventNotifier", "SignOutSound", this.chkSignOutSound.Checked ? signOutSoundFile : "");
         }   // SaveSignOutSetting()
 
-        private void SaveStatusSetting()        {
+        private void SaveStatusSetting()
+        {
             this.shaimCore.SaveSetting("EventNotifier", "StatusChangeText", this.chkStatusText.Checked);
             this.shaimCore.SaveSetting("EventNotifier", "StatusChangeSound", this.chkStatusSound.Checked ? statusSoundFile : "");
         }   // SaveStatusSetting()
@@ -253,7 +263,8 @@ using System.Globalization;
             this.shaimCore.SaveSetting("EventNotifier", "MessageReceivedSound", this.chkMsgReceivedSound.Checked ? msgReceivedSoundFile : "");
         }   // SaveMessageReceivedSetting()
 
-        private void SaveMessageSentSetting()        {
+        private void SaveMessageSentSetting()
+        {
             this.shaimCore.SaveSetting("EventNotifier", "MessageSentText", this.chkMsgSentText.Checked);
             this.shaimCore.SaveSetting("EventNotifier", "MessageSentSound", this.chkMsgSentSound.Checked ? msgSentSoundFile : "");
         }   // SaveMessageSentSetting
