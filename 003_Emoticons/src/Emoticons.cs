@@ -151,7 +151,7 @@ namespace GaimEmoticons
             }
         }
 
-        #region IShaimFunctionality Implementation
+        #region IFunctionalityPlugin Implementation
 
         public bool IsInactive
         {
@@ -189,30 +189,29 @@ namespace GaimEmoticons
 
         public string FormatMessage(string message)
         {
-            return this.DecScanEnc(message);
+            return this.ReplaceEmoticons(message);
         }
 
-        private static string HtmlEncode(string message)
+        private static string RestoreEscapedLessThan(string message)
         {
             return message.Replace(@"U#003C", @"&lt;");
         }
 
-        private static string HtmlDecode(string fragment)
+        private static string HideEscapedLessThan(string fragment)
         {
-            string res = fragment.Replace(@"&lt;", @"U#003C");
-            return res;
+            return fragment.Replace(@"&lt;", @"U#003C");
         }
 
-        private string DecScanEnc(string fragment)
+        private string ReplaceEmoticons(string fragment)
         {
-            fragment = HtmlDecode(fragment);
+            fragment = HideEscapedLessThan(fragment);
             foreach (KeyValuePair<string, string> kvp in this.activeEmoticonSet)
             {
                 fragment = fragment.Replace(
                     kvp.Key,
                     kvp.Value);
             }
-            return HtmlEncode(fragment);
+            return RestoreEscapedLessThan(fragment);
         }
 
         #endregion
@@ -229,11 +228,11 @@ namespace GaimEmoticons
                 {
                     if (!string.IsNullOrEmpty(person.Info.StatusMessage))
                     {
-                        person.Info.StatusMessage = DecScanEnc(person.Info.StatusMessage);
+                        person.Info.StatusMessage = ReplaceEmoticons(person.Info.StatusMessage);
                     }
                     if (!string.IsNullOrEmpty(person.Info.Profile))
                     {
-                        person.Info.Profile = DecScanEnc(person.Info.Profile);
+                        person.Info.Profile = ReplaceEmoticons(person.Info.Profile);
                     }
                 }
             }
