@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Shaim.Tests
 {
-  /// <summary>E2 EventNotifier: its ConfigPanel (Windows Forms, under Xvfb) and the plug-in acting on its settings.</summary>
+  /// <summary>EventNotifier: its ConfigPanel (Windows Forms, under Xvfb) and the plug-in acting on its settings.</summary>
   public class EventNotifierTests
   {
     // Opens the form as the UI would, through the options object, flips one check box and presses one button.
