@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Shaim.Tests
 {
-  /// <summary>E1 Emoticons, activated by the core from LoadAtStartup with the theme that ships in out/Emoticons.</summary>
+  /// <summary>Emoticons, activated by the core from LoadAtStartup with the theme that ships in out/Emoticons.</summary>
   public class EmoticonsTests
   {
     private static Core Start(string activeSet, out string dir)
