@@ -2,6 +2,7 @@ using System;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Web;
 
 namespace renvevio.MsnLib
 {
@@ -66,7 +67,7 @@ namespace renvevio.MsnLib
 		/// </summary>
 		public override string ToString()
 		{
-			return renvevio.utility.HttpUtility.UrlEncode(string.Format(FORMAT, _creator, _size, (int)_type, _location, _friendly, _sha1d, _sha1c));
+			return HttpUtility.UrlEncode(string.Format(FORMAT, _creator, _size, (int)_type, _location, _friendly, _sha1d, _sha1c));
 		}
 
 		#region Public Properties

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
-using renvevio.utility;
+using System.Web;
 
 namespace renvevio.MsnLib.Utility
 {

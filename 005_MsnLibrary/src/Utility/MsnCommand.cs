@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Web;
 
 namespace renvevio.MsnLib.Utility
 {
@@ -29,7 +30,7 @@ namespace renvevio.MsnLib.Utility
 				this._parameters = new List<string>(paramstring.Split(' '));
 				int.TryParse(this._parameters[0], out this._transid);
 				for (int i = 0; i < this._parameters.Count; i++)
-					this._parameters[i] = renvevio.utility.HttpUtility.UrlDecode(this._parameters[i]);
+					this._parameters[i] = HttpUtility.UrlDecode(this._parameters[i]);
 			}
 			else
 				_transid = 0;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Net.Sockets;
 using System.Net.Security;
 using System.Text;
+using System.Web;
 
 namespace renvevio.MsnLib.Utility
 {
@@ -194,8 +195,8 @@ namespace renvevio.MsnLib.Utility
 		private void GetLoginCookie()
 		{
 			string command = String.Format(HEAD_FORMAT, _loginpath, this.GetChallengeData("ru"),
-				renvevio.utility.HttpUtility.UrlEncode(_parent.Username));
-			command += ",pwd=" + renvevio.utility.HttpUtility.UrlEncode(this._parent.Password) + "," + this._args + "\r\n";
+				HttpUtility.UrlEncode(_parent.Username));
+			command += ",pwd=" + HttpUtility.UrlEncode(this._parent.Password) + "," + this._args + "\r\n";
 			command += "Host: " + this._loginhost + "\r\n";
 			command += "Connection: Keep-Alive\r\n\r\n";
 			this._stream.Write(Encoding.ASCII.GetBytes(command));
@@ -251,7 +252,7 @@ namespace renvevio.MsnLib.Utility
 				}
 				if (AuthenticationFailed != null)
 				{
-					AuthenticationFailed(this, renvevio.utility.HttpUtility.UrlDecode(authdata));
+					AuthenticationFailed(this, HttpUtility.UrlDecode(authdata));
 					this.Disconnect();
 				}
 				return;

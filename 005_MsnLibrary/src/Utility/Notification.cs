@@ -5,7 +5,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.IO;
 using System.Threading;
-using renvevio.utility;
+using System.Web;
 
 namespace renvevio.MsnLib.Utility {
     public class Notification {
