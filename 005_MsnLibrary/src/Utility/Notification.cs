@@ -12,11 +12,11 @@ namespace renvevio.MsnLib.Utility {
         public bool InUse {
             get {
                 return _inuse;
-    }
+            }
             set {
                 _inuse = value;
-    }
-}
+            }
+        }
 
         private const string MSNP11PRODUCTID = "<product-id>";
 
@@ -59,14 +59,14 @@ namespace renvevio.MsnLib.Utility {
         internal CommandProcessor Processor {
             get {
                 return _proc;
-    }
-}
+            }
+        }
 
         public Session ParentSession {
             get {
                 return parentSession;
-    }
-}
+            }
+        }
 
         public Notification(Session parent) {
             parentSession = parent;
@@ -236,8 +236,8 @@ namespace renvevio.MsnLib.Utility {
         }
 
         private void UsrCmd(CommandProcessor processor, MsnCommand command) {
-            string[] cparams;
-            string[] fields2;
+            string[] fields;
+            string[] pair;
             if (command.Parameters[1] == "OK") {
                 parentSession.Self = new User(parentSession.Userlist, command.Parameters[2], command.Parameters[3]);
                 processor.SendCommand("BLP", "AL");
@@ -246,10 +246,10 @@ namespace renvevio.MsnLib.Utility {
             }
 
             if (command.Parameters[1] == "TWN") {
-                cparams = command.Parameters[3].Split(',');
-                foreach (string field in cparams) {
-                    fields2 = field.Split('=');
-                    parentSession.Nexus.ChallengeData.Add(fields2[0], fields2[1]);
+                fields = command.Parameters[3].Split(',');
+                foreach (string field in fields) {
+                    pair = field.Split('=');
+                    parentSession.Nexus.ChallengeData.Add(pair[0], pair[1]);
                 }
 
                 parentSession.Nexus.Authenticated += ((nxs, prms) => {
@@ -262,8 +262,7 @@ namespace renvevio.MsnLib.Utility {
         }
 
         private void XfrCmd(CommandProcessor processor, MsnCommand command) {
-            string[] hostParts;
-            hostParts = command.Parameters[2].Split(':');
+            string[] hostParts = command.Parameters[2].Split(':');
             if (command.Parameters[1] == "NS") {
                 processor.Connection.Connect(hostParts[0], int.Parse(hostParts[1]));
             } else if (command.Parameters[1] == "SB") {
@@ -278,9 +277,8 @@ namespace renvevio.MsnLib.Utility {
         }
 
         private void VerCmd(CommandProcessor processor, MsnCommand command) {
-            string supportedProtocol = "";
+            string supportedProtocol = string.Format("MSNP{0}", 11);
             bool foundVersion = false;
-            supportedProtocol = string.Format("MSNP{0}", 11);
             foreach (string version in command.Parameters) {
                 if (version == supportedProtocol) {
                     foundVersion = true;
@@ -320,19 +318,15 @@ namespace renvevio.MsnLib.Utility {
         }
 
         private void AddCmd(CommandProcessor processor, MsnCommand command) {
-            string listName = "";
-            string passport = "";
-            string displayName = "";
-            User user = null;
-            listName = command.Parameters[1];
+            string listName = command.Parameters[1];
             UserListType list = UserList.GetListTypeByName(listName);
-            passport = command.Parameters[3];
-            displayName = command.Parameters[4];
+            string passport = command.Parameters[3];
+            string displayName = command.Parameters[4];
             if (command.Parameters.Count > 5) {
                 int.Parse(command.Parameters[5]);
             }
 
-            user = parentSession.Userlist.FindUserByPassport(passport);
+            User user = parentSession.Userlist.FindUserByPassport(passport);
             if (user == null) {
                 user = new User(parentSession.Userlist, passport, displayName);
                 switch (list) {
@@ -356,12 +350,9 @@ namespace renvevio.MsnLib.Utility {
         }
 
         private void AddGroupCmd(CommandProcessor processor, MsnCommand command) {
-            int serial = -1;
-            string guid = "";
-            Group newGroup = null;
-            guid = command.Parameters[2];
-            serial = int.Parse(command.Parameters[3]);
-            newGroup = new Group(serial, guid);
+            string guid = command.Parameters[2];
+            int serial = int.Parse(command.Parameters[3]);
+            Group newGroup = new Group(serial, guid);
             parentSession.Userlist.Groups.Add(newGroup);
         }
 
@@ -370,20 +361,16 @@ namespace renvevio.MsnLib.Utility {
         }
 
         private void RegCmd(CommandProcessor processor, MsnCommand command) {
-            string id = "";
-            string name = "";
-            Group group = null;
-            id = command.Parameters[2];
-            name = command.Parameters[3];
-            group = parentSession.Userlist.FindGroupByID(id);
+            string id = command.Parameters[2];
+            string name = command.Parameters[3];
+            Group group = parentSession.Userlist.FindGroupByID(id);
             if (group != null) {
                 group.DisplayName = name;
             }
         }
 
         private void RemCmd(CommandProcessor processor, MsnCommand command) {
-            User user = null;
-            user = parentSession.Userlist.FindUserByPassport(command.Parameters[3]);
+            User user = parentSession.Userlist.FindUserByPassport(command.Parameters[3]);
             UserList.GetListTypeByName(command.Parameters[1]);
             if (user == null) {
                 return;
@@ -429,16 +416,11 @@ namespace renvevio.MsnLib.Utility {
         }
 
         private void ChlCmd(CommandProcessor processor, MsnCommand command) {
-            string qryProductID = "";
-            string responseString = "";
-            qryProductID = MSNP11PRODUCTID;
-            responseString = Create11QryHash(command.Parameters[1]);
-            processor.SendCommandNoNewline("QRY", "{0} 32\r\n{1}", qryProductID, responseString);
+            processor.SendCommandNoNewline("QRY", "{0} 32\r\n{1}", MSNP11PRODUCTID, Create11QryHash(command.Parameters[1]));
         }
 
         private void FlnCmd(CommandProcessor processor, MsnCommand command) {
-            User user;
-            user = parentSession.Userlist.FindUserByPassport(command.Parameters[0]);
+            User user = parentSession.Userlist.FindUserByPassport(command.Parameters[0]);
             if (user == null) {
                 return;
             }
@@ -459,10 +441,9 @@ namespace renvevio.MsnLib.Utility {
         private void NotCmd(CommandProcessor processor, MsnCommand command) { }
 
         private void RngCmd(CommandProcessor processor, MsnCommand command) {
-            Switchboard newSB = null;
             int port = 0;
             string[] hostParts = command.Parameters[1].Split(':');
-            newSB = new Switchboard(parentSession, SwitchboardType.Conversation);
+            Switchboard newSB = new Switchboard(parentSession, SwitchboardType.Conversation);
             newSB.SubType = SwitchboardSubType.InstantMessage;
             newSB.HasBeenInvited = true;
             newSB.SessionID = command.Parameters[0];
@@ -607,15 +588,15 @@ namespace renvevio.MsnLib.Utility {
             }
 
             int port = 0;
-            long lognTime = 0L;
+            long loginTime = 0L;
             parentSession.PassportInfo.Kv = msg.Attributes("kv");
             parentSession.PassportInfo.Sid = msg.Attributes("sid");
             parentSession.PassportInfo.Auth = msg.Attributes("MSPAuth");
             parentSession.PassportInfo.ClientIP = msg.Attributes("ClientIP");
             int.TryParse(msg.Attributes("ClientPort"), out port);
-            long.TryParse(msg.Attributes("LoginTime"), out lognTime);
+            long.TryParse(msg.Attributes("LoginTime"), out loginTime);
             parentSession.PassportInfo.ClientPort = port;
-            parentSession.PassportInfo.Sl = lognTime;
+            parentSession.PassportInfo.Sl = loginTime;
         }
 
         private void InitialEmailMsg(CommandProcessor processor, Message msg) {
@@ -650,8 +631,6 @@ namespace renvevio.MsnLib.Utility {
                 trans.SetTriggeringCommand(msg.Command);
                 processor.SendTransaction(trans);
             } else {
-                user = "";
-                subject = "";
                 user = msg.Attributes("From");
                 subject = msg.Attributes("Subject");
                 parentSession.OnEmailNotificationReceived(user, subject);
@@ -679,8 +658,7 @@ namespace renvevio.MsnLib.Utility {
             UserListType lType;
             string passport = "";
             string reason = "";
-            string[] prms = null;
-            prms = trans.Parameters.Split(' ');
+            string[] prms = trans.Parameters.Split(' ');
             lType = UserList.GetListTypeByName(prms[0]);
             passport = prms[1].StartsWith("N=") ? prms[1].Substring(2) : prms[1];
             switch (lType) {
@@ -809,7 +787,7 @@ namespace renvevio.MsnLib.Utility {
             if (user != null) {
                 user.DisplayName = friendlyName;
                 user.Object = obj;
-                user.IsMobile = ((capabilities & 64L) != 0L);
+                user.IsMobile = ((capabilities & (long)ClientCapabilities.MsnMobile) != 0L);
                 user.Status = User.GetStatusFromName(statusName);
                 parentSession.OnUserStatusUpdateReceived(user);
             }
