@@ -89,7 +89,6 @@ namespace renvevio.MsnLib.Utility
 			int s1 = -1;
 			int s2 = -1;
 			int s3 = -1;
-			int s4 = -1;
 			string rdr = "";
 			string errmsg;
 

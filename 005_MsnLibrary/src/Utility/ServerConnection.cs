@@ -331,7 +331,7 @@ namespace renvevio.MsnLib.Utility
 
         private bool ReadingInPayload
         {
-            get { return (_payload != null && _payload.Length > 0) ? true : false; }
+            get { return _payload != null && _payload.Length > 0; }
         }
 
         /// <summary>

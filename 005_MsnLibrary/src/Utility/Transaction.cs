@@ -26,7 +26,7 @@ namespace renvevio.MsnLib.Utility
             {
                 _parameters = string.Format(commandformat, parameters);
             }
-            _timeout = new Timer(TimeoutOccured, null, 60000, -1);
+            _timeout = new Timer(TimeoutOccured, null, 60000, Timeout.Infinite);
         }
 
 
@@ -105,7 +105,7 @@ namespace renvevio.MsnLib.Utility
 
         public void StopTimeout()
         {
-            _timeout.Change(-1, -1);
+            _timeout.Change(Timeout.Infinite, Timeout.Infinite);
         }
 
         public bool RaiseError(int error)
@@ -135,7 +135,7 @@ namespace renvevio.MsnLib.Utility
             }
             else
             {
-                res = string.Format("{0}", _command, _trid);
+                res = string.Format("{0}", _command);
             }
             if (!_appendnewline)
             {
