@@ -86,9 +86,9 @@ namespace renvevio.MsnLib.Utility
 		{
 			byte[] buffer = null;
 			int header = -1;
-			int s1 = -1;
-			int s2 = -1;
-			int s3 = -1;
+			int hostEnd = -1;
+			int pathStart = -1;
+			int pathEnd = -1;
 			string rdr = "";
 			string errmsg;
 
@@ -128,14 +128,14 @@ namespace renvevio.MsnLib.Utility
 			if ((header = rdr.IndexOf("DALogin=", header)) != -1)
 			{
 				header += ("DALogin=").Length;
-				s1 = rdr.IndexOfAny(new char[] { ',', '/' }, header);
-				this._loginhost = rdr.Substring(header, s1 - header);
+				hostEnd = rdr.IndexOfAny(new char[] { ',', '/' }, header);
+				this._loginhost = rdr.Substring(header, hostEnd - header);
 
-				s2 = rdr.IndexOf('/', header);
-				if (s2 == s1)
+				pathStart = rdr.IndexOf('/', header);
+				if (pathStart == hostEnd)
 				{
-					s3 = rdr.IndexOf(',', s2);
-					this._loginpath = rdr.Substring(s2, s3 - s2);
+					pathEnd = rdr.IndexOf(',', pathStart);
+					this._loginpath = rdr.Substring(pathStart, pathEnd - pathStart);
 				}
 			}
 			else

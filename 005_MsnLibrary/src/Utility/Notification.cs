@@ -743,11 +743,11 @@ namespace renvevio.MsnLib.Utility {
             high = (high + md5Ints[1]) % 0x7FFFFFFF;
             low = (low + md5Ints[3]) % 0x7FFFFFFF;
             // Step 6
-            ulong look = (low << 32) + high;
+            ulong key = (low << 32) + high;
             SwapUlongParts(ref chlPart1);
             SwapUlongParts(ref chlPart2);
-            SwapUlongParts(ref look);
-            return string.Format("{0:x16}{1:x16}", chlPart1 ^ look, chlPart2 ^ look);
+            SwapUlongParts(ref key);
+            return string.Format("{0:x16}{1:x16}", chlPart1 ^ key, chlPart2 ^ key);
         }
 
         private static void SwapUlongParts(ref ulong value) {

@@ -130,13 +130,13 @@ namespace renvevio.MsnLib.Utility
                 return false;
             if (!_parent.UseHTTP)
             {
-                SendData data2;
-                data2.Buffer = data;
-                data2.BytesSent = 0;
+                SendData sendData;
+                sendData.Buffer = data;
+                sendData.BytesSent = 0;
 
                 try
                 {
-                    _sock.BeginSend(data2.Buffer, data2.BytesSent, data2.Buffer.Length, SocketFlags.None, _sendcallback, data2);
+                    _sock.BeginSend(sendData.Buffer, sendData.BytesSent, sendData.Buffer.Length, SocketFlags.None, _sendcallback, sendData);
                 }
                 catch (SocketException err)
                 {
