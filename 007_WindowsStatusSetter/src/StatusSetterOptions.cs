@@ -23,9 +23,9 @@ namespace WindowsStatusSetter
     {
       List<ShaimPluginOption> opts = new List<ShaimPluginOption>();
 
-      opts.Add(new ShaimPluginOption("idletime", "Minutes before setting idle", 10, null, null));
+      opts.Add(new ShaimPluginOption("idletime", "Minutes before setting idle", StatusSetter.DEFAULTIDLE, null, null));
 
-      ShaimPluginOption presence = new ShaimPluginOption(
+      ShaimPluginOption awaylock = new ShaimPluginOption(
         "",
         "Set this message on Windows lock",
         "[ No message ]",
@@ -39,7 +39,7 @@ namespace WindowsStatusSetter
         idleoption_CustomAction,
         idleoption_ChoicesList);
 
-      opts.Add(presence);
+      opts.Add(awaylock);
       opts.Add(awayidle);
 
       opts.Add(new ShaimPluginOption("restorestatus", "Restore idle setting and status message after disconnect", true, null, null));

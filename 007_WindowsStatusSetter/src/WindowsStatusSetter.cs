@@ -141,9 +141,7 @@ namespace WindowsStatusSetter
     {
       LASTINPUTINFO plii = new LASTINPUTINFO {cbSize = (uint) Marshal.SizeOf(typeof(LASTINPUTINFO))};
       GetLastInputInfo(ref plii);
-      TimeSpan distance = TimeSpan.FromMilliseconds(unchecked((uint) (Environment.TickCount - plii.dwTime)));
-
-      return distance;
+      return TimeSpan.FromMilliseconds(unchecked((uint) (Environment.TickCount - plii.dwTime)));
     }
 
     // Refresh the plugin's settings
@@ -151,7 +149,7 @@ namespace WindowsStatusSetter
     {
       if (e.Category == "StatusSetter")
       {
-        _idleTime = (int) _core.LoadSetting("StatusSetter", "idletime", (long) DEFAULTIDLE);
+        _idleTime = (int) _core.LoadSetting("StatusSetter", "idletime", DEFAULTIDLE);
         _restorestatus = _core.LoadSetting("StatusSetter", "restorestatus", true);
       }
     }
@@ -241,7 +239,7 @@ namespace WindowsStatusSetter
 
     public FunctionalityPluginPriority Placement
     {
-      get { return default(FunctionalityPluginPriority); }
+      get { return FunctionalityPluginPriority.Normal; }
     }
 
     public bool IsInactive
