@@ -132,10 +132,10 @@ namespace Reconnect
         {
             lock (ReconProtos)
             {
-                var se = PluginInList(plugin);
-                if (se >= 0)
+                var index = PluginInList(plugin);
+                if (index >= 0)
                 {
-                    ReconProtos.RemoveAt(se);
+                    ReconProtos.RemoveAt(index);
                 }
             }
         }
@@ -153,15 +153,15 @@ namespace Reconnect
         {
             lock (ReconProtos)
             {
-                var se = PluginInList(plugin);
-                if (se == -1)
+                var index = PluginInList(plugin);
+                if (index == -1)
                 {
                     var s = new SigninError(plugin, error);
                     ReconProtos.Add(s);
                 }
                 else
                 {
-                    ReconProtos[se].Error = error;
+                    ReconProtos[index].Error = error;
                 }
             }
             var protos = CopyOfReconList();
@@ -248,9 +248,9 @@ namespace Reconnect
             foreach (var se in CopyOfReconList())
             {
                 if (!se.Plugin.IsConnected) {
-                    var g = new ShaimSignOutEvent();
-                    g.Target = se.Plugin;
-                    _core.RaiseShaimEvent(g);
+                    var signOut = new ShaimSignOutEvent();
+                    signOut.Target = se.Plugin;
+                    _core.RaiseShaimEvent(signOut);
                 }
             }
 
