@@ -34,7 +34,7 @@ namespace RemoteControl
         private readonly static ResourceManager stringTable = new ResourceManager("RemoteControl.RemoteControlStrings", typeof(RemoteControlService).Assembly);
 
         /// <summary>
-        /// Used to cache incoming messages for a while to match them up
+        /// Used to cache sent messages for a while to match them up
         /// with a possible undeliverable event.
         /// </summary>
         private readonly Dictionary<Guid, InstantMessage> sentMessageCache = new Dictionary<Guid, InstantMessage>();
@@ -105,11 +105,11 @@ namespace RemoteControl
         public void CreateNewAccount(string accountName, string accountPassword, bool autoStart)
         {
             ShaimAccount account = null;
-            foreach (ShaimAccount existing_account in this.shaimCore.GetAccountList())
+            foreach (ShaimAccount existingAccount in this.shaimCore.GetAccountList())
             {
-                if (existing_account.Name.Equals(accountName, StringComparison.InvariantCultureIgnoreCase))
+                if (existingAccount.Name.Equals(accountName, StringComparison.InvariantCultureIgnoreCase))
                 {
-                    account = existing_account;
+                    account = existingAccount;
                     break;
                 }
             }
@@ -195,11 +195,11 @@ namespace RemoteControl
         public void ConnectToAccount(string accountName, string accountPassword)
         {
             ShaimAccount account = null;
-            foreach (ShaimAccount existing_account in this.shaimCore.GetAccountList())
+            foreach (ShaimAccount existingAccount in this.shaimCore.GetAccountList())
             {
-                if (existing_account.Name.Equals(accountName, StringComparison.InvariantCultureIgnoreCase))
+                if (existingAccount.Name.Equals(accountName, StringComparison.InvariantCultureIgnoreCase))
                 {
-                    account = existing_account;
+                    account = existingAccount;
                     break;
                 }
             }
@@ -303,9 +303,9 @@ namespace RemoteControl
                 if (protocol.PluginInfo.PluginName.ToLowerInvariant() == pluginName)
                 {
                     string protocolUsername = protocol.Plugin.UsernameFormatter(protocol.Username);
-                    string protocolMessageRecipient = protocol.Plugin.UsernameFormatter(message.From);
+                    string protocolMessageSender = protocol.Plugin.UsernameFormatter(message.From);
 
-                    if (protocolUsername.Equals(protocolMessageRecipient, StringComparison.InvariantCultureIgnoreCase))
+                    if (protocolUsername.Equals(protocolMessageSender, StringComparison.InvariantCultureIgnoreCase))
                     {
                         plugin = protocol.Plugin;
                         break;
