@@ -223,8 +223,6 @@ namespace renvevio.shaim
           if (auth == Socks5AuthType.AuthMethodRejected) {
             if (scd != null) {
               scd.Socket.Close();
-            }
-            if (scd != null) {
               scd.Callback.DynamicInvoke(scd.Socket, "SOCKS5 authentication mechanism unsupported");
             }
             return;
@@ -232,8 +230,6 @@ namespace renvevio.shaim
             if (!SendSocks5Authentication(scd)) {
               if (scd != null) {
                 scd.Socket.Close();
-              }
-              if (scd != null) {
                 scd.Callback.DynamicInvoke(scd.Socket, "SOCK5 authentication failed, bad username/password");
               }
               return;
@@ -242,8 +238,6 @@ namespace renvevio.shaim
           if (!SendSocks5ConnectRequest(scd)) {
             if (scd != null) {
               scd.Socket.Close();
-            }
-            if (scd != null) {
               scd.Callback.DynamicInvoke(scd.Socket, "SOCKS5 connect failed, proxy server failure");
             }
             return;
@@ -269,7 +263,7 @@ namespace renvevio.shaim
       auth_methods[0] = 5;
       auth_methods[1] = 2;
       auth_methods[2] = 0;
-      auth_methods[3] = 2;
+      auth_methods[3] = (byte) Socks5AuthType.UsernamePassword;
       while (sent < sendcount) {
         sent += scd.Socket.Send(auth_methods, sent, sendcount - sent, SocketFlags.None);
       }

@@ -601,7 +601,7 @@ namespace renvevio.shaim
         outgoingEvents[eventHashCode] = new List<PluginHandler>();
       }
 
-      int index = 0, otherIndex = 0;
+      int index = 0;
       if (plugin == null) {
         // This is a core plugin; place it absolutely first in the Hook chain
         index = 0;
@@ -625,7 +625,6 @@ namespace renvevio.shaim
               ((outgoingEvents[eventHashCode][index].Plugin as IFunctionalityPlugin).Placement == FunctionalityPluginPriority.FirstAfterSource ||
               (outgoingEvents[eventHashCode][index].Plugin as IFunctionalityPlugin).Placement == FunctionalityPluginPriority.Any)) {
             index++;
-            otherIndex = index - 1;
           }
         }
       }
@@ -1332,7 +1331,7 @@ namespace renvevio.shaim
     {
       SaveSetting("GlobalProxy", "ProxyType", proxytype.ToString());
       SaveSetting("GlobalProxy", "Server", server);
-      SaveSetting("GlobalProxy", "Port", (long) port);
+      SaveSetting("GlobalProxy", "Port", port);
       SaveSetting("GlobalProxy", "Username", username);
       SaveSetting("GlobalProxy", "Password", password);
       LoadProxyInfo();
@@ -1458,7 +1457,7 @@ namespace renvevio.shaim
           string key = prompt.PluginOption.PreferenceKey;
           Type promptType = prompt.GetType();
           if (promptType == typeof(ShaimConfigBoolPrompt)) {
-            (prompt as ShaimConfigBoolPrompt).Value = protocol.Options[key].ToLower(CultureInfo.InvariantCulture) == "yes" ? true : false;
+            (prompt as ShaimConfigBoolPrompt).Value = protocol.Options[key].ToLower(CultureInfo.InvariantCulture) == "yes";
           } else if (promptType == typeof(ShaimConfigLongPrompt)) {
             (prompt as ShaimConfigLongPrompt).Value = Int64.Parse(protocol.Options[key]);
           } else if (promptType == typeof(ShaimConfigStringPrompt)) {
