@@ -105,23 +105,23 @@ namespace renvevio.shaim
 
       // If the Shaim core is not in Socks5 or Connect mode, there is no proxy server.  Attempt to conenct
       // directly to the remote host, by placing it in Server.
-      string sether;
+      string server;
       if (GlobalProxySetting.ProxyType == ShaimProxyType.None) {
-        sether = scdata.Server;
+        server = scdata.Server;
       } else {
-        sether = GlobalProxySetting.Server;
+        server = GlobalProxySetting.Server;
       }
 
-      // Check if the ether is a valid IP Address
+      // Check if the server is a valid IP Address
       IPAddress address = null;
-      if (IPAddress.TryParse(sether, out address)) {
+      if (IPAddress.TryParse(server, out address)) {
         ConnectToIPAddress(scdata, address);
       }
       // Or at least "look" valid
       else {
         // There's no HostName that actually validates to IPHostEntry, but this is what's used.
         try {
-          Dns.BeginGetHostEntry(sether, CreateGPSEndDnsLookup, scdata);
+          Dns.BeginGetHostEntry(server, CreateGPSEndDnsLookup, scdata);
         } catch (SocketException ex) {
           string err = "Cannot connect to DNS service:" + Environment.NewLine + ex.Message;
           callback.DynamicInvoke(scdata.Socket, err);
@@ -341,28 +341,28 @@ namespace renvevio.shaim
       }
 
       int count = 6 + hostcount;
-      byte[] ether = new byte[count];
-      ether[0] = 5;
-      ether[1] = 1;
-      ether[2] = 0;
+      byte[] connect_request = new byte[count];
+      connect_request[0] = 5;
+      connect_request[1] = 1;
+      connect_request[2] = 0;
       if (address == null) {
-        ether[3] = 3;
-        ether[4] = (byte) (count - 7);
-        Array.ConstrainedCopy(Encoding.ASCII.GetBytes(scd.Server), 0, ether, 5, count - 7);
+        connect_request[3] = 3;
+        connect_request[4] = (byte) (count - 7);
+        Array.ConstrainedCopy(Encoding.ASCII.GetBytes(scd.Server), 0, connect_request, 5, count - 7);
       } else {
         if (address.AddressFamily == AddressFamily.InterNetwork) {
-          ether[3] = 1;
-          Array.ConstrainedCopy(address.GetAddressBytes(), 0, ether, 4, count - 6);
+          connect_request[3] = 1;
+          Array.ConstrainedCopy(address.GetAddressBytes(), 0, connect_request, 4, count - 6);
         } else {
-          ether[3] = 4;
-          Array.ConstrainedCopy(address.GetAddressBytes(), 0, ether, 4, count - 6);
+          connect_request[3] = 4;
+          Array.ConstrainedCopy(address.GetAddressBytes(), 0, connect_request, 4, count - 6);
         }
       }
-      ether[count - 2] = (byte) ((scd.Port & 0xFF00) >> 8);
-      ether[count - 1] = (byte) (scd.Port & 0x00FF);
+      connect_request[count - 2] = (byte) ((scd.Port & 0xFF00) >> 8);
+      connect_request[count - 1] = (byte) (scd.Port & 0x00FF);
 
       while (sent < count) {
-        sent += scd.Socket.Send(ether, sent, count - sent, SocketFlags.None);
+        sent += scd.Socket.Send(connect_request, sent, count - sent, SocketFlags.None);
       }
 
       byte[] servreply = new byte[256];
