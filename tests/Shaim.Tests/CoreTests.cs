@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Shaim.Tests
 {
-  /// <summary>C1 start, C2 accounts, C3 sign in and out, C4 settings, C8 services and shutdown.</summary>
+  /// <summary>Start, accounts, sign in and out, settings, services and shutdown.</summary>
   public class CoreTests
   {
     [Fact]

@@ -44,7 +44,7 @@ namespace Shaim.Tests
     public void Holder(ShaimMessageSentEvent evnt) { Calls.Add(name); evnt.Handled = true; }
   }
 
-  /// <summary>C5 event routing, C6 the global proxy, C7 the contact list.</summary>
+  /// <summary>Event routing, the global proxy, the contact list.</summary>
   public class RoutingTests
   {
     // Plug-in kinds by their place in a chain
