@@ -957,17 +957,13 @@ namespace renvevio.shaim
 
         foreach (CustomAttributeData attr in CustomAttributeData.GetCustomAttributes(ass)) {
           if (attr.Constructor.DeclaringType.FullName.Equals(typeof(ShaimProtocolPluginDataAttribute).FullName, StringComparison.Ordinal)) {
-            CustomAttributeTypedArgument type = attr.ConstructorArguments[0];
-            proto = new ShaimProtocolPluginDataAttribute(type.Value as Type, attr.ConstructorArguments[1].Value as string, attr.ConstructorArguments[2].Value as string, attr.ConstructorArguments[3].Value as string, attr.ConstructorArguments[4].Value as string, attr.ConstructorArguments[5].Value as string);
+            proto = new ShaimProtocolPluginDataAttribute(attr.ConstructorArguments[0].Value as Type, attr.ConstructorArguments[1].Value as string, attr.ConstructorArguments[2].Value as string, attr.ConstructorArguments[3].Value as string, attr.ConstructorArguments[4].Value as string, attr.ConstructorArguments[5].Value as string);
           } else if (attr.Constructor.DeclaringType.FullName.Equals(typeof(ShaimFunctionalityPluginDataAttribute).FullName, StringComparison.Ordinal)) {
-            CustomAttributeTypedArgument type = attr.ConstructorArguments[0];
-            func = new ShaimFunctionalityPluginDataAttribute(type.Value as Type, attr.ConstructorArguments[1].Value as string, attr.ConstructorArguments[2].Value as string, attr.ConstructorArguments[3].Value as string, (bool) attr.ConstructorArguments[4].Value, (bool) attr.ConstructorArguments[5].Value, (bool) attr.ConstructorArguments[6].Value);
+            func = new ShaimFunctionalityPluginDataAttribute(attr.ConstructorArguments[0].Value as Type, attr.ConstructorArguments[1].Value as string, attr.ConstructorArguments[2].Value as string, attr.ConstructorArguments[3].Value as string, (bool) attr.ConstructorArguments[4].Value, (bool) attr.ConstructorArguments[5].Value, (bool) attr.ConstructorArguments[6].Value);
           } else if (attr.Constructor.DeclaringType.FullName.Equals(typeof(ShaimPluginConfigObjectAttribute).FullName, StringComparison.Ordinal)) {
-            CustomAttributeTypedArgument type = attr.ConstructorArguments[0];
-            conf = new ShaimPluginConfigObjectAttribute(type.Value as Type);
+            conf = new ShaimPluginConfigObjectAttribute(attr.ConstructorArguments[0].Value as Type);
           } else if (attr.Constructor.DeclaringType.FullName.Equals(typeof(ShaimUIPluginDataAttribute).FullName, StringComparison.Ordinal)) {
-            CustomAttributeTypedArgument type = attr.ConstructorArguments[0];
-            ui = new ShaimUIPluginDataAttribute(type.Value as Type, attr.ConstructorArguments[1].Value as string, attr.ConstructorArguments[2].Value as string, attr.ConstructorArguments[3].Value as string);
+            ui = new ShaimUIPluginDataAttribute(attr.ConstructorArguments[0].Value as Type, attr.ConstructorArguments[1].Value as string, attr.ConstructorArguments[2].Value as string, attr.ConstructorArguments[3].Value as string);
           }
         }
 
@@ -1378,8 +1374,7 @@ namespace renvevio.shaim
     /// <returns>The preference setting as a Boolean.</returns>
     public bool LoadSetting(string category, string setting, bool defaultSetting)
     {
-      string db = defaultSetting ? "Yes" : "No";
-      return LoadSetting(category, setting, db) == "Yes";
+      return LoadSetting(category, setting, defaultSetting ? "Yes" : "No") == "Yes";
     }
 
     /// <summary>This method is used to load an integer setting.</summary>
@@ -1389,8 +1384,7 @@ namespace renvevio.shaim
     /// <returns>The preference setting as an integer.</returns>
     public long LoadSetting(string category, string setting, long defaultSetting)
     {
-      string db = defaultSetting.ToString();
-      return Int64.Parse(LoadSetting(category, setting, db));
+      return Int64.Parse(LoadSetting(category, setting, defaultSetting.ToString()));
     }
 
     /// <summary>This method is used to load a string setting.</summary>
