@@ -51,7 +51,6 @@ namespace renvevio.shaim
 			{
 				if (value == activeStatusMessage) return; // No action if we're already in that state
 				activeStatusMessage = value;
-				string message;
 				if (activeStatusMessage == null)
 				{
 					foreach (ShaimProtocolInfo cpi in Protocols)
@@ -62,10 +61,7 @@ namespace renvevio.shaim
 				{
 					foreach (ShaimProtocolInfo cpi in Protocols)
 						if (cpi.Plugin != null && cpi.Plugin is IAwayMessagePlugin)
-						{
-							message = activeStatusMessage.Message;
-							((IAwayMessagePlugin) cpi.Plugin).SetAwayMessage(message);
-						}
+							((IAwayMessagePlugin) cpi.Plugin).SetAwayMessage(activeStatusMessage.Message);
 				}
 				// Someone else changed it, so raise an event
 				shaimCore.OnAvailableStatusChanged(activeStatusMessage);
