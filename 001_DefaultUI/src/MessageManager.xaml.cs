@@ -136,7 +136,7 @@ namespace DefaultUI
         /// </param>
         public void ReadPreferences(string category)
         {
-            if (category == "Conversations" && !this.savingOwnSettings)
+            if (category == MMSETTINGS && !this.savingOwnSettings)
             {
                 this.ReadTabPosition();
                 this.ReadSpellCheck();

@@ -50,7 +50,7 @@ namespace DefaultUI
             ShaimContact destination = GetDestinationContact(typeof(IFileTransferPlugin));
             if (destination == null)
             {
-                ConversationDisplay.AppendHTML(String.Format("<b><font color=\"{0}\">{1}</font></b>",
+                ConversationDisplay.AppendHTML(String.Format(MessageManager.SYSTEMFORMATTER,
                     MessageManager.SystemMessageColor, "Couldn't find an appropriate contact to send this file to"), "");
                 return;
             }
@@ -143,7 +143,7 @@ namespace DefaultUI
                     sender = timestamp + " " + sender;
                 }
 
-                string intro = String.Format("<font color=\"{0}\">{1}</font>",
+                string intro = String.Format(MessageManager.COLORFORMATTER,
                                     MessageManager.OutgoingNameColor, sender) + ":  ";
                 ConversationDisplay.AppendHTML(intro + message, "");
             }
@@ -151,17 +151,17 @@ namespace DefaultUI
             {
                 string message = "";
                 if (ex.Contact != null)
-                    message = String.Format("<b><font color=\"{0}\">{1}</font></b>",
+                    message = String.Format(MessageManager.SYSTEMFORMATTER,
                         MessageManager.SystemMessageColor, System.Net.WebUtility.HtmlEncode(ex.Contact.Parent.DisplayName + " is offline"));
                 else
-                    message = String.Format("<b><font color=\"{0}\">{1}</font></b>",
+                    message = String.Format(MessageManager.SYSTEMFORMATTER,
                         MessageManager.SystemMessageColor, "Couldn't find an appropriate contact to send this message");
 
                 ConversationDisplay.AppendHTML(message, "");
             }
             catch (Exception ex)
             {
-                string message = String.Format("<b><font color=\"{0}\">{1}</font></b>",
+                string message = String.Format(MessageManager.SYSTEMFORMATTER,
                     MessageManager.SystemMessageColor, System.Net.WebUtility.HtmlEncode(ex.Message));
                 ConversationDisplay.AppendHTML(message, "");
             }
@@ -244,7 +244,7 @@ namespace DefaultUI
             {
                 if (evnt.ChatRoom == Contact)
                 {
-                    string message = String.Format("<b><font color=\"{0}\">{1}</font></b>",
+                    string message = String.Format(MessageManager.SYSTEMFORMATTER,
                         MessageManager.SystemMessageColor,
                         System.Net.WebUtility.HtmlEncode(String.Format("** {0} has {2} {1}", evnt.Contact.DisplayName, metaContact.DisplayName.ToString(),
                             evnt.HasLeftRoom ? "left" : "joined")));
