@@ -16,7 +16,7 @@ namespace DefaultUI {
 			/// <summary>
 			/// No MetaBuddy instances, no underlying Buddies online. Don't show.
 			/// </summary>
-			Watery,
+			Offline,
 			/// <summary>
 			/// One or more Buddy online who can't display any information.
 			/// </summary>

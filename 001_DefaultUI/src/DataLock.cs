@@ -14,7 +14,7 @@ namespace DefaultUI {
 	/// run through the loop using the copy. This also means we need to lock the original data
 	/// structure against modification from other threads while we make a copy of it.
 	/// 
-	/// The DataLock object encompasses both originalobj and the abcedata collections simultaneously
+	/// The DataLock object encompasses both originalobj and the copydata collections simultaneously
 	/// to enforce that nothing can modify the original data structures while they are being copied.
 	/// </remarks>
 	/// <typeparam name="T">Type of the input objects.</typeparam>
@@ -24,7 +24,7 @@ namespace DefaultUI {
 
 		private T originalobj;
 
-		private IEnumerable<T> abcedata;
+		private IEnumerable<T> copydata;
 
 		private object datalock;
 		private ObjectNamer originalnamer;
@@ -38,7 +38,7 @@ namespace DefaultUI {
 		/// <param name="namer">Delegate from an instance of type T to an instance of type U which indexes T.</param>
 		public DataLock(T obj, IEnumerable<T> data, object objolock, ObjectNamer namer) {
 			originalobj = obj;
-			abcedata = data;
+			copydata = data;
 			datalock = objolock;
 			originalnamer = namer;
 		}
@@ -49,9 +49,9 @@ namespace DefaultUI {
 			}
 		}
 
-		public IEnumerable<T> thread_AbceData() {
+		public IEnumerable<T> thread_CopyData() {
 			lock(datalock) {
-				return abcedata;
+				return copydata;
 			}
 		}
 

@@ -9,14 +9,14 @@ namespace DefaultUI {
   /// </summary>
   public class IconColumnDefinition : ColumnDefinition {
     //Nested Region: Static Fields
-    static Style defstyle1;
-    static Style defstyle2;
+    static Style defaultHeaderStyle;
+    static Style defaultCellStyle;
     //Nested Region: Instance Fields
     List<Binding> bindings;
     Icon[,] displayIcons;
 
     public IconColumnDefinition(int iteration, int width, ColumnHeaderAlign headeralign)
-      : base(width, width, headeralign, defstyle1, defstyle2)
+      : base(width, width, headeralign, defaultHeaderStyle, defaultCellStyle)
 		{
       bindings = new List<Binding>(90);
       displayIcons = new Icon[4, 3];

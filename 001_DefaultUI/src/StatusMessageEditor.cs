@@ -168,26 +168,26 @@ namespace DefaultUI
       private void DoSaveAwayMessage()
       {
          ShaimAccount account = this.shaimCore.ActiveAccount;
-         ShaimStatusMessage billy = this.currentStatusMessage;
+         ShaimStatusMessage awayMessage = this.currentStatusMessage;
          foreach (ShaimStatusMessage message in account.StatusMessages)
          {
-            if (billy == null && message.Name == this.MessageTitle.Text)
+            if (awayMessage == null && message.Name == this.MessageTitle.Text)
             {
-               billy = message;
+               awayMessage = message;
                break;
             }
          }
 
-         if (billy == null)
+         if (awayMessage == null)
          {
-            billy = new ShaimStatusMessage();
-            billy.Name = this.MessageTitle.Text;
-            account.StatusMessages.Add(billy);
+            awayMessage = new ShaimStatusMessage();
+            awayMessage.Name = this.MessageTitle.Text;
+            account.StatusMessages.Add(awayMessage);
          }
 
          // always set the title and the message text, whether it's new or existing
-         billy.Name = this.MessageTitle.Text;
-         billy.Message = this.StatusMessage;
+         awayMessage.Name = this.MessageTitle.Text;
+         awayMessage.Message = this.StatusMessage;
          this.shaimCore.SaveAccountInformation(this.shaimCore.ActiveAccount);
       }
 
