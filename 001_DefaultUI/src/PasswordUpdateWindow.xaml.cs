@@ -11,10 +11,10 @@ namespace DefaultUI
 		public PasswordUpdateWindow()
 		{
 			this.InitializeComponent();
-            this.Activated +=new EventHandler(PasswordPromptWindow_Activated);
+            this.Activated +=new EventHandler(PasswordUpdateWindow_Activated);
 		}
 
-        private void PasswordPromptWindow_Activated(object sender, EventArgs e)
+        private void PasswordUpdateWindow_Activated(object sender, EventArgs e)
         {
             OldPasswordEntry.Focus();
         }
