@@ -42,9 +42,7 @@ namespace DefaultUI {
 			: base() {
 			metacontact = contact;
 			primarybuddy = contact.Contacts[0];
-			Style myStyle = Application.Current.FindResource("ContactMetaStyle") as Style;
-
-			ItemContainerStyle = myStyle;
+			ItemContainerStyle = Application.Current.FindResource("ContactMetaStyle") as Style;
 		}
 
 		/// <summary>

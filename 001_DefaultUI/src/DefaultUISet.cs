@@ -495,13 +495,11 @@ namespace DefaultUI {
 		/// Parses a XAML resource dictionary from a string.
 		/// </summary>
 		public ResourceDictionary GetStyleFromString(string style) {
-			ResourceDictionary result = null;
 			using(StringReader sr = new StringReader(style)) {
 				using(XmlTextReader reader = new XmlTextReader(sr)) {
 					reader.XmlResolver = null;
 					try {
-						result = XamlReader.Load(reader) as ResourceDictionary;
-						return result;
+						return XamlReader.Load(reader) as ResourceDictionary;
 					} catch(XamlParseException ex) {
 						System.Windows.MessageBox.Show("Couldn't load skin: " + ex.Message, "Couldn't load skin", MessageBoxButton.OK, MessageBoxImage.Hand);
 						return null;

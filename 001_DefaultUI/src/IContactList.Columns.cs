@@ -6,7 +6,7 @@ using renvevio.shaim;
 
 namespace DefaultUI {
 	public partial class IContactList {
-		new static List<ColumnDefinition> Columns;
+		static List<ColumnDefinition> Columns;
 		static ContactNameFormat CurrentColumnSpecification;
 		public static List<ColumnDefinition> NarrowColumnDefinitions { get; set; }
 		public static List<ColumnDefinition> WideColumnDefinitions { get; set; }

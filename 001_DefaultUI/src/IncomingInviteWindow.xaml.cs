@@ -178,7 +178,7 @@ namespace DefaultUI
                 }
             });
 
-            this.Dispatcher.BeginInvoke(DispatcherPriority.Normal, (Delegate)invoke);
+            this.Dispatcher.BeginInvoke(DispatcherPriority.Normal, invoke);
         }
     }
 }

@@ -45,7 +45,7 @@ namespace renvevio.shaim.DefaultUI.Converters
             if (value is ShaimContact)
             {
                 ShaimContact contact = value as ShaimContact;
-                return String.Format("{0} ({1})", contact.Name, (((IPlugin)contact.Protocol).PluginInfo as ShaimProtocolPluginInfo).DisplayName);
+                return String.Format("{0} ({1})", contact.Name, (contact.Protocol.PluginInfo as ShaimProtocolPluginInfo).DisplayName);
             }
 
             return null;
