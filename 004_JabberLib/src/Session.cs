@@ -2,8 +2,7 @@ using System;
 
 using renvevio.JabberLib.Connection;
 using renvevio.JabberLib.Delegates;
-using F = renvevio.JabberLib.Managers;
-using E = renvevio.JabberLib.ProtocolElements;
+using renvevio.JabberLib.Managers;
 
 namespace renvevio.JabberLib
 {
@@ -21,9 +20,9 @@ namespace renvevio.JabberLib
 
         private XmppConnection serverConnection;
 
-        private readonly F.PresenceManager presenceManager;
-        private readonly F.RosterManager rosterManager;
-        private readonly F.MessageManager messageManager;
+        private readonly PresenceManager presenceManager;
+        private readonly RosterManager rosterManager;
+        private readonly MessageManager messageManager;
 
         private ProxiedSocketFactoryDelegate socketFactory;
 
@@ -87,9 +86,9 @@ namespace renvevio.JabberLib
             this.domain = domain;
             this.port = port;
 
-            this.presenceManager = new F.PresenceManager(this);
-            this.rosterManager = new F.RosterManager(this);
-            this.messageManager = new F.MessageManager(this);
+            this.presenceManager = new PresenceManager(this);
+            this.rosterManager = new RosterManager(this);
+            this.messageManager = new MessageManager(this);
 
             this.socketFactory =
                 XmppConnection.DirectSocketConnectionFactory;
@@ -135,7 +134,7 @@ namespace renvevio.JabberLib
         /// </summary>
         public void Disconnect()
         {
-            this.Presence.CurrentPresence = E.Presence.Unavailable;
+            this.Presence.CurrentPresence = ProtocolElements.Presence.Unavailable;
 
             this.serverConnection.Disconnect();
             this.jid = null;
@@ -188,7 +187,7 @@ namespace renvevio.JabberLib
         /// The <see cref="renvevio.JabberLib.Managers.PresenceManager">PresenceManager</see>
         /// for this Session.
         /// </summary>
-        public F.PresenceManager Presence
+        public PresenceManager Presence
         {
             get { return this.presenceManager; }
         }
@@ -198,7 +197,7 @@ namespace renvevio.JabberLib
         /// The <see cref="renvevio.JabberLib.Managers.RosterManager">RosterManager</see>
         /// for this Session.
         /// </summary>
-        public F.RosterManager Roster
+        public RosterManager Roster
         {
             get { return this.rosterManager; }
         }
@@ -208,7 +207,7 @@ namespace renvevio.JabberLib
         /// The <see cref="renvevio.JabberLib.Managers.MessageManager">MessageManager</see>
         /// for this Session.
         /// </summary>
-        public F.MessageManager Messages
+        public MessageManager Messages
         {
             get { return this.messageManager; }
         }

@@ -5,7 +5,6 @@ using System.Collections.ObjectModel;
 using renvevio.JabberLib.Connection;
 using renvevio.JabberLib.Managers;
 using renvevio.JabberLib.ProtocolElements;
-using E = renvevio.JabberLib.ProtocolElements;
 
 namespace renvevio.shaim.JabberLib
 {
@@ -409,18 +408,18 @@ namespace renvevio.shaim.JabberLib
         }
 
         private static ContactStatus PresenceToShaimStatus(
-            E.Presence presence)
+            Presence presence)
         {
             switch (presence)
             {
-                case E.Presence.Available:
+                case Presence.Available:
                     return ContactStatus.Online;
-                case E.Presence.Away:
-                case E.Presence.DoNotDisturb:
-                case E.Presence.ExtendedAway:
+                case Presence.Away:
+                case Presence.DoNotDisturb:
+                case Presence.ExtendedAway:
                     return ContactStatus.Away;
-                case E.Presence.None:
-                case E.Presence.Unavailable:
+                case Presence.None:
+                case Presence.Unavailable:
                     return ContactStatus.Offline;
                 default:
                     return ContactStatus.Offline;

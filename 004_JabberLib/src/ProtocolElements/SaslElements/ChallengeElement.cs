@@ -1,6 +1,5 @@
 using System;
 using System.Text;
-using E = renvevio.JabberLib.ProtocolElements;
 
 namespace renvevio.JabberLib.ProtocolElements.SaslElements
 {
