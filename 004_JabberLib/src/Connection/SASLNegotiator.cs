@@ -175,10 +175,10 @@ namespace renvevio.JabberLib.Connection
 
 			foreach (string s in splitOffer)
 			{
-				string[] noeq = s.Split(new char[] { '=' }, 2);
-				if (noeq.Length == 2)
+				string[] keyValue = s.Split(new char[] { '=' }, 2);
+				if (keyValue.Length == 2)
 				{
-					dict[noeq[0]] = noeq[1].Trim('"');
+					dict[keyValue[0]] = keyValue[1].Trim('"');
 				}
 			}
 

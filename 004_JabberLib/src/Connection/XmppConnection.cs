@@ -318,10 +318,10 @@ namespace renvevio.JabberLib.Connection
             this.xmlReader = new AsyncXmlReader(this.baseStream, xmlSettings);
             this.xmlReader.ReadComplete += xmlReader_ReadComplete;
 
-            XmlWriterSettings xstngs = new XmlWriterSettings();
-            xstngs.CloseOutput = false;
-            xstngs.OmitXmlDeclaration = false;
-            this.xmlWriter = XmlWriter.Create(this.baseStream, xstngs);
+            XmlWriterSettings writerSettings = new XmlWriterSettings();
+            writerSettings.CloseOutput = false;
+            writerSettings.OmitXmlDeclaration = false;
+            this.xmlWriter = XmlWriter.Create(this.baseStream, writerSettings);
         }
 
         void xmlReader_ReadComplete(object sender, ReadCompleteEventArgs e)
@@ -340,7 +340,7 @@ namespace renvevio.JabberLib.Connection
             {
                 case ConnectionState.Negotiating:
                     {
-                        StreamElement sestb = new StreamElement(new Element(this.xmlReader.Base)); 
+                        StreamElement streamStart = new StreamElement(new Element(this.xmlReader.Base)); 
                         Element xml = new Element(this.xmlReader.Base);
                         if (xml.Name == "stream:features")
                         {
@@ -385,7 +385,7 @@ namespace renvevio.JabberLib.Connection
                     {
                         if (this.negotiator == null)
                         {
-                            StreamElement sestb = new StreamElement(new Element(this.xmlReader.Base));
+                            StreamElement streamStart = new StreamElement(new Element(this.xmlReader.Base));
                             Element xml = new Element(this.xmlReader.Base);
                             if (xml.Name == "stream:features")
                             {
