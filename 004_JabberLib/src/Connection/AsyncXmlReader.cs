@@ -8,12 +8,12 @@ namespace renvevio.JabberLib.Connection
 {
 	public class ReadCompleteEventArgs : EventArgs
 	{
-		private readonly XmlReader state;
+		private readonly XmlReader reader;
 		private readonly bool result;
 
-		public ReadCompleteEventArgs(XmlReader state, bool result)
+		public ReadCompleteEventArgs(XmlReader reader, bool result)
 		{
-			this.state = state;
+			this.reader = reader;
 			this.result = result;
 		}
 
@@ -21,7 +21,7 @@ namespace renvevio.JabberLib.Connection
 		{
 			get
 			{
-				return state;
+				return reader;
 			}
 		}
 
@@ -36,12 +36,12 @@ namespace renvevio.JabberLib.Connection
 
 	public class ReadSubtreeCompleteEventArgs : EventArgs
 	{
-		private readonly XmlReader state;
+		private readonly XmlReader reader;
 		private readonly XmlReader subtree;
 
-		public ReadSubtreeCompleteEventArgs(XmlReader state, XmlReader subtree)
+		public ReadSubtreeCompleteEventArgs(XmlReader reader, XmlReader subtree)
 		{
-			this.state = state;
+			this.reader = reader;
 			this.subtree = subtree;
 		}
 
@@ -49,7 +49,7 @@ namespace renvevio.JabberLib.Connection
 		{
 			get
 			{
-				return state;
+				return reader;
 			}
 		}
 
