@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Runtime.CompilerServices;
 using System.Xml;
 using renvevio.JabberLib.Utility;
 
@@ -476,10 +475,7 @@ namespace renvevio.JabberLib.Connection
 			{
 				if (reader == null)
 				{
-					lock(this)
-					{
-						reader = XmlReader.Create(baseStream, settings);
-					}
+					reader = XmlReader.Create(baseStream, settings);
 				}
 			}
 		}
