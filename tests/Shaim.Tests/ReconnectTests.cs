@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Shaim.Tests
 {
-  /// <summary>E4 Reconnect, as far as it runs without WPF: ReconnectPlugin holds DefaultUI's ProtocolErrorWindow
+  /// <summary>Reconnect, as far as it runs without WPF: ReconnectPlugin holds DefaultUI's ProtocolErrorWindow
   /// (a WPF Window), so Mono cannot load that class; the core finds it and offers its options.</summary>
   public class ReconnectTests
   {

@@ -48,7 +48,7 @@ namespace Shaim.Tests
     public void Dispose() { }
   }
 
-  /// <summary>E3 WindowsStatusSetter, as far as it runs without user32 (the idle reading) and session lock events.</summary>
+  /// <summary>WindowsStatusSetter, as far as it runs without user32 (the idle reading) and session lock events.</summary>
   public class StatusSetterTests
   {
     private readonly Core core = CoreFixture.Start(CoreFixture.NewPrefDir("<UISet>StandInUI.dll</UISet><LoadAtStartup>WindowsStatusSetter.dll</LoadAtStartup>"));
