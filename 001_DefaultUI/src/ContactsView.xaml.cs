@@ -251,10 +251,10 @@ namespace DefaultUI
       {
          if (e.RightButton == MouseButtonState.Pressed)
          {
-            var originalSource = GetDependencyObjectFromVisualTree(Mouse.DirectlyOver as DependencyObject, typeof(TreeViewItem)) as TreeViewItem;
-            if (originalSource != null)
+            var item = GetDependencyObjectFromVisualTree(Mouse.DirectlyOver as DependencyObject, typeof(TreeViewItem)) as TreeViewItem;
+            if (item != null)
             {
-               originalSource.IsSelected = true;
+               item.IsSelected = true;
             }
          }
       }

@@ -10,11 +10,11 @@ using renvevio.shaim;
 namespace DefaultUI {
 	public partial class PreferenceScreen {
 		private void SkinWalker() {
-			double helper;
+			double width;
 
-      helper = DefaultUISet.Ref.PreferencesWindowX;
-			if(double.IsNaN(helper) || (helper == 0.0)) { SkinPanel.Width = 362.0; }
-			else { SkinPanel.Width = helper; }
+      width = DefaultUISet.Ref.PreferencesWindowX;
+			if(double.IsNaN(width) || (width == 0.0)) { SkinPanel.Width = 362.0; }
+			else { SkinPanel.Width = width; }
 			SkinPanel.Height = (DefaultUISet.Ref.PreferencesWindowY == 0.0)
 				? 400.0
 				: DefaultUISet.Ref.PreferencesWindowY;

@@ -81,10 +81,10 @@ namespace DefaultUI {
 		}
 		#endregion
 
-		BindingExpression GetPreferenceBindingExpression(object item, DependencyProperty child) {
+		BindingExpression GetPreferenceBindingExpression(object item, DependencyProperty property) {
 			FrameworkElement element = item as FrameworkElement;
 			while(element != null) {
-				BindingExpression bindingExpr = element.GetBindingExpression(child);
+				BindingExpression bindingExpr = element.GetBindingExpression(property);
 				if(bindingExpr != null) {
 					PreferenceBinding prefBinding = (bindingExpr.ParentBinding as PreferenceBinding);
 					if(prefBinding != null) {

@@ -28,9 +28,9 @@ namespace DefaultUI.Controls
 			{
 				this.ItemsSource = value;
 
-				foreach (object thing in this.ItemsSource)
+				foreach (object prompt in this.ItemsSource)
 				{
-					StackPanel item = ItemContainerGenerator.ContainerFromItem(thing) as StackPanel;
+					StackPanel item = ItemContainerGenerator.ContainerFromItem(prompt) as StackPanel;
 					if (item != null)
 					{
 						Control valueCtrl = item.Children[1] as Control;
