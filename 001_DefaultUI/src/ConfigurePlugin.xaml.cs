@@ -20,7 +20,7 @@ namespace DefaultUI
             _plugin = plugin;
 
             Title = _plugin.PluginInfo.Name;
-            (OptionsBox as GroupBox).Header = string.Format(FindResource("PluginConfigTitle") as string, _plugin.PluginInfo.Name);
+            OptionsBox.Header = string.Format(FindResource("PluginConfigTitle") as string, _plugin.PluginInfo.Name);
             Options.DataPrompts = _core.LoadFunctionalitySettings(_plugin);
         }
 
