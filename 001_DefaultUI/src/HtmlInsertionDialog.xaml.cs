@@ -25,20 +25,20 @@ namespace DefaultUI
 
 			fontSize = insertionPointFontSize;
 
-			int countdown = 0;
+			int inChunk = 0;
 			chunks.Capacity = (button.Elements.Count / CHUNKSIZE) + 1;
 
 			foreach (var element in button.Elements)
 			{
-				if (countdown == 0)
+				if (inChunk == 0)
 				{
 					chunks.Add(new List<HTMLInsertionItem>(CHUNKSIZE));
 				}
 				
 				chunks[chunks.Count - 1].Add(new HTMLInsertionItem(element.Value, element.Key, null));
-				if (++countdown == CHUNKSIZE)
+				if (++inChunk == CHUNKSIZE)
 				{
-					countdown = 0;
+					inChunk = 0;
 				}
 			}
 

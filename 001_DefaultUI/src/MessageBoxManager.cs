@@ -53,37 +53,37 @@ namespace DefaultUI {
 		}
 
 		public static void RegisterWindow(MessageBox box) {
-			int adjust;
-			bool reqrescloctest = true;
+			int typeIndex;
+			bool singleLocation = true;
 
 			lock(localLocker) {
 				if(box.Response.buttonLocations == null) {
-					adjust = (int) box.Response.buttonType;
-					box.Response.buttonLocations = (bool[]) ((bool[]) MessageBoxManager.ButtonDefaults.GetValue(adjust)).Clone();
+					typeIndex = (int) box.Response.buttonType;
+					box.Response.buttonLocations = (bool[]) ((bool[]) MessageBoxManager.ButtonDefaults.GetValue(typeIndex)).Clone();
 
 					if(box.Response.resultDefaultButton == MessageBoxResult.None) {
-						int i, resolve = 0;
+						int i, defaultLocation = 0;
 						for(i = 0; i < box.Response.buttonLocations.Length; i++) {
 							if(box.Response.buttonLocations[i] == true) {
-								if(resolve == 0) {
-									resolve = i;
+								if(defaultLocation == 0) {
+									defaultLocation = i;
 									continue;
 								} else {
-									reqrescloctest = false;
+									singleLocation = false;
 									break;
 								}
 							}
 						}
-						if(reqrescloctest == true) {
+						if(singleLocation == true) {
 							box.Response.resultDefaultButton =
-								(MessageBoxResult) (resolve + 1);
+								(MessageBoxResult) (defaultLocation + 1);
 						}
 					}
 
-					adjust = (int) box.Response.buttonType;
+					typeIndex = (int) box.Response.buttonType;
 					if(box.Response.requireRespond == true) {
 						box.Response.requireRespond =
-							((bool[]) MessageBoxManager.RequireRespond.GetValue(adjust))[0];
+							((bool[]) MessageBoxManager.RequireRespond.GetValue(typeIndex))[0];
 					}
 				}
 				MessageWindows.Add(box);

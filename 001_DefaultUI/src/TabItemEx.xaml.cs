@@ -43,7 +43,7 @@ namespace DefaultUI
         {
             args.Handled = true;
 
-            string filename = IsSingleFile(args);
+            string filename = SingleFile(args);
             if (filename == null)
                 return;
 
@@ -61,7 +61,7 @@ namespace DefaultUI
 
         private void ehPreviewDragOver(object sender, DragEventArgs args)
         {
-            if (IsSingleFile(args) != null)
+            if (SingleFile(args) != null)
                 args.Effects = DragDropEffects.Copy;
             else
                 args.Effects = DragDropEffects.None;
@@ -69,7 +69,7 @@ namespace DefaultUI
             args.Handled = true;
         }
 
-        private string IsSingleFile(DragEventArgs args)
+        private string SingleFile(DragEventArgs args)
         {
             if (args.Data.GetDataPresent(DataFormats.FileDrop, true))
             {
