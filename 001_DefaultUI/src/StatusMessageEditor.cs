@@ -198,8 +198,7 @@ namespace DefaultUI
 
       private void ReadPreferences()
       {
-         var useSpellCheck = DefaultUISet.Core.LoadSetting("Conversations", "SpellCheck", false);
-         this.UserInput.IsSpellCheckEnabled = useSpellCheck;
+         this.UserInput.IsSpellCheckEnabled = DefaultUISet.Core.LoadSetting("Conversations", "SpellCheck", false);
       }
    }
 }
