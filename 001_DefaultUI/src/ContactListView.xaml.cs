@@ -14,10 +14,10 @@ namespace DefaultUI {
 	/// skin associated with DefaultUI is optimized around this UI element.
 	/// </summary>
 	public partial class ContactListView : IContactList {
-		ContactGroupView nullcontact;
-		ContactGroupView nullblocked;
-		ContactGroupView nullpending;
-		ContactGroupView nullgroups;
+		ContactGroupView contactsView;
+		ContactGroupView blockedView;
+		ContactGroupView pendingView;
+		ContactGroupView groupsView;
 
 		/// <summary>
 		/// Constructor, standard.
@@ -26,10 +26,10 @@ namespace DefaultUI {
 		public ContactListView(ICore core)
 			: base((int)ShaimButtonLocation.ContactList, core) {
 
-			nullcontact = new ContactGroupView(parent.Contacts);
-			nullblocked = new ContactGroupView(parent.Blocked);
-			nullpending = new ContactGroupView(parent.Pending);
-			nullgroups = new ContactGroupView(parent.Groups);
+			contactsView = new ContactGroupView(parent.Contacts);
+			blockedView = new ContactGroupView(parent.Blocked);
+			pendingView = new ContactGroupView(parent.Pending);
+			groupsView = new ContactGroupView(parent.Groups);
 		}
 
 		public ContactGroup DisplaySpecialGroup {
@@ -45,34 +45,34 @@ namespace DefaultUI {
 		/// Forces the contact list to repopulate on screen.
 		/// </summary>
 		public void LoadContacts() {
-			if(ContactListTree.Items.Contains(nullcontact)) {
-				ContactListTree.Items.Remove(nullcontact);
+			if(ContactListTree.Items.Contains(contactsView)) {
+				ContactListTree.Items.Remove(contactsView);
 			}
-			if(ContactListTree.Items.Contains(nullblocked)) {
-				ContactListTree.Items.Remove(nullblocked);
+			if(ContactListTree.Items.Contains(blockedView)) {
+				ContactListTree.Items.Remove(blockedView);
 			}
-			if(ContactListTree.Items.Contains(nullpending)) {
-				ContactListTree.Items.Remove(nullpending);
+			if(ContactListTree.Items.Contains(pendingView)) {
+				ContactListTree.Items.Remove(pendingView);
 			}
-			if(ContactListTree.Items.Contains(nullgroups)) {
-				ContactListTree.Items.Remove(nullgroups);
+			if(ContactListTree.Items.Contains(groupsView)) {
+				ContactListTree.Items.Remove(groupsView);
 			}
 
 			try {
 				// the views of the groups loaded before go too
 				ContactListTree.Items.Clear();
 				if(DisplaySpecialGroup == parent.Contacts) {
-					nullcontact.LoadContacts();
-					ContactListTree.Items.Add(nullcontact);
+					contactsView.LoadContacts();
+					ContactListTree.Items.Add(contactsView);
 				} else if(DisplaySpecialGroup == parent.Blocked) {
-					nullblocked.LoadContacts();
-					ContactListTree.Items.Add(nullblocked);
+					blockedView.LoadContacts();
+					ContactListTree.Items.Add(blockedView);
 				} else if(DisplaySpecialGroup == parent.Pending) {
-					nullpending.LoadContacts();
-					ContactListTree.Items.Add(nullpending);
+					pendingView.LoadContacts();
+					ContactListTree.Items.Add(pendingView);
 				} else if(DisplaySpecialGroup == parent.Groups) {
-					nullgroups.LoadContacts();
-					ContactListTree.Items.Add(nullgroups);
+					groupsView.LoadContacts();
+					ContactListTree.Items.Add(groupsView);
 				} else {
 					foreach(ContactGroup contactGroup in core.ContactList.Groups) {
 						ContactGroupView tempgroup = new ContactGroupView(contactGroup);

@@ -12,10 +12,10 @@ namespace DefaultUI {
 	/// and useless UI based off contact list views seen in the "WORD" skin for MSN Messenger.
 	/// </summary>
 	public partial class ContactListWOW : IContactList {
-		ContactGroupView nullcontact;
-		ContactGroupView nullblocked;
-		ContactGroupView nullpending;
-		ContactGroupView nullgroups;
+		ContactGroupView contactsView;
+		ContactGroupView blockedView;
+		ContactGroupView pendingView;
+		ContactGroupView groupsView;
 
 		public ContactListWOW(ICore core)
 			: base((int)ShaimButtonLocation.ContactList, core) {
@@ -48,10 +48,10 @@ namespace DefaultUI {
 
 			ColumnDefinitions = NarrowColumnDefinitions;
 
-			nullcontact = new ContactGroupView(parent.Contacts);
-			nullblocked = new ContactGroupView(parent.Blocked);
-			nullpending = new ContactGroupView(parent.Pending);
-			nullgroups = new ContactGroupView(parent.Groups);
+			contactsView = new ContactGroupView(parent.Contacts);
+			blockedView = new ContactGroupView(parent.Blocked);
+			pendingView = new ContactGroupView(parent.Pending);
+			groupsView = new ContactGroupView(parent.Groups);
 		}
 
 		public ContactGroup DisplaySpecialGroup {
@@ -64,33 +64,33 @@ namespace DefaultUI {
 			DependencyProperty.Register("DisplaySpecialGroup", typeof(ContactGroup), typeof(ContactListWOW), new FrameworkPropertyMetadata(null));
 
 		public void LoadContacts() {
-			if(ContactListTree.Items.Contains(nullcontact)) {
-				ContactListTree.Items.Remove(nullcontact);
+			if(ContactListTree.Items.Contains(contactsView)) {
+				ContactListTree.Items.Remove(contactsView);
 			}
-			if(ContactListTree.Items.Contains(nullblocked)) {
-				ContactListTree.Items.Remove(nullblocked);
+			if(ContactListTree.Items.Contains(blockedView)) {
+				ContactListTree.Items.Remove(blockedView);
 			}
-			if(ContactListTree.Items.Contains(nullpending)) {
-				ContactListTree.Items.Remove(nullpending);
+			if(ContactListTree.Items.Contains(pendingView)) {
+				ContactListTree.Items.Remove(pendingView);
 			}
-			if(ContactListTree.Items.Contains(nullgroups)) {
-				ContactListTree.Items.Remove(nullgroups);
+			if(ContactListTree.Items.Contains(groupsView)) {
+				ContactListTree.Items.Remove(groupsView);
 			}
 			try {
 				// the views of the groups loaded before go too
 				ContactListTree.Items.Clear();
 				if(DisplaySpecialGroup == parent.Contacts) {
-					nullcontact.LoadContacts();
-					ContactListTree.Items.Add(nullcontact);
+					contactsView.LoadContacts();
+					ContactListTree.Items.Add(contactsView);
 				} else if(DisplaySpecialGroup == parent.Blocked) {
-					nullblocked.LoadContacts();
-					ContactListTree.Items.Add(nullblocked);
+					blockedView.LoadContacts();
+					ContactListTree.Items.Add(blockedView);
 				} else if(DisplaySpecialGroup == parent.Pending) {
-					nullpending.LoadContacts();
-					ContactListTree.Items.Add(nullpending);
+					pendingView.LoadContacts();
+					ContactListTree.Items.Add(pendingView);
 				} else if(DisplaySpecialGroup == parent.Groups) {
-					nullgroups.LoadContacts();
-					ContactListTree.Items.Add(nullgroups);
+					groupsView.LoadContacts();
+					ContactListTree.Items.Add(groupsView);
 				} else {
 					foreach(ContactGroup contactGroup in core.ContactList.Groups) {
 						ContactGroupView tempgroup = new ContactGroupView(contactGroup);
