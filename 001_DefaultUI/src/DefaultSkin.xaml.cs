@@ -13,19 +13,19 @@ namespace DefaultUI
             // Add custom triggers to the tab widget styles
             ControlTemplate itemTemplate = ((this["TabItemExStyle"] as Style).Setters[0] as Setter).Value as ControlTemplate;
 
-             Trigger check = new Trigger();
-            check.Property = TabItemEx.IsMessageUnreadProperty;
-            check.Value = true;
-            check.Setters.Add(new Setter(Border.BackgroundProperty, this["NewMessageTabBackground"], "HeaderBorder"));
+             Trigger trigger = new Trigger();
+            trigger.Property = TabItemEx.IsMessageUnreadProperty;
+            trigger.Value = true;
+            trigger.Setters.Add(new Setter(Border.BackgroundProperty, this["NewMessageTabBackground"], "HeaderBorder"));
 
-            itemTemplate.Triggers.Add(check);
+            itemTemplate.Triggers.Add(trigger);
 
-            check = new Trigger();
-            check.Property = TabItemEx.IsTypingProperty;
-            check.Value = true;
-            check.Setters.Add(new Setter(Border.BackgroundProperty, this["TypingTabBackground"], "HeaderBorder"));
+            trigger = new Trigger();
+            trigger.Property = TabItemEx.IsTypingProperty;
+            trigger.Value = true;
+            trigger.Setters.Add(new Setter(Border.BackgroundProperty, this["TypingTabBackground"], "HeaderBorder"));
 
-            itemTemplate.Triggers.Add(check);
+            itemTemplate.Triggers.Add(trigger);
         }
     }
 }

@@ -112,7 +112,7 @@ namespace renvevio.shaim.DefaultUI.Converters
         }
     }
 
-    class TextConverter : ConverterBase
+    class InfoTextVisibilityConverter : ConverterBase
     {
         public override object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
