@@ -8,7 +8,7 @@ using DefaultUI;
 
 namespace renvevio.shaim.DefaultUI.Converters
 {
-    class SomethingToBitmapConverter : ConverterBase
+    class AvatarToBitmapConverter : ConverterBase
     {
         public override object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
