@@ -226,7 +226,7 @@ namespace renvevio.shaim
               scd.Callback.DynamicInvoke(scd.Socket, "SOCKS5 authentication mechanism unsupported");
             }
             return;
-          } else if (auth != Socks5AuthType.AuthSuccess) {
+          } else if (auth != Socks5AuthType.NoAuthentication) {
             if (!SendSocks5Authentication(scd)) {
               if (scd != null) {
                 scd.Socket.Close();
@@ -262,7 +262,7 @@ namespace renvevio.shaim
       byte[] auth_methods = new byte[sendcount];
       auth_methods[0] = 5;
       auth_methods[1] = 2;
-      auth_methods[2] = 0;
+      auth_methods[2] = (byte) Socks5AuthType.NoAuthentication;
       auth_methods[3] = (byte) Socks5AuthType.UsernamePassword;
       while (sent < sendcount) {
         sent += scd.Socket.Send(auth_methods, sent, sendcount - sent, SocketFlags.None);
