@@ -171,7 +171,7 @@ namespace renvevio.shaim
 
     public void SaveAccountInformation(ShaimAccount account)
     {
-      string path = "/shaim/Core/Accounts/Account[@Name='" + EscapeAttribute(account.Name) + "']";
+      string path = ACCOUNTS + "/Account[@Name='" + EscapeAttribute(account.Name) + "']";
 
       lock (settingsDocument) {
         XmlNode accountNode = settingsDocument.SelectSingleNode(path);
@@ -712,8 +712,8 @@ namespace renvevio.shaim
         return;
       }
 
-      for (int i = 0, count = sl.Count - 1; i <= count; ++i) {
-        if (evnt.Handled && i == count) {
+      for (int i = 0, last = sl.Count - 1; i <= last; ++i) {
+        if (evnt.Handled && i == last) {
           return;
         } else {
           try {
