@@ -156,8 +156,7 @@ namespace Reconnect
                 var index = PluginInList(plugin);
                 if (index == -1)
                 {
-                    var s = new SigninError(plugin, error);
-                    ReconProtos.Add(s);
+                    ReconProtos.Add(new SigninError(plugin, error));
                 }
                 else
                 {
