@@ -118,13 +118,13 @@ namespace GaimEmoticons
             this.shaimCore.UISet.AddToolbarButton(tButton);
         }
 
-        private void AddKeyValue(string key, string file)
+        private void AddKeyValue(string keys, string file)
         {
             if (File.Exists(file))
             {
                 using (Image image = new Bitmap(file))
                 {
-                    string[] splitKeys = key.Split(' ');
+                    string[] splitKeys = keys.Split(' ');
                     foreach (string sk in splitKeys)
                     {
                         if (!this.activeEmoticonSet.ContainsKey(sk))

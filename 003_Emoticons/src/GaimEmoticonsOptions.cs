@@ -33,14 +33,14 @@ namespace GaimEmoticons
         {
             List<ShaimPluginOption> list = new List<ShaimPluginOption>();
 
-            ShaimPluginOption emoticon = new ShaimPluginOption(
+            ShaimPluginOption activeSet = new ShaimPluginOption(
                 "ActiveSet",
                 "Use this emoticon set",
                 "[ No emoticons ]",
                 null,
                 option_ChoicesList);
             
-            list.Add(emoticon);
+            list.Add(activeSet);
 
             options = new ReadOnlyCollection<ShaimPluginOption>(list);
         }
