@@ -254,9 +254,9 @@ namespace renvevio.JabberLib.Connection
             {
                 data.Socket.BeginConnect(endpoint, new AsyncCallback(CreateDCSEndInitialConnection), data);
             }
-            catch (Exception sockex)
+            catch (Exception ex)
             {
-                string message = "Cannot connect to server: " + sockex.Message;
+                string message = "Cannot connect to server: " + ex.Message;
                 data.Callback.DynamicInvoke(data.Socket, message);
             }
         }

@@ -26,10 +26,10 @@ namespace renvevio.JabberLib.Dispatchers
         private bool ProcessMessage(MessageElement element)
         {
             Element body = null;
-            foreach (Element stanza in element.Children)
+            foreach (Element child in element.Children)
             {
-                if (stanza.Name == "body")
-                    body = stanza;
+                if (child.Name == "body")
+                    body = child;
             }
             if (body != null)
             {
