@@ -76,7 +76,7 @@ namespace renvevio.MsnLib.Utility
 				return;
 			}
 			_parent.OnLoginProgressUpdated(LoginStep.StepTwoConnectedToNexus);
-			byte[] buffer = UTF8Encoding.ASCII.GetBytes("GET /rdr/pprdr.asp\r\n\r\n");
+			byte[] buffer = Encoding.ASCII.GetBytes("GET /rdr/pprdr.asp\r\n\r\n");
 			this._stream.Write(buffer);
 			byte[] readbuffer = new byte[1024];
 			this._stream.BeginRead(readbuffer, 0, readbuffer.Length, new AsyncCallback(this.GotLoginServer), readbuffer);
@@ -99,7 +99,7 @@ namespace renvevio.MsnLib.Utility
 				count = (_rdrread += (read = this._stream.EndRead(res)));
 				buffer = (byte[])res.AsyncState;
 				// This IndexOf() function returns the index of "\r\n\r\n" in buffer
-				if (Marshal.IndexOf(buffer, UTF8Encoding.ASCII.GetBytes("\r\n\r\n"), 0) == -1)
+				if (Marshal.IndexOf(buffer, Encoding.ASCII.GetBytes("\r\n\r\n"), 0) == -1)
 				{
 					if (read == 0 || count == buffer.Length)
 						throw new Exception("The reply ended before its headers did");
@@ -115,7 +115,7 @@ namespace renvevio.MsnLib.Utility
 				this.Disconnect();
 				return;
 			}
-			rdr = UTF8Encoding.ASCII.GetString(buffer);
+			rdr = Encoding.ASCII.GetString(buffer);
 
 			header = rdr.IndexOf("PassportURLs");
 			if (header == -1)
@@ -218,7 +218,7 @@ namespace renvevio.MsnLib.Utility
 			{
 				int read = this._stream.EndRead(res);
 				prog.BytesRead += read;
-				if (Marshal.IndexOf(prog.Buffer, UTF8Encoding.ASCII.GetBytes("\r\n\r\n"), 0) == -1)
+				if (Marshal.IndexOf(prog.Buffer, Encoding.ASCII.GetBytes("\r\n\r\n"), 0) == -1)
 				{
 					if (read == 0 || prog.BytesRead == prog.Buffer.Length)
 						throw new Exception("The reply ended before its headers did");

@@ -350,9 +350,9 @@ namespace renvevio.MsnLib.Utility {
         }
 
         private void AddGroupCmd(CommandProcessor processor, MsnCommand command) {
-            string guid = command.Parameters[2];
-            int serial = int.Parse(command.Parameters[3]);
-            Group newGroup = new Group(serial, guid);
+            string name = command.Parameters[2];
+            int id = int.Parse(command.Parameters[3]);
+            Group newGroup = new Group(id, name);
             parentSession.Userlist.Groups.Add(newGroup);
         }
 

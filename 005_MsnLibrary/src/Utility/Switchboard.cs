@@ -293,15 +293,15 @@ namespace renvevio.MsnLib.Utility
             User user = GetSwitchboardUser(msg.RemoteUser);
             if (user != null)
             {
-                string payload = Message.TextMessageToHTML(msg);
+                string html = Message.TextMessageToHTML(msg);
                 if (SubType == SwitchboardSubType.Default)
                 {
-                    _parent.OnMessageReceived(user, payload);
+                    _parent.OnMessageReceived(user, html);
                     return;
                 }
 
                 ChatRoom room = _parent.FindChatroomBySwitchboard(this);
-                _parent.OnChatRoomMessageReceived(room, user, payload);
+                _parent.OnChatRoomMessageReceived(room, user, html);
             }
             else
                 Logging.WriteString("Received a message for a user that isn't here: " + msg.RemoteUser);
